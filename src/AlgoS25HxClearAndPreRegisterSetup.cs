@@ -45,8 +45,10 @@ namespace WellaVia
             // Only Program writes. Verify only reads back, and any other operation does nothing.
             if (_parameters.JobOperation == JobOperation.Program)
             {
+                // The user's bits go into a copy, so the driver's default values stay as they are.
+                byte[] configurationRegisterValues = (byte[])_configurationRegisterValues.Clone();
                 _api.ClockSpeed = ClockFrequency.Clocks_25MHZ;
-                Logger.Info(_api.CreateStringFromBuffer("Config - Default: ", _configurationRegisterValues));
+                Logger.Info(_api.CreateStringFromBuffer("Config - Default: ", configurationRegisterValues));
                 //If device was in QPI mode - was executed before and IDCHECK failed to know the legitimacy of the part
                 if (_parameters.InterfaceMode == S25XInterfaceMode.Qpi)
                 {
@@ -86,16 +88,16 @@ namespace WellaVia
                 Logger.Info("   DUT{0} - Sector Setup detected: {1} ", _parameters.DutId, _parameters.SectorSetup[0].ToString());
 
                 //Have to make sure all the variables are set - there is no validation code
-                _configurationRegisterValues[0] |= (byte)(_parameters.Ref.NonVolatileConfReg1 & 0x44);//The only two bytes that might be set in data base
-                _configurationRegisterValues[2] |= (byte)(_parameters.Ref.NonVolatileConfReg3 & 0x08);//The only two bytes that might be set in data base
+                configurationRegisterValues[0] |= (byte)(_parameters.Ref.NonVolatileConfReg1 & 0x44);//The only two bytes that might be set in data base
+                configurationRegisterValues[2] |= (byte)(_parameters.Ref.NonVolatileConfReg3 & 0x08);//The only two bytes that might be set in data base
                  
-                Logger.Info(_api.CreateStringFromBuffer("Config - Updated: ", _configurationRegisterValues));
+                Logger.Info(_api.CreateStringFromBuffer("Config - Updated: ", configurationRegisterValues));
                 // The writes go out in this order: status, config 2, config 1, config 4, config 3.
                 _algoS25HxData.WriteAnyRegister4(0x0, _statusRegisterValue, "NonVolatile Status Register 1: ");
-                _algoS25HxData.WriteAnyRegister4(0x3, _configurationRegisterValues[1], "NonVolatile Config Register 2: ");
-                _algoS25HxData.WriteAnyRegister4(0x2, _configurationRegisterValues[0], "NonVolatile Config Register 1: ");
-                _algoS25HxData.WriteAnyRegister4(0x5, _configurationRegisterValues[3], "NonVolatile Config Register 4: ");
-                _algoS25HxData.WriteAnyRegister4(0x4, _configurationRegisterValues[2], "NonVolatile Config Register 3: ");
+                _algoS25HxData.WriteAnyRegister4(0x3, configurationRegisterValues[1], "NonVolatile Config Register 2: ");
+                _algoS25HxData.WriteAnyRegister4(0x2, configurationRegisterValues[0], "NonVolatile Config Register 1: ");
+                _algoS25HxData.WriteAnyRegister4(0x5, configurationRegisterValues[3], "NonVolatile Config Register 4: ");
+                _algoS25HxData.WriteAnyRegister4(0x4, configurationRegisterValues[2], "NonVolatile Config Register 3: ");
 
                 uint cmdTimeout = 0;
                 // SendCommand returning true is treated as a failure and reported with the timeout
@@ -104,15 +106,16 @@ namespace WellaVia
                     throw new ViperException(ErrorCodes.IdCheckError, $" Failed to reset WREN: {cmdTimeout} ");
 
                 VerifyStatusRegister(_statusRegisterValue);
-                VerifyNonvolatileConfigurationRegister(_configurationRegisterValues);
+                VerifyNonvolatileConfigurationRegister(configurationRegisterValues);
                 // The clock is restored only on the Program path, and only after both verifies
                 // pass.
                 _api.ClockSpeed = _parameters.ClockSpeed;
             }
             else if (_parameters.JobOperation == JobOperation.Verify)
             {
-                VerifyStatusRegister(_statusRegisterValue);
-                VerifyNonvolatileConfigurationRegister(_configurationRegisterValues);
+                // After a Program job the post step has left the user's values on the chip.
+                VerifyStatusRegister(_parameters.Ref.StatusReg);
+                VerifyNonvolatileConfigurationRegister(new[] { _parameters.Ref.NonVolatileConfReg1, _parameters.Ref.NonVolatileConfReg2, _parameters.Ref.NonVolatileConfReg3, _parameters.Ref.NonVolatileConfReg4 });
             }
         }
 

@@ -10,8 +10,8 @@ using ViperExceptions;
 namespace WellaVia
 {
     /// <summary>
-    /// Runs one job on the device's registers, chosen by JobOperation: Write programs, reads back
-    /// and verifies; Verify only compares; Read loads device values into the settings and
+    /// Runs one job on the device's registers, chosen by JobOperation: Program writes, reads back
+    /// and verifies; Verify only compares; PreRegOnly loads device values into the settings and
     /// properties.
     /// </summary>
     [Serializable()]
@@ -131,7 +131,7 @@ namespace WellaVia
 
             switch (_parameters.JobOperation)
             {
-                case JobOperation.Write: // write, verify and read configurations register
+                case JobOperation.Program: // write, verify and read configurations register
                     // The first write pass uses a copy of SR1 with bit 7 cleared, for example 0x83
                     // becomes 0x03. The value in Ref is left as it is and is written in full
                     // later, at 191.
@@ -222,7 +222,7 @@ namespace WellaVia
                     VerifyRegisters();
                     break;
 
-                case JobOperation.Read: // Read configurations register
+                case JobOperation.PreRegOnly: // Read configurations register
                     // The values read here replace those in Ref and in the EnduraFlex properties.
                     // A later Verify on this object therefore compares against what was read.
                     _parameters.Ref.StatusReg = _algoS25HxData.ReadAnyRegister4(0, "NonVolatile Status Register 1: ", true);

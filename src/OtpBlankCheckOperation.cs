@@ -1,7 +1,6 @@
 using System;
 using System.Collections.ObjectModel;
 using System.Linq;
-using AlgoS25H;
 using AlgoApi;
 using ViperExceptions;
 using DataIO.Viper.DriverInterface.Driver;
