@@ -163,11 +163,13 @@ namespace WellaVia
                                 "8388608"
                             }
                         };
-            // The flash region is the only region added here. Its index in MemoryRegions must
-            // match the region numbers that ConstructOperationQueue tests.
+            // The flash region is region 0 and the Secure Silicon Region is region 1. Their indices
+            // in MemoryRegions must match the region numbers that ConstructOperationQueue tests.
             FlashCrc32 = new FlashOperationCrc32("Flash", NumUserPages, flashIndependentOperationArguments, FpgaApiV04, Parameters, OfflineCommand, OfflineCommand4x, OfflineSetupCommand);
 
             MemoryRegions.Add(FlashCrc32);
+            OtpRegion = new AlgoS25HxSsr("Secure Silicon Region", new Dictionary<string, string> { { "IsDataAlgoBound", "true" } }, FpgaApiV04, Parameters);
+            MemoryRegions.Add(OtpRegion);
             PowerUp = new PowerUpOperation(FpgaApiV04, Parameters);
             PowerDown = new PowerDownOperation(FpgaApiV04, Parameters);
             // The order of these Add calls fixes the indices PreRegionOperations[0] and [1] that
