@@ -61,6 +61,8 @@ namespace Example
             AlgoFpgaApiv04 chip = chipFile != null && File.Exists(chipFile)
                 ? AlgoFpgaApiv04.Load(chipFile)
                 : new AlgoFpgaApiv04(chipId != null ? ParseBytes(chipId) : driver.ChipId, ChipUniqueId, driver.NumUserPages * driver.PageSize);
+            // The socket is powered for the job, so the chip starts from its non-volatile state.
+            chip.PowerUp();
             try
             {
                 return RunDriver(driver, chip, args[1], job, bce, regions, sets, data, reads);

@@ -46,6 +46,16 @@ namespace Tests
 
         public AlgoFpgaApiv04 Load() => AlgoFpgaApiv04.Load(File);
 
+        /// <summary>Puts a new chip for the driver in the socket, as the runner would.</summary>
+        public void Create(string driverName, Action<AlgoFpgaApiv04> change)
+        {
+            Type type = typeof(WellaVia.AlgoS25Hx).Assembly.GetTypes().First(t => t.Name == driverName);
+            var driver = (AlgoDioBase.BaseAlgo)Activator.CreateInstance(type);
+            var chip = new AlgoFpgaApiv04(driver.ChipId, Example.Runner.ChipUniqueId, driver.NumUserPages * driver.PageSize);
+            change(chip);
+            chip.Save(File);
+        }
+
         /// <summary>Changes the saved chip.</summary>
         public void Change(Action<AlgoFpgaApiv04> change)
         {

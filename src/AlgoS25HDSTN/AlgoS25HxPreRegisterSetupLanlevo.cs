@@ -109,7 +109,7 @@ namespace WellaVia.AlgoS25HDSTN
                 }
                 if (_enduraFlexFlag == 1)
                 {
-                    _algoS25HxData.WriteAnyRegister4(80u, 0xFEu, "EnduraFlex Register 0 [ 1:0]: ", true, true);
+                    _algoS25HxData.WriteAnyRegister4(80u, 0xFE, "EnduraFlex Register 0 [ 1:0]: ", true, true);
                 }
 
                 // Every Erase-path instance checks CFR1N; only flags 1 and 2 also check EnduraFlex
