@@ -59,8 +59,8 @@ namespace WellaVia
                 _algoS25HxData.ReadAnyRegister4(dieAddresOffset + 5, "NonVolatile Config Register 4: ");
             }
 
-            // Only a clear job writes defaults. Other jobs only log the registers.
-            if (_parameters.JobOperation == JobOperation.Clear)
+            // Only a program job writes defaults. Other jobs only log the registers.
+            if (_parameters.JobOperation == JobOperation.Program)
             {
                 Logger.Info(_api.CreateStringFromBuffer("Config - Default: ", _configurationRegisterValues));
                 // The device is currently in QPI. Config 2 is set back to 0x88 so later register
@@ -244,7 +244,7 @@ namespace WellaVia
                 uint dieAddresOffset = die * _parameters.DieOffset;
                 switch (_parameters.JobOperation)
                 {
-                    case JobOperation.Clear:
+                    case JobOperation.Program:
                         byte statusRegisterValue = _parameters.NonVolatileConfRegister[die][0];
                         // Reset Program Fail bit in the customer's Status Register
                         if ((_parameters.NonVolatileConfRegister[die][0] & 0x80) == 0x80)
@@ -333,7 +333,7 @@ namespace WellaVia
                     case JobOperation.Verify:
                         VerifyRegisters(die, dieAddresOffset);
                         break;
-                    case JobOperation.Read:
+                    case JobOperation.ReadId:
                         // Read stores the values in _parameters.Ref, which is shared by all dies,
                         // so the last die's values are the ones kept.
                         _parameters.Ref.StatusReg = _algoS25HxData.ReadAnyRegister4(dieAddresOffset, "NonVolatile Status Register 1: ");
