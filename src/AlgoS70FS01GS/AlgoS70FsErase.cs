@@ -2,8 +2,8 @@ using System;
 using System.Collections.ObjectModel;
 using AlgoApi;
 using AlgoFoundation;
-using AlbeRo.Logger;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Logger;
+using DataIO.Viper.DriverInterface.Driver;
 using ViperExceptions;
 using WellaVia.AlgoS70FS01GS;
 
@@ -118,7 +118,7 @@ namespace WellaVia.AlgoS70FS01GS
                             String.Format($" Device Erase TimeOut ERROR at address 0x{dieAddressOffset:X8} "));
                     }
                 }
-                else if (_parms.SectorSetup[1] == S25XSectorStructureType.TopHybridConfiguration) {
+                else if (_parms.SectorSetup[(int) die] == S25XSectorStructureType.TopHybridConfiguration) {
                     // Top hybrid puts the 4 KB sectors in the last 32 KB of the die: with
                     // DieOffset 0x4000000 that starts at 0x3FF8000.
                     uint addr = (_parms.DieOffset - 0x8000);
@@ -219,6 +219,6 @@ namespace WellaVia.AlgoS70FS01GS
         /// To Get the current class <see cref="Logger"/> Entity
         /// </summary>
         // ReSharper disable once InconsistentNaming
-        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
     }
 }

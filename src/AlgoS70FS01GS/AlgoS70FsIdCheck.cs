@@ -4,8 +4,8 @@ using System.Linq;
 using System.Threading;
 using AlgoApi;
 using AlgoFoundation;
-using AlbeRo.Logger;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Logger;
+using DataIO.Viper.DriverInterface.Driver;
 using ViperExceptions;
 using WellaVia.AlgoS70FS01GS;
 
@@ -355,6 +355,6 @@ namespace WellaVia.AlgoS70FS01GS
         /// To Get the current class <see cref="Logger"/> Entity
         /// </summary>
         // ReSharper disable once InconsistentNaming
-        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
     }
 }

@@ -3,8 +3,8 @@ using System.Collections.ObjectModel;
 using System.Diagnostics;
 using AlgoApi;
 using AlgoFoundation;
-using AlbeRo.Logger;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Logger;
+using DataIO.Viper.DriverInterface.Driver;
 using ViperExceptions;
 using Thread = System.Threading.Thread;
 using ThreadState = System.Threading.ThreadState;
@@ -22,7 +22,7 @@ namespace WellaVia.AlgoS70FS01GS
     {
         /// <summary>
         /// Only the S70 steps use this type: it holds S70Ref, the typed back-reference where
-        /// register values read by Setup are stored.
+        /// register values read by InitOperationOff are stored.
         /// </summary>
         public byte[][] DeviceNvConfRegisterValue { get; set; }
 
@@ -42,8 +42,8 @@ namespace WellaVia.AlgoS70FS01GS
     }
 
     /// <summary>
-    /// Per die, Setup reads the non-volatile registers into S70Ref; Setup|Otp programs them in a
-    /// fixed order and then verifies; Verify only compares them.
+    /// Per die, InitOperationOff reads the non-volatile registers into S70Ref; JobProgram programs
+    /// them in a fixed order and then verifies; JobBce only compares them.
     /// </summary>
     [Serializable]
     public class AlgoS70FsPostRegisterSetup : IRun, IOperation
@@ -55,7 +55,7 @@ namespace WellaVia.AlgoS70FS01GS
         private readonly Stopwatch _timer;
 
         // ReSharper disable once InconsistentNaming
-        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
 
         public bool Optional
         {
@@ -100,7 +100,7 @@ namespace WellaVia.AlgoS70FS01GS
                 // The cases match the exact flag value, so any other combination of JobOperation
                 // flags does nothing for that die.
                 switch (_parameters.JobOperation) {
-                case JobOperation.Setup:
+                case JobOperation.InitOperationOff:
 				{
 					// Only die 0 and die 1 have fields in S70Ref, so any die after 0 writes into
 					// the Die2 fields.
@@ -122,7 +122,7 @@ namespace WellaVia.AlgoS70FS01GS
 					}
 				}
 					break;
-				case JobOperation.Setup | JobOperation.Otp:
+				case JobOperation.JobProgram:
 					// Bit 7 of status register 1 is cleared for the first write so the other
 					// non-volatile registers can still be written; the full value goes in only on
 					// line 662.
@@ -196,7 +196,7 @@ namespace WellaVia.AlgoS70FS01GS
 					// Verify runs with status checking off, since line 665 turns it off.
 					VerifyRegisters(die, dieAddressOffset);
 					break;
-				case JobOperation.Verify:
+				case JobOperation.JobBce:
 					VerifyRegisters(die, dieAddressOffset);
 					break;
                 }
