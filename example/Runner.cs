@@ -93,7 +93,14 @@ namespace Example
             if (bce != null) driver.JobBceProcessEnum = (JobBlankCheckErase)int.Parse(bce);
 
             var errors = new Collection<DriverValidationError>();
-            driver.Validate(ref errors);
+            try
+            {
+                driver.Validate(ref errors);
+            }
+            catch (Exception exception)
+            {
+                errors.Add(new DriverValidationError(0, exception.Message));
+            }
             foreach (DriverValidationError error in errors) Console.WriteLine($"VALIDATION ERROR {error}");
             if (errors.Count > 0)
             {

@@ -85,7 +85,7 @@ namespace WellaVia
 
             switch (_parms.JobOperation)
             {
-                case JobOperation.Write:
+                case JobOperation.Program:
                     SQspiCommandParameters commandParametersReg = new SQspiCommandParameters("Read Region Lock Bits",
                       0x4B, 1, 1, 1,
                       4, 0,
@@ -133,7 +133,7 @@ namespace WellaVia
                 case JobOperation.Verify:
                     VerifyLockBits();
                     break;
-                case JobOperation.Read:
+                case JobOperation.None:
                     SQspiCommandParameters commandParametersReadLockBits = new SQspiCommandParameters("Read Region Lock Bits", 0x4B, 1, 1, 1,
                     4, 0, 8);
                     byte[] readLockBitsBackRegionBytes;

@@ -13,6 +13,12 @@ namespace WellaVia
 {
     public class AlgoS28Hx : AlgoS25Hx, IDriverOperationQueue
     {
+        /// <summary>
+        /// Opcodes of the register and PPB commands, and the sector counts of the PPB layouts.
+        /// </summary>
+        public const byte READ_ANY_REGISTER4 = 0x65, ERASE_PPB = 0xE4, READ_PPB_BITS = 0xE2;
+        public const uint Ext512_SectorCount = 512, Ext544_SectorCount = 544, Hilo256_SectorCount = 256, Hilo288_SectorCount = 288;
+
         public AlgoS28Hx()
         {
             Name = @"Cypress S28Hx support";

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.ObjectModel;
 using AlgoApi;
 using AlgoFoundation;
@@ -73,7 +74,7 @@ public class AlgoS28HxPostRegisterSetup : IRun, IOperation
     public void Run()
     {
         var command = new SQspiCommandParameters("Write Register", 0x1, 1, 1, 1, 1, 0, 0,
-            0x05, (uint)AlgoS25HxConstParams.Cmd4S25HxWREN);
+            0x05, (uint)S25FlCommands.WREN);
 
         _api.ClockSpeed = ClockFrequency.C50MHz;
         switch (_parameters.JobOperation)
@@ -128,19 +129,19 @@ public class AlgoS28HxPostRegisterSetup : IRun, IOperation
                     else
                     {
                         var opiCmd = new SQspiCommandParameters("WREN",
-                            (uint)AlgoS25HxConstParams.Cmd4S25HxWREN, 8, 8, 8);
+                            (uint)S25FlCommands.WREN, 8, 8, 8);
 
-                        var pData = new byte[] { (byte)AlgoS25HxConstParams.Cmd4S25HxWREN };
+                        var pData = new byte[] { (byte)S25FlCommands.WREN };
                         _api.WriteCmdFifoData(opiCmd, 0, pData);
 
                         var configRegCommand = new SQspiCommandParameters("WRARG",
-                            (uint)AlgoS25HxConstParams.Cmd4S25HxWRAR, 8,
+                            (uint)S25FlCommands.WRAR, 8,
                             8, 8);
 
                         // Send the new configuration to the CR5 register at address 0x00800006.
                         var pData2 = new byte[]
                         {
-                            (byte)AlgoS25HxConstParams.Cmd4S25HxWRAR, 0x00, 0x80,
+                            (byte)S25FlCommands.WRAR, 0x00, 0x80,
                             0x00,
                             0x06,
                             0x40
@@ -208,7 +209,7 @@ public class AlgoS28HxPostRegisterSetup : IRun, IOperation
     {
         // send WREN
         var spiCmd = new SQspiCommandParameters("WREN",
-            (uint)AlgoS25HxConstParams.Cmd4S25HxWREN, 8, 8, 8);
+            (uint)S25FlCommands.WREN, 8, 8, 8);
 
         var pData = new byte[] { };
         _api.WriteCmdFifoData(spiCmd, 0, pData);
@@ -217,7 +218,7 @@ public class AlgoS28HxPostRegisterSetup : IRun, IOperation
         _api.SetPin("EX1", false);
 
         // command
-        SetDataBus((byte)AlgoS25HxConstParams.Cmd4S25HxWRAR);
+        SetDataBus((byte)S25FlCommands.WRAR);
         _api.SetPin("EX18", true);
         _api.SetPin("EX18", false);
         SetDataBus(0);

@@ -73,17 +73,31 @@ namespace AlgoApi
         public byte ReadReg(uint address)
         {
             if (State.Registers.TryGetValue(address, out byte value)) return value;
+            // The PPB lock bit comes up clear while the chip is in password protection mode.
+            if (address == PpbLock) return (byte)((ReadReg(0x30) & 0x04) != 0 ? 1 : 0);
             return (address & VolatileBit) != 0 ? ReadReg(address & ~VolatileBit) : FactoryDefault(address);
         }
 
-        /// <summary>Stores a register; a non-volatile register also sets its volatile copy.</summary>
+        /// <summary>Stores a register; a non-volatile register also sets its volatile copy. The
+        /// PPB lock bit can only be cleared by a register write.</summary>
         public void WriteReg(uint address, byte value)
         {
+            if (address == PpbLock) value &= ReadReg(PpbLock);
             State.Registers[address] = value;
             if ((address & VolatileBit) == 0) State.Registers[address | VolatileBit] = value;
         }
 
+        private const uint PpbLock = 0x80009B;
+
         private bool Qpi => (ReadReg(0x800003) & 0x40) != 0;
+
+        /// <summary>Octal mode from CFR5V: bit 0 octal, bit 1 double data rate.</summary>
+        private bool Octal => (ReadReg(0x800006) & 0x01) != 0;
+
+        private bool OctalDdr => (ReadReg(0x800006) & 0x03) == 0x03;
+
+        /// <summary>Whether a frame sent on that many lanes reaches the chip in its bus mode.</summary>
+        private bool Accepts(uint lanes) => Octal ? !OctalDdr && lanes == 8 : lanes != 8;
 
         /// <summary>Power-down: the volatile registers are lost.</summary>
         public void PowerDown()
@@ -157,6 +171,11 @@ namespace AlgoApi
 
         private static apiResponseDetails Details(byte[] data) => new apiResponseDetails { Status = spiApiResponseStatus.Success, ResponseData = data };
 
+        private static spiApiResponse Failed(string reason) => new spiApiResponse { Fail = true, ResponseValue = 0x40, ResponseString = reason };
+
+        /// <summary>A sector address inside the array, the key of its PPB and DYB.</summary>
+        private uint Sector(uint address) => (uint)(address % State.Size);
+
         private static spiApiResponse Ok(uint value = 0) => new spiApiResponse { Fail = false, ResponseValue = value, ResponseString = "OK" };
 
         private byte[] Repeat(byte value, uint length) => Enumerable.Repeat(value, (int)length).ToArray();
@@ -169,6 +188,7 @@ namespace AlgoApi
         public apiResponseDetails ReadSpecialData(SQspiCommandParameters command, uint length, uint dummyCycles = 0, int delay = 0)
         {
             bool qpiFrame = command.Cycle == 4;
+            if (!Accepts(command.Cycle)) return Details(Repeat(0xFF, length));
             switch (command.CommandCode)
             {
                 case 0x9F: return Details(IdBytes(length, qpiFrame));
@@ -180,7 +200,7 @@ namespace AlgoApi
 
         public apiResponseDetails ReadSpecialMemory(byte[] command, uint length, uint dummyCycles = 0, int delay = 0, uint mask = 0, uint commandModeCollection = 0)
         {
-            if (command.Length == 0) return Details(Repeat(0xFF, length));
+            if (command.Length == 0 || !Accepts(1)) return Details(Repeat(0xFF, length));
             switch (command[0])
             {
                 case 0x9F: return Details(IdBytes(length, false));
@@ -199,13 +219,13 @@ namespace AlgoApi
 
         public void WriteSpecialMemory(byte[] command, byte[] data, int arg3, int arg4)
         {
-            if (command[0] == 0x42) ProgramSsr(Address(command.Skip(1).ToArray()), data);
+            if (command[0] == 0x42 && Accepts(1)) ProgramSsr(Address(command.Skip(1).ToArray()), data);
         }
 
         public bool SendCommand(out uint status, byte command, uint arg2 = 0, uint arg3 = 0, uint arg4 = 0)
         {
             status = 0;
-            if (command == 0xB7) WriteReg(0x800003, (byte)(ReadReg(0x800003) | 0x80));
+            if (command == 0xB7 && Accepts(1)) WriteReg(0x800003, (byte)(ReadReg(0x800003) | 0x80));
             return false;
         }
 
@@ -218,12 +238,17 @@ namespace AlgoApi
 
         public spiApiResponse WriteRegister(SQspiCommandParameters command, uint address, byte value, int arg4)
         {
-            WriteReg(address, value);
+            if (Accepts(command.Cycle)) WriteReg(address, value);
             return Ok();
         }
 
         public spiApiResponse ReadDataFifo(SQspiCommandParameters command, uint address, uint arg3, uint length, out byte[] data)
         {
+            if (!Accepts(command.Cycle))
+            {
+                data = Repeat(0xFF, length);
+                return Ok();
+            }
             switch (command.CommandCode)
             {
                 case 0x9F: data = IdBytes(length, command.Cycle == 4); break;
@@ -231,6 +256,8 @@ namespace AlgoApi
                 case 0x05: data = Repeat(ReadReg(0x800000), length); break;
                 case 0x65: data = Repeat(ReadReg(address), length); break;
                 case 0x4B: data = ReadSsr(address, length); break;
+                case 0xE2: data = Repeat(State.Ppb.TryGetValue(Sector(address), out byte ppb) ? ppb : (byte)0xFF, length); break;
+                case 0xFA: data = Repeat(State.Dyb.TryGetValue(Sector(address), out byte dyb) ? dyb : (byte)0xFF, length); break;
                 default: data = ReadArray(address, length); break;
             }
             return Ok();
@@ -238,23 +265,54 @@ namespace AlgoApi
 
         public spiApiResponse WriteCmdFifoData(SQspiCommandParameters command, uint address, byte[] data, bool arg4 = false, bool arg5 = false)
         {
+            if (!Accepts(command.Cycle)) return Ok();
             switch (command.CommandCode)
             {
                 case 0x02: case 0x12: ProgramArray(address, data); break;
                 case 0x42: ProgramSsr(address, data); break;
+                // An octal frame carries the opcode again, four address bytes and the value.
+                case 0x71 when command.Cycle == 8: WriteReg(Address(data.Skip(1).Take(4).ToArray()), data[5]); break;
                 case 0x71: WriteReg(address, data[0]); break;
+                case 0xE3: State.Ppb[Sector(address)] = 0x00; break;
+                case 0xE4:
+                    if ((ReadReg(PpbLock) & 1) == 0) return Failed("PPB lock bit is clear");
+                    State.Ppb.Clear();
+                    break;
+                case 0xFB: State.Dyb[Sector(address)] = data[0]; break;
+                case 0xE9:
+                    if (!data.SequenceEqual(Enumerable.Range(0x20, 8).Select(a => ReadReg((uint)a)))) return Failed("wrong password");
+                    State.Registers[PpbLock] = 1;
+                    break;
             }
             return Ok();
         }
 
         public void EraseDevice(SQspiCommandParameters command, uint count, uint sectorSize, uint startAddress, uint step)
         {
+            if (!Accepts(command.Cycle)) return;
             for (uint k = 0; k < count; k++) EraseArray(startAddress + k * step, sectorSize);
         }
 
         public spiApiResponse EndVerifyData(int timeoutMs) => Ok();
 
-        public void SetPin(string pin, bool level) => State.Pins[pin] = level;
+        private List<byte> _pinFrame;
+
+        /// <summary>Drives a pin. EX1 is chip select (low selects); every edge of EX18, the clock,
+        /// latches the byte on EX9..EX16. A register write frame (opcode 0x71 twice, four address
+        /// bytes, the value) takes effect when the chip is deselected.</summary>
+        public void SetPin(string pin, bool level)
+        {
+            bool previous = ReadPin(pin);
+            State.Pins[pin] = level;
+            if (pin == "EX1" && !level) _pinFrame = new List<byte>();
+            if (pin == "EX18" && level != previous && _pinFrame != null)
+                _pinFrame.Add((byte)Enumerable.Range(0, 8).Sum(n => ReadPin("EX" + (9 + n)) ? 1 << n : 0));
+            if (pin == "EX1" && level && _pinFrame != null)
+            {
+                if (_pinFrame.Count == 7 && _pinFrame[0] == 0x71 && _pinFrame[1] == 0x71) WriteReg(Address(_pinFrame.Skip(2).Take(4).ToArray()), _pinFrame[6]);
+                _pinFrame = null;
+            }
+        }
 
         public bool ReadPin(string pin) => State.Pins.TryGetValue(pin, out bool level) && level;
 

@@ -383,3 +383,34 @@ namespace DataIO.Viper.DriverInterface.Driver
         void Read(IMultiSlice slice);
     }
 }
+
+namespace AlgoApi
+{
+    /// <summary>Serial flash command opcodes.</summary>
+    public enum S25FlCommands : byte
+    {
+        WREN = 0x06, WRAR = 0x71, RDAR = 0x65,
+    }
+
+    /// <summary>Named command, register and frame values of the QSPI command set.</summary>
+    public static class QspiCommand
+    {
+        public enum Read : uint { ReadRegisterS25SQspi = 0x65, ReadDyBits = 0xFA }
+        public enum Write : uint { WriteRegisterS25SQspi = 0x71, ProgramDyBits = 0xFB }
+        public enum AdvancedSectorProtectionRegister : uint { AdvancedSectorProtectionRegister = 0x30 }
+        public enum NonvolatileConfigurationRegister : uint { NonvolatileCfg1 = 0x02, NonvolatileCfg3 = 0x04 }
+        public enum AutoBootRegister : uint { AutoBootRegisterAddress0 = 0x42 }
+        public enum NumberOfLunes : uint { Zero = 1, One = 1 }
+        public enum TransmitMode : uint { SingleSpi = 1 }
+        public enum ReceiveMode : uint { Disabled = 1 }
+        public enum ClockPolarity : uint { NormalPolarity = 4 }
+        public enum ClockMode : uint { Mode0 = 0 }
+        public enum SecurityProtectionMode : uint { Legacy = 0 }
+        public enum DataState : uint { Zero = 5 }
+        public enum Poll : uint { True = 6 }
+        public enum Bit : uint { Bit0Mask = 0xFE }
+        public enum Polarity : uint { Zero = 0 }
+        public enum NumberOfBytes : uint { OneByte = 1 }
+        public enum DummyCycles : uint { Eight = 8 }
+    }
+}

@@ -1,4 +1,4 @@
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Viper.DriverInterface.Driver;
 using WellaVia.AlgoS28H;
 
 namespace WellaVia.AlgoS28H

@@ -10,8 +10,8 @@ using ViperExceptions;
 namespace WellaVia.AlgoS28H
 {
     /// <summary>
-    /// Operation that builds the ASP register byte from the six OTP selections, programs it on
-    /// Write when the chip differs, and reads it back. Each selection clears one bit, so a set bit
+    /// Operation that builds the ASP register byte from the six OTP selections, programs it in
+    /// a Program job when the chip differs, and reads it back. Each selection clears one bit, so a set bit
     /// means the option is off.
     /// </summary>
     [Serializable]
@@ -113,8 +113,8 @@ namespace WellaVia.AlgoS28H
         }
 
         /// <summary>
-        /// Write programs and then verifies, Read only verifies against the configured byte, and
-        /// Verify only reads and logs each bit. Any other job operation does nothing.
+        /// Program programs and then verifies, Verify only verifies against the configured byte,
+        /// and None only reads and logs each bit. Any other job operation does nothing.
         /// </summary>
         public void Run()
         {
@@ -149,7 +149,7 @@ namespace WellaVia.AlgoS28H
 
             switch (_parms.JobOperation)
             {
-                case JobOperation.Write:
+                case JobOperation.Program:
                     //Write
                     SQspiCommandParameters cmd = new SQspiCommandParameters("Read Advanced Sector Protection Register",
                                                                         (byte)QspiCommand.Read.ReadRegisterS25SQspi,
@@ -196,10 +196,10 @@ namespace WellaVia.AlgoS28H
                     // already matched.
                     VerifyAspRegister(aspByte);
                     break;
-                case JobOperation.Read
+                case JobOperation.Verify
                     : VerifyAspRegister(aspByte);
                     break;
-                case JobOperation.Verify:
+                case JobOperation.None:
 
                     //Verify
                     SQspiCommandParameters cmdRead = new SQspiCommandParameters("Read Advanced Sector Protection Register",

@@ -81,7 +81,7 @@ namespace WellaVia.AlgoS28H
 
             switch (_parms.JobOperation)
             {
-                case JobOperation.Write:
+                case JobOperation.Program:
                     //Write
 
                    SQspiCommandParameters cmd = new SQspiCommandParameters("Write Auto Boot Register",
@@ -111,13 +111,13 @@ namespace WellaVia.AlgoS28H
                     }
                     VerifyAutoBootRegister();
                     break;
-                case JobOperation.Read:
+                case JobOperation.Verify:
                     VerifyAutoBootRegister();
                     break;
                 
-                // Verify only reads and logs. It overwrites the cached bytes with what it reads,
+                // None only reads and logs. It overwrites the cached bytes with what it reads,
                 // so a later VerifyAutoBootRegister on this instance compares against the device.
-                case JobOperation.Verify:
+                case JobOperation.None:
                 
                     //Verify
                     SQspiCommandParameters cmdRead = new SQspiCommandParameters("Read Auto Boot Register",

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.ObjectModel;
 using AlgoApi;
 using AlgoFoundation;
@@ -9,8 +10,8 @@ using ViperExceptions;
 namespace WellaVia.AlgoS28H;
 
 /// <summary>
-/// Clears the four auto-boot register bytes at addresses 0x42–0x45 during erase and checks them on
-/// erase and verify.
+/// Clears the four auto-boot register bytes at addresses 0x42–0x45 during program and checks them
+/// on program and verify.
 /// </summary>
 [Serializable]
 public class AlgoS28HxClearAutoBoot : IRun, IOperation
@@ -53,7 +54,7 @@ public class AlgoS28HxClearAutoBoot : IRun, IOperation
 
     public void Run()
     {
-        if (_parameters.JobOperation == JobOperation.Erase)
+        if (_parameters.JobOperation == JobOperation.Program)
         {
             // Writes here are only allowed in SPI mode. The mode setting is changed to Spi before
             // throwing, so the job still stops with SpiMismatch.

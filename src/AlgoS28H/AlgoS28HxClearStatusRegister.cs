@@ -1,3 +1,4 @@
+using System;
 using System.Collections.ObjectModel;
 using AlgoApi;
 using AlgoFoundation;
@@ -9,7 +10,7 @@ using ViperExceptions;
 namespace WellaVia.AlgoS28H;
 
 /// <summary>
-/// Writes 0 to status register 1 during erase and checks the masked value on erase and verify.
+/// Writes 0 to status register 1 during program and checks the masked value on program and verify.
 /// </summary>
 [Serializable]
 public class AlgoS28HxClearStatusRegister : IRun, IOperation
@@ -51,7 +52,7 @@ public class AlgoS28HxClearStatusRegister : IRun, IOperation
 
     public void Run()
     {
-        if (_parameters.JobOperation == JobOperation.Erase)
+        if (_parameters.JobOperation == JobOperation.Program)
         {
             // The same SPI-only rule as the auto-boot clear: the mode is reset to Spi, then the
             // job stops.

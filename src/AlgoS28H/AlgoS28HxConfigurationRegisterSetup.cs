@@ -57,27 +57,27 @@ namespace WellaVia.AlgoS28H
 
             switch (_parameters.JobOperation)
             {
-                case JobOperation.Set:
+                case JobOperation.Program:
 
                     // Register 1 is read before any write so it can be rewritten only when it
                     // differs from the wanted value.
-                    nonvolHardwareConfigRegisterCheck = _algoS25HxData.ReadAnyRegister4(S25FlAddressBits.NONVOL_HW_CONFIG_REGISTER_1, "Read - Nonvolatile Configuration Register 1:", false, 0);
+                    nonvolHardwareConfigRegisterCheck = _algoS25HxData.ReadAnyRegister4(RegisterAddress.Config1Nv, "Read - Nonvolatile Configuration Register 1:", false, 0);
 
                     //Configuration Register Map
-                    _algoS25HxData.WriteAnyRegister4(S25FlAddressBits.NONVOL_HW_CONFIG_REGISTER_4, _parameters.Ref.NonVolatileConfReg4, "NonVolatile Config Register 4: ", true);
-                    _algoS25HxData.WriteAnyRegister4(S25FlAddressBits.VOL_HW_CONFIG_REGISTER_4, 0xA8, "Volatile Config Register 4: ", true);
+                    _algoS25HxData.WriteAnyRegister4(RegisterAddress.Config4Nv, _parameters.Ref.NonVolatileConfReg4, "NonVolatile Config Register 4: ", true);
+                    _algoS25HxData.WriteAnyRegister4(RegisterAddress.Config4V, 0xA8, "Volatile Config Register 4: ", true);
 
-                    _algoS25HxData.WriteAnyRegister4(S25FlAddressBits.NONVOL_HW_CONFIG_REGISTER_3, _parameters.Ref.NonVolatileConfReg3, "NonVolatile Config Register 3: ", true);
-                    _algoS25HxData.WriteAnyRegister4(S25FlAddressBits.VOL_HW_CONFIG_REGISTER_3, 0x30, "Volatile Config Register 3: ", true);
+                    _algoS25HxData.WriteAnyRegister4(RegisterAddress.Config3Nv, _parameters.Ref.NonVolatileConfReg3, "NonVolatile Config Register 3: ", true);
+                    _algoS25HxData.WriteAnyRegister4(RegisterAddress.Config3V, 0x30, "Volatile Config Register 3: ", true);
 
                     // Register 1 is written only on a mismatch, with bit 4 (0x10) always cleared.
                     // For example, a wanted 0x5C is written as 0x4C.
                     if (nonvolHardwareConfigRegisterCheck != _parameters.Ref.NonVolatileConfReg1)
                     {
-                        _algoS25HxData.WriteAnyRegister4(S25FlAddressBits.NONVOL_HW_CONFIG_REGISTER_1, (byte)(_parameters.Ref.NonVolatileConfReg1 & 0xEF), "NonVolatile Config Register 1: ", true);
+                        _algoS25HxData.WriteAnyRegister4(RegisterAddress.Config1Nv, (byte)(_parameters.Ref.NonVolatileConfReg1 & 0xEF), "NonVolatile Config Register 1: ", true);
                     }
                     
-                    _algoS25HxData.WriteAnyRegister4(S25FlAddressBits.NONVOL_HW_CONFIG_REGISTER_2, _parameters.Ref.NonVolatileConfReg2, "NonVolatile Config Register 2: ", true);
+                    _algoS25HxData.WriteAnyRegister4(RegisterAddress.Config2Nv, _parameters.Ref.NonVolatileConfReg2, "NonVolatile Config Register 2: ", true);
 
                     // When bit 7 of register 2 is clear, the host-side addressing flag is reset so
                     // that later commands do not keep sending four address bytes.
@@ -86,11 +86,11 @@ namespace WellaVia.AlgoS28H
                         _algoS25HxData.Set4ByteAddressing(false);                                                                                               // ... reset 4ByteAddressing variable
                     }
 
-                    _algoS25HxData.WriteAnyRegister4(S25FlAddressBits.VOL_HW_CONFIG_REGISTER_2, 0x88, "Volatile Config Register 2: ", true);
+                    _algoS25HxData.WriteAnyRegister4(RegisterAddress.Config2V, 0x88, "Volatile Config Register 2: ", true);
 
                     // Register 5 is written last among the nonvolatile registers because its octal
                     // bit changes the bus mode for every following command.
-                    _algoS25HxData.WriteAnyRegister4(S25FlAddressBits.NONVOL_HW_CONFIG_REGISTER_5, _refAlgoS28Hx.NonVolatileConfReg5, "NonVolatile Config Register 5: ", false);
+                    _algoS25HxData.WriteAnyRegister4(RegisterAddress.Config5Nv, _refAlgoS28Hx.NonVolatileConfReg5, "NonVolatile Config Register 5: ", false);
 
                     if ((_refAlgoS28Hx.NonVolatileConfReg5 & 0x1) == 0x1) // OCTAL Enabled
                     {
@@ -129,7 +129,7 @@ namespace WellaVia.AlgoS28H
                     {
                         // Octal mode is off, so volatile register 5 can be written with the normal
                         // SPI call.
-                        _algoS25HxData.WriteAnyRegister4(S25FlAddressBits.VOL_HW_CONFIG_REGISTER_5, 0x40, "Volatile Config Register 5: ", true);
+                        _algoS25HxData.WriteAnyRegister4(RegisterAddress.Config5V, 0x40, "Volatile Config Register 5: ", true);
                     }
 
                     // Verify and sector detection run after the bus is back in SPI, because both
@@ -144,7 +144,7 @@ namespace WellaVia.AlgoS28H
                     IdentifySectorStructure();
                     break;
 
-                case JobOperation.Read:
+                case JobOperation.None:
 
                     // An all-0xFF unique ID is treated as read-password protection, so register
                     // reads are skipped and nothing in the reference is updated.
@@ -153,17 +153,17 @@ namespace WellaVia.AlgoS28H
                         Logger.Info("Read Password Protection Mode is set. Registers protected from reading");
                         break;
                     }
-                    nonvolHardwareConfigRegisterCheck = _algoS25HxData.ReadAnyRegister4(S25FlAddressBits.NONVOL_HW_CONFIG_REGISTER_1, $"Dut{_parameters.DutId} Read - Nonvolatile Configuration Register 1:", true, 0);
-                    byte nonvolConfigRegister2Check = _algoS25HxData.ReadAnyRegister4(S25FlAddressBits.NONVOL_HW_CONFIG_REGISTER_2, $"Dut{_parameters.DutId} Read - Nonvolatile Configuration Register 2:", true, 0);
-                    byte nonvolConfigRegister3Check = _algoS25HxData.ReadAnyRegister4(S25FlAddressBits.NONVOL_HW_CONFIG_REGISTER_3, $"Dut{_parameters.DutId} Read - Nonvolatile Configuration Register 3:", true, 0);
-                    byte nonvolConfigRegister4Check = _algoS25HxData.ReadAnyRegister4(S25FlAddressBits.NONVOL_HW_CONFIG_REGISTER_4, $"Dut{_parameters.DutId} Read - Nonvolatile Configuration Register 4:", true, 0);
-                    byte nonvolConfigRegister5Check = _algoS25HxData.ReadAnyRegister4(S25FlAddressBits.NONVOL_HW_CONFIG_REGISTER_5, $"Dut{_parameters.DutId} Read - Nonvolatile Configuration Register 5:", true, 0);
+                    nonvolHardwareConfigRegisterCheck = _algoS25HxData.ReadAnyRegister4(RegisterAddress.Config1Nv, $"Dut{_parameters.DutId} Read - Nonvolatile Configuration Register 1:", true, 0);
+                    byte nonvolConfigRegister2Check = _algoS25HxData.ReadAnyRegister4(RegisterAddress.Config2Nv, $"Dut{_parameters.DutId} Read - Nonvolatile Configuration Register 2:", true, 0);
+                    byte nonvolConfigRegister3Check = _algoS25HxData.ReadAnyRegister4(RegisterAddress.Config3Nv, $"Dut{_parameters.DutId} Read - Nonvolatile Configuration Register 3:", true, 0);
+                    byte nonvolConfigRegister4Check = _algoS25HxData.ReadAnyRegister4(RegisterAddress.Config4Nv, $"Dut{_parameters.DutId} Read - Nonvolatile Configuration Register 4:", true, 0);
+                    byte nonvolConfigRegister5Check = _algoS25HxData.ReadAnyRegister4(RegisterAddress.Config5Nv, $"Dut{_parameters.DutId} Read - Nonvolatile Configuration Register 5:", true, 0);
 
-                    _algoS25HxData.ReadAnyRegister4(S25FlAddressBits.VOL_HW_CONFIG_REGISTER_1, $"Dut{_parameters.DutId} Read - Volatile Configuration Register 1:", true, 0);
-                    _algoS25HxData.ReadAnyRegister4(S25FlAddressBits.VOL_HW_CONFIG_REGISTER_2, $"Dut{_parameters.DutId} Read - Volatile Configuration Register 2:", true, 0);
-                    _algoS25HxData.ReadAnyRegister4(S25FlAddressBits.VOL_HW_CONFIG_REGISTER_3, $"Dut{_parameters.DutId} Read - Volatile Configuration Register 3:", true, 0);
-                    _algoS25HxData.ReadAnyRegister4(S25FlAddressBits.VOL_HW_CONFIG_REGISTER_4, $"Dut{_parameters.DutId} Read - Volatile Configuration Register 4:", true, 0);
-                    _algoS25HxData.ReadAnyRegister4(S25FlAddressBits.VOL_HW_CONFIG_REGISTER_5, $"Dut{_parameters.DutId} Read - Volatile Configuration Register 5:", true, 0);
+                    _algoS25HxData.ReadAnyRegister4(RegisterAddress.Config1V, $"Dut{_parameters.DutId} Read - Volatile Configuration Register 1:", true, 0);
+                    _algoS25HxData.ReadAnyRegister4(RegisterAddress.Config2V, $"Dut{_parameters.DutId} Read - Volatile Configuration Register 2:", true, 0);
+                    _algoS25HxData.ReadAnyRegister4(RegisterAddress.Config3V, $"Dut{_parameters.DutId} Read - Volatile Configuration Register 3:", true, 0);
+                    _algoS25HxData.ReadAnyRegister4(RegisterAddress.Config4V, $"Dut{_parameters.DutId} Read - Volatile Configuration Register 4:", true, 0);
+                    _algoS25HxData.ReadAnyRegister4(RegisterAddress.Config5V, $"Dut{_parameters.DutId} Read - Volatile Configuration Register 5:", true, 0);
 
                     // Readback values are copied into the reference so that
                     // IdentifySectorStructure and later steps see the device's actual settings.
@@ -236,20 +236,20 @@ namespace WellaVia.AlgoS28H
         private void VerifyRegisters()
         {
             // Register 1 is compared with bit 4 cleared, the same way it is written in Set.
-            VerifyConfigurationRegister(S25FlAddressBits.NONVOL_HW_CONFIG_REGISTER_1, (byte)(_parameters.Ref.NonVolatileConfReg1 & 0xEF), $"Dut{_parameters.DutId} - Nonvolatile Config Register 1:");
-            VerifyConfigurationRegister(S25FlAddressBits.NONVOL_HW_CONFIG_REGISTER_2, _parameters.Ref.NonVolatileConfReg2, $"Dut{_parameters.DutId} - Nonvolatile Config Register 2:");
-            VerifyConfigurationRegister(S25FlAddressBits.NONVOL_HW_CONFIG_REGISTER_3, _parameters.Ref.NonVolatileConfReg3, $"Dut{_parameters.DutId} - Nonvolatile Config Register 3:");
-            VerifyConfigurationRegister(S25FlAddressBits.NONVOL_HW_CONFIG_REGISTER_4, _parameters.Ref.NonVolatileConfReg4, $"Dut{_parameters.DutId} - Nonvolatile Config Register 4:");
-            VerifyConfigurationRegister(S25FlAddressBits.NONVOL_HW_CONFIG_REGISTER_5, _refAlgoS28Hx.NonVolatileConfReg5, $"Dut{_parameters.DutId} - Nonvolatile Config Register 5:");
+            VerifyConfigurationRegister(RegisterAddress.Config1Nv, (byte)(_parameters.Ref.NonVolatileConfReg1 & 0xEF), $"Dut{_parameters.DutId} - Nonvolatile Config Register 1:");
+            VerifyConfigurationRegister(RegisterAddress.Config2Nv, _parameters.Ref.NonVolatileConfReg2, $"Dut{_parameters.DutId} - Nonvolatile Config Register 2:");
+            VerifyConfigurationRegister(RegisterAddress.Config3Nv, _parameters.Ref.NonVolatileConfReg3, $"Dut{_parameters.DutId} - Nonvolatile Config Register 3:");
+            VerifyConfigurationRegister(RegisterAddress.Config4Nv, _parameters.Ref.NonVolatileConfReg4, $"Dut{_parameters.DutId} - Nonvolatile Config Register 4:");
+            VerifyConfigurationRegister(RegisterAddress.Config5Nv, _refAlgoS28Hx.NonVolatileConfReg5, $"Dut{_parameters.DutId} - Nonvolatile Config Register 5:");
 
             // Volatile register 1 is only logged and never compared, because no value is written
             // to it.
-            byte readVol1 = _algoS25HxData.ReadAnyRegister4(S25FlAddressBits.VOL_HW_CONFIG_REGISTER_1, $"Dut{_parameters.DutId} - Volatile Config Register 1:", false, 0);
+            byte readVol1 = _algoS25HxData.ReadAnyRegister4(RegisterAddress.Config1V, $"Dut{_parameters.DutId} - Volatile Config Register 1:", false, 0);
             Logger.Info($"Volatile Config Register 1: {readVol1:X2}");
-            VerifyConfigurationRegister(S25FlAddressBits.VOL_HW_CONFIG_REGISTER_2, 0x88, $"Dut{_parameters.DutId} - Volatile Config Register 2:");
-            VerifyConfigurationRegister(S25FlAddressBits.VOL_HW_CONFIG_REGISTER_3, 0x30, $"Dut{_parameters.DutId} - Volatile Config Register 3:");
-            VerifyConfigurationRegister(S25FlAddressBits.VOL_HW_CONFIG_REGISTER_4, 0xA8, $"Dut{_parameters.DutId} - Volatile Config Register 4:");
-            VerifyConfigurationRegister(S25FlAddressBits.VOL_HW_CONFIG_REGISTER_5, 0x40, $"Dut{_parameters.DutId} - Volatile Config Register 5:");
+            VerifyConfigurationRegister(RegisterAddress.Config2V, 0x88, $"Dut{_parameters.DutId} - Volatile Config Register 2:");
+            VerifyConfigurationRegister(RegisterAddress.Config3V, 0x30, $"Dut{_parameters.DutId} - Volatile Config Register 3:");
+            VerifyConfigurationRegister(RegisterAddress.Config4V, 0xA8, $"Dut{_parameters.DutId} - Volatile Config Register 4:");
+            VerifyConfigurationRegister(RegisterAddress.Config5V, 0x40, $"Dut{_parameters.DutId} - Volatile Config Register 5:");
         }
 
         //VerifyConfigurationRegister

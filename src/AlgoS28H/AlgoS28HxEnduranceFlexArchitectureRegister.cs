@@ -134,7 +134,7 @@ namespace WellaVia.AlgoS28H
 
             switch (_parms.JobOperation)
             {
-                case JobOperation.Set:
+                case JobOperation.Program:
                     // The write waits on a status poll after each byte. The extra parameters
                     // define the polled status bits and fail mask, and the final true argument
                     // turns polling on.
@@ -161,7 +161,7 @@ namespace WellaVia.AlgoS28H
                 case JobOperation.Verify:
                     VerifyEnduranceFlexArchitecture();
                     break;
-                case JobOperation.Read:
+                case JobOperation.None:
                     SQspiCommandParameters readParameters = new SQspiCommandParameters("Read Endurance Flex Architecture Register", (byte)S25FlCommands.RDAR,
                            (byte)QspiDeviceWidth.Single, (byte)QspiDeviceWidth.Single, (byte)QspiDeviceWidth.Single, 4, 0, 8
                            );
@@ -238,9 +238,11 @@ namespace WellaVia.AlgoS28H
 
             // Any bit set outside the mask makes OR-ing change the value. For example, 0x0B | 0x07
             // gives 0x0F, which is not 0x07.
+            byte[] values = { EnduranceFlexArchitectReg0Lower, EnduranceFlexArchitectReg1Lower, EnduranceFlexArchitectReg1Upper, EnduranceFlexArchitectReg2Lower, EnduranceFlexArchitectReg2Upper,
+                              EnduranceFlexArchitectReg3Lower, EnduranceFlexArchitectReg3Upper, EnduranceFlexArchitectReg4Lower, EnduranceFlexArchitectReg4Upper };
             for (uint idx = 0; idx < 9; idx++)
             {
-                if ((_parms.EnduranceFlexArchitecture[idx] | mask[idx]) != mask[idx])
+                if ((values[idx] | mask[idx]) != mask[idx])
                 {
                     throw new ViperException(ErrorCodes.RangeOutOfRange, $"Error for Endurance Flex Architecture Register {offset[idx]}, Mask for register is 0x {mask[idx]:X}");
                 }

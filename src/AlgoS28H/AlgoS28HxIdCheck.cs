@@ -37,23 +37,23 @@ namespace WellaVia.AlgoS28H
         public void Run()
         {
 
-            // Only the two programming jobs unlock read password protection. Any job not listed
+            // Only the program and verify jobs unlock read password protection. Any job not listed
             // here does nothing at all.
             switch (_parms.JobOperation)
             {
-                case JobOperation.VirginProgram:
+                case JobOperation.Program:
                     Initialize();
                     UnlockReadPasswordProtection();
                     printVolatileConfig();
                     break;
 
-                case JobOperation.EraseAndProgram:
+                case JobOperation.Verify:
                     Initialize();
                     UnlockReadPasswordProtection();
                     printVolatileConfig();
                     break;
 
-                case JobOperation.ReadChipForDatagrind:
+                case JobOperation.None:
                     Initialize();
                     printVolatileConfig();
                     break;

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.ObjectModel;
 using AlgoApi;
 using AlgoBase;
@@ -10,8 +11,8 @@ using ViperExceptions;
 namespace WellaVia.AlgoS28H;
 
 /// <summary>
-/// Programs bit 4 of nonvolatile configuration register 1 during erase jobs, checks it on erase and
-/// verify, and only reports it on read jobs.
+/// Programs bit 4 of nonvolatile configuration register 1 during program jobs, checks it on program
+/// and verify, and only reports it on read-only (None) jobs.
 /// </summary>
 [Serializable]
 public class AlgoS28HxConfigurationRegisterOtpBit : IRun, IOperation
@@ -53,7 +54,7 @@ public class AlgoS28HxConfigurationRegisterOtpBit : IRun, IOperation
     {
         switch (_parameters.JobOperation)
         {
-            case JobOperation.Erase:
+            case JobOperation.Program:
                 // The register is written only when the reference value has bit 4 (mask 0x10) set.
                 // Otherwise the device is left as it is, and VerifyRegister still demands an exact
                 // match with the reference.
@@ -75,7 +76,7 @@ public class AlgoS28HxConfigurationRegisterOtpBit : IRun, IOperation
             case JobOperation.Verify:
                 VerifyRegister();
                 break;
-            case JobOperation.Read:
+            case JobOperation.None:
                 SQspiCommandParameters cmdParms = new SQspiCommandParameters("Read Register", 0x65, 1, 1, 0x1, 4, 0, 8);
                 byte[] readData;
                 if (_api.ReadDataFifo(cmdParms, 0x00000002, 1, 1, out readData).Fail)

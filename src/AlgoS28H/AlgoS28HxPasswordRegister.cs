@@ -53,7 +53,7 @@ namespace WellaVia.AlgoS28H
         {
             switch (_parms.JobOperation)
             {
-                case JobOperation.VirginProgram:
+                case JobOperation.Program:
                     if (!PasswordProtectionModeEnabled())
                     {
                         // The password is written only when a non-default password is configured
@@ -109,7 +109,7 @@ namespace WellaVia.AlgoS28H
                     }
                     break;
 
-                case JobOperation.EraseAndProgram:
+                case JobOperation.Verify:
                     if (!PasswordProtectionModeEnabled())
                     {
                         VerifyPasswordRegister();
@@ -120,7 +120,7 @@ namespace WellaVia.AlgoS28H
                     }
                     break;
 
-                case JobOperation.ReadChipForDatagrind:
+                case JobOperation.None:
                     if (!PasswordProtectionModeEnabled())
                     {
                         byte[] passwordIR = ReadPasswordRegister();

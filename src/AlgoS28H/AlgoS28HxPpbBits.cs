@@ -123,7 +123,7 @@ namespace WellaVia.AlgoS28H
                 case JobOperation.Verify:
                     VerifyPpb();
                     break;
-                case JobOperation.Read:
+                case JobOperation.None:
                     ReadSectorProtection();
                     break;
             }

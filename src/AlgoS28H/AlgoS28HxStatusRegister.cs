@@ -104,7 +104,7 @@ namespace WellaVia.AlgoS28H
                     VerifyRegister();
                     break;
 
-                case JobOperation.Read:
+                case JobOperation.None:
                     // A UniqueId of eight 0xFF bytes is taken to mean read password protection is
                     // on, so the read is skipped and only a message is logged.
                     if (_parameters.UniqueId.SequenceEqual(new byte[]{0xFF,0xFF,0xFF,0xFF,0xFF,0xFF,0xFF,0xFF}))
