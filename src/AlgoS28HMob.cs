@@ -244,11 +244,11 @@ namespace WellaVia
             if (type == ExecutionFlowType.Algo)
             {
                 //Write operation, set to default JobOperation
-                Parameters.JobOperation = JobOperation.ProcessData;
+                Parameters.JobOperation = JobOperation.Program;
 
                 //Erase operation
                 if (algoJobProcessEnum != 0)
-                    Parameters.JobOperation = JobOperation.BlankCheck;
+                    Parameters.JobOperation = JobOperation.Verify;
 
                 //BCE operation
                 var jobBceProcessEnum = Convert.ToInt32(JobBceProcessEnum);
@@ -258,9 +258,9 @@ namespace WellaVia
                 // Reordering those Adds changes what runs here.
                 queue.Enqueue(new DriverOperation(DriverOperationType.OperationRun, PreRegionOperations[0])); // Id Check
                 
-                // Any nonzero JobProcessEnum switches to BlankCheck, so in that case only the ID
+                // Any nonzero JobProcessEnum switches to Verify, so in that case only the ID
                 // check runs and the register setup steps are skipped.
-                if (Parameters.JobOperation == JobOperation.ProcessData)
+                if (Parameters.JobOperation == JobOperation.Program)
                 {
                     queue.Enqueue(new DriverOperation(DriverOperationType.OperationRun, PreRegionOperations[1])); // Clear Status Register
                     queue.Enqueue(new DriverOperation(DriverOperationType.OperationRun, PreRegionOperations[2])); // Config Register setup
@@ -306,7 +306,7 @@ namespace WellaVia
             else if(type == ExecutionFlowType.ExternalApi)
             {
                     //Write operation, set to default JobOperation
-                    Parameters.JobOperation = JobOperation.Unknown;
+                    Parameters.JobOperation = JobOperation.None;
 
 
                     queue.Enqueue(new DriverOperation(DriverOperationType.OperationRun, PreRegionOperations[0])); // Id Check
