@@ -58,6 +58,9 @@ namespace Tests
             chip.Change(c => c.WriteReg(0x44, 0x35));
             Assert.Equal(1, chip.Run(Job(1, chip)));
             Assert.Contains("run AlgoS28HxAutoBootRegister FAILED: Auto Boot Register (23-16) - Expected:0x34 - Actual:0x35", chip.Output);
+
+            Assert.Equal(1, chip.Run("AlgoS28Hx", "PreOperationQueuePhase", "--job", "1", "--bce", "2", "--regions", "1"));
+            Assert.Contains("blank-check region 1 FAILED: OTP Memory - Check Log for more info.", chip.Output);
         }
 
         [Fact]
