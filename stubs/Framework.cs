@@ -14,11 +14,8 @@ namespace ViperExceptions
     /// <summary>Error thrown by a driver; carries the host error code.</summary>
     public class ViperException : Exception
     {
-        public ErrorCodes Code { get; }
-
         public ViperException(ErrorCodes code, string message) : base(message)
         {
-            Code = code;
         }
     }
 }
@@ -79,11 +76,8 @@ namespace AlgoFoundation
 
     public class AlgoVersioning
     {
-        public string Version { get; }
-
         public AlgoVersioning(string version)
         {
-            Version = version;
         }
     }
 }
@@ -123,7 +117,7 @@ namespace AlgoApi
 
     public enum spiApiResponseStatus
     {
-        Success = 0, apiResponseSuccess = 0, ApiOk = 0, Failure = 1,
+        Success = 0, apiResponseSuccess = 0, ApiOk = 0,
     }
 
     public class spiApiResponse
@@ -156,7 +150,6 @@ namespace AlgoApi
     /// <summary>One SPI command frame as the FPGA sends it.</summary>
     public class SQspiCommandParameters
     {
-        public string Name { get; }
         public uint CommandCode { get; }
         public uint Cycle { get; }
 
@@ -164,7 +157,6 @@ namespace AlgoApi
             uint numDummbyBytes = 0, uint dataLength = 0, uint instructionReg0ReadLatency = 0, uint instructionReg0BurstLength = 0,
             uint instructionReg0Mode = 0, uint instructionReg0Mask = 0, uint instructionReg0Data = 0)
         {
-            Name = name;
             CommandCode = commandCode;
             Cycle = cycle;
         }
@@ -244,12 +236,10 @@ namespace DataIO.Viper.DriverInterface.Driver
     public class ConfigurableAttribute : Attribute
     {
         public string Name { get; }
-        public ConfigurationAccess Access { get; }
 
         public ConfigurableAttribute(string name, ConfigurationAccess access, string description = null, ConfigurationPresentation presentation = 0)
         {
             Name = name;
-            Access = access;
         }
 
         public ConfigurableAttribute(string name, ConfigurationAccess access, ConfigurationPresentation preferredUi, string description)

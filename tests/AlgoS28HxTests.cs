@@ -53,7 +53,9 @@ namespace Tests
             using var chip = new Chip();
             Assert.Equal(0, chip.Run(Job(0, chip, "--bce", "1")));
             Assert.Equal(0, chip.Run(Job(1, chip)));
-            Assert.Equal(8, chip.Output.Split('\n').Count(l => l.Contains(" run ") && l.TrimEnd().EndsWith(" ok")) - 1);
+            string[] post = { "AlgoS28HxEnduranceFlexArchitectureRegister", "AlgoS28HxStatusRegister", "AlgoS28HxConfigurationRegisterOtpBit", "AlgoS28HxPpbBits",
+                "AlgoS28HxAutoBootRegister", "AlgoS28HxPasswordRegister", "AlgoS28HxAdvancedSectorProtectionRegister", "AlgoS25HxRegionLockBitsSsr" };
+            Assert.All(post, name => Assert.Contains($"run {name} ok", chip.Output));
 
             chip.Change(c => c.WriteReg(0x44, 0x35));
             Assert.Equal(1, chip.Run(Job(1, chip)));

@@ -10,9 +10,9 @@ using ViperExceptions;
 namespace WellaVia.AlgoS28H
 {
     /// <summary>
-    /// Operation that builds the ASP register byte from the six OTP selections, programs it in
-    /// a Program job when the chip differs, and reads it back. Each selection clears one bit, so a set bit
-    /// means the option is off.
+    /// Operation that builds the ASP register byte from the six OTP selections, programs it in a
+    /// Program job when the chip differs, and reads it back. Each selection clears one bit, so a
+    /// set bit means the option is off.
     /// </summary>
     [Serializable]
     public class AlgoS28HxAdvancedSectorProtectionRegister : IRun, IOperation
