@@ -147,9 +147,7 @@ namespace WellaVia
 
                 if (printInfo == true)
                 {
-                    // Logs byte 0 while byte 15 is returned, so the logged value can differ from
-                    // the result.
-                    Logger.Info($"{info} at Address: 0x{address:X8} - Value 0x{readValueQuad[0]:X2}");
+                    Logger.Info($"{info} at Address: 0x{address:X8} - Value 0x{readValueQuad[15]:X2}");
                 }
 
                 return readValueQuad[15];

@@ -82,12 +82,13 @@ namespace WellaVia
                 _sectorEraseParameters = new SQspiCommandParameters("Erase Command - 256K", 0xDC, 4, 4, 4, 4, 0, 0, 5, 6, 0xFFFFFFFC, 0u, 0xFFFFFFDFu);
             }
 
-            // Checked after the QPI check, so on a multi-die device it puts back serial widths
-            // even in QPI mode, with 101 in place of 5.
+            // A multi-die device polls its status with 101 in place of 5, on the widths of the
+            // interface mode.
             if (_parms.DieCount > 1)
             {
-                _sectorEraseParameters4k = new SQspiCommandParameters("Erase Command - 4K", 0x21, 1, 1, 1, 4, 0, 0, 101, 6, 0xFFFFFFFC, 0u, 0xFFFFFFDFu);
-                _sectorEraseParameters = new SQspiCommandParameters("Erase Command - 256K", 0xDC, 1, 1, 1, 4, 0, 0, 101, 6, 0xFFFFFFFC, 0u, 0xFFFFFFDFu);
+                uint width = _parms.InterfaceMode == S25XInterfaceMode.Qpi ? 4u : 1u;
+                _sectorEraseParameters4k = new SQspiCommandParameters("Erase Command - 4K", 0x21, width, width, width, 4, 0, 0, 101, 6, 0xFFFFFFFC, 0u, 0xFFFFFFDFu);
+                _sectorEraseParameters = new SQspiCommandParameters("Erase Command - 256K", 0xDC, width, width, width, 4, 0, 0, 101, 6, 0xFFFFFFFC, 0u, 0xFFFFFFDFu);
             }
 
             // Only SectorSetup[0] is read; it decides which 4K parameter sectors are erased before

@@ -474,7 +474,13 @@ ConfigurationPresentation.Hex)]
                 ret = true;
             }
 
-            // The die-2 configuration registers use element [1] of each mask array.
+            // The die-2 status register is checked against the same StatusRegisterMask. The
+            // die-2 configuration registers use element [1] of each mask array.
+            if ((Die2StatusReg | Parameters.StatusRegisterMask) != Parameters.StatusRegisterMask)
+            {
+                errors.Add(new DriverValidationError(200, $"Invalid value in Status Register - Value:0x{Die2StatusReg:X2} - Usable bit Mask:0x{Parameters.StatusRegisterMask:X2} "));
+                ret = true;
+            }
             if ((Die2NonVolatileConfReg1 | Parameters.ConfigurationRegisterMask1[1]) != Parameters.ConfigurationRegisterMask1[1])
             {
                 errors.Add(new DriverValidationError(200, $"Invalid value in Non Volatile Configuration Register 1 - Value:0x{Die2NonVolatileConfReg1:X2} - Usable bit Mask:0x{Parameters.ConfigurationRegisterMask1[1]:X2} "));

@@ -613,8 +613,15 @@ namespace WellaVia.AlgoS70FS01GS
                 retVal = true;
             }
 
-            // Die 2 checks use index 1 of each mask array and report error code 200. The die 1
-            // configuration checks report 100.
+            // Die 2 checks use the same status mask and index 1 of each mask array, and report
+            // error code 200. The die 1 configuration checks report 100.
+            if ((Die2StatusReg | S70FsParameters.StatusRegisterMask) != S70FsParameters.StatusRegisterMask)
+            {
+                errors.Add(new DriverValidationError(200,
+                    string.Format("Invalid value in Status Register - Value:0x{0:X2} - Usable bit Mask:0x{1:X2} ", Die2StatusReg, S70FsParameters.StatusRegisterMask)));
+                retVal = true;
+            }
+
             if ((Die2NonVolatileConfReg1 | S70FsParameters.ConfigurationRegisterMask1[1]) !=
                 S70FsParameters.ConfigurationRegisterMask1[1])
             {
