@@ -597,8 +597,8 @@ namespace WellaVia
 
                 int tmpBce = Convert.ToInt32(JobBceProcessEnum);
 
-                // A blank check before erase is queued only for the Erase job mode.
-                if (tmpBce == (int)JobBlankCheckErase.Erase)
+                // A blank check before erase is queued only for the BlankAndErase job mode.
+                if (tmpBce == (int)JobBlankCheckErase.BlankAndErase)
                 {
                     operationQueue.Enqueue(new DriverOperation(DriverOperationType.BlankCheck,
                                                                null,

@@ -25,7 +25,7 @@ namespace Tests
         public void ProgramJobRunsEveryStepAndLeavesEachValueOnTheChip()
         {
             using var chip = new Chip();
-            Assert.Equal(0, chip.Run(Job(0, chip, "--bce", "4")));
+            Assert.Equal(0, chip.Run(Job(0, chip, "--bce", "3")));
 
             string[] ran = { "AlgoS28HxIdCheck", "AlgoS28HxPasswordUnlock", "AlgoS28HxCheckOtpBits", "AlgoS25HxCheckRegionLockBitsSsr", "AlgoS28HxCheckAdvancedSectorProtectionRegister",
                 "AlgoS28HxErasePpb", "AlgoS28HxCheckDybProtection", "AlgoS28HxClearStatusRegister", "AlgoS28HxConfigurationRegisterSetup", "AlgoS28HxClearAutoBoot", "AlgoS25HxErase",
@@ -63,6 +63,17 @@ namespace Tests
 
             Assert.Equal(1, chip.Run("AlgoS28Hx", "PreOperationQueuePhase", "--job", "1", "--bce", "2", "--regions", "1"));
             Assert.Contains("blank-check region 1 FAILED: OTP Memory - Check Log for more info.", chip.Output);
+        }
+
+        [Fact]
+        public void EraseChoiceErasesAProgrammedChipWithoutABlankCheckFirst()
+        {
+            using var chip = new Chip();
+            string[] job = { "AlgoS28Hx", "PreOperationQueuePhase", "--job", "0", "--regions", "0", "--data", "0=" + chip.Data("flash.bin", 4096), "--bce", "1" };
+            Assert.Equal(0, chip.Run(job));
+            job[^1] = "4";
+            Assert.Equal(0, chip.Run(job));
+            Assert.Contains("11 run AlgoS25HxErase ok", chip.Output);
         }
 
         [Fact]

@@ -82,7 +82,10 @@ public class AlgoS28HxClearStatusRegister : IRun, IOperation
         SQspiCommandParameters cmdPrms1 = new SQspiCommandParameters("Read Status Register", 0x05, 1, 0, 0x1, 0, 0, 0, 8);
 
         byte[] readData;
-        _api.ReadDataFifo(cmdPrms1, 0x00000000, 1, 1, out readData);
+        if (_api.ReadDataFifo(cmdPrms1, 0x00000000, 1, 1, out readData).Fail)
+        {
+            throw new ViperException(ErrorCodes.OtpProtectionBits, "Fail to Read Status Register");
+        }
 
         // Only bits in StatusRegisterMask are compared. For example, a read of 0x80 with mask 0x7F
         // passes against 0.

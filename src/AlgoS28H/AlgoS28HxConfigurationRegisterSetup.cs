@@ -79,8 +79,9 @@ namespace WellaVia.AlgoS28H
                     
                     _algoS25HxData.WriteAnyRegister4(RegisterAddress.Config2Nv, _parameters.Ref.NonVolatileConfReg2, "NonVolatile Config Register 2: ", true);
 
-                    // When bit 7 of register 2 is clear, the host-side addressing flag is reset so
-                    // that later commands do not keep sending four address bytes.
+                    // When bit 7 of register 2 is clear, 0xB7 puts the device back in 4-byte
+                    // addressing, and volatile register 2 gets 0x88 below, so the device keeps
+                    // the four address bytes that every command here sends.
                     if ((_parameters.Ref.NonVolatileConfReg2 & 0x80) == 0)                                                                                      // if 4-byte addressing is not set...
                     {
                         _algoS25HxData.Set4ByteAddressing(false);                                                                                               // ... reset 4ByteAddressing variable

@@ -168,7 +168,10 @@ namespace WellaVia.AlgoS28H
 
                     for (int idx = 0; idx < 9; idx++)
                     {
-                        _api.ReadDataFifo(readParameters, configRegisterAddress[idx], 1, 1, out byte[] rxBuffer);
+                        if (_api.ReadDataFifo(readParameters, configRegisterAddress[idx], 1, 1, out byte[] rxBuffer).Fail)
+                        {
+                            throw new ViperException(ErrorCodes.FpgaJobFailed, $" Failed to read Endurance Flex Architecture Register {offset[idx]}");
+                        }
                         // The logged value is masked to the valid bits, while the raw byte is what
                         // gets stored.
                         Logger.Info($"Read - Endurance Flex Architecture Register {offset[idx]}: {rxBuffer[0] & _parms.EnduranceFlexArchitectureMasks[idx]:X2}");
@@ -195,7 +198,10 @@ namespace WellaVia.AlgoS28H
 
             for (uint idx = 0; idx < 9; idx++)
             {
-                _api.ReadDataFifo(readParameters, configRegisterAddress[idx], 1, 1, out byte[] rxBuffer);
+                if (_api.ReadDataFifo(readParameters, configRegisterAddress[idx], 1, 1, out byte[] rxBuffer).Fail)
+                {
+                    throw new ViperException(ErrorCodes.FpgaJobFailed, $" Failed to read Endurance Flex Architecture Register {offset[idx]}");
+                }
                 // Only the readback is masked. A configured value with bits outside the mask will
                 // therefore always fail.
                 if ((rxBuffer[0] & _parms.EnduranceFlexArchitectureMasks[idx]) != _enduranceValue[idx])

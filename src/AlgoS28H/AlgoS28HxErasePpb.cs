@@ -56,9 +56,9 @@ namespace WellaVia.AlgoS28H
 
 
 
-            // Register 0x30 is the one whose low bits are tested below; the read's own response is
-            // not checked before the byte is used.
-            _api.ReadDataFifo(ReadParamterRegCmdParam, (uint)0x0030, 1, 1, out byte[] ASPbyte);
+            // Register 0x30 is the one whose low bits are tested below.
+            if (_api.ReadDataFifo(ReadParamterRegCmdParam, (uint)0x0030, 1, 1, out byte[] ASPbyte).Fail)
+                throw new ViperException(ErrorCodes.ApiException, "Failed to Read ASP Register");
 
             // A cleared bit 0 or a cleared bit 3 means the PPBs cannot be erased, so the run stops
             // before anything is written to the device.

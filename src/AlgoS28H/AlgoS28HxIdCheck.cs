@@ -139,10 +139,7 @@ namespace WellaVia.AlgoS28H
                 1,
                 6,
                 out byte[] readValue);
-            // The ID bytes are logged before the response is checked, so six indexes are read even
-            // when the read has failed.
-            Logger.Info($"ID String: {readValue[0]:X2} {readValue[1]:X2} {readValue[2]:X2} " +
-                $"{readValue[3]:X2} {readValue[4]:X2} {readValue[5]:X2}");
+            Logger.Info($"ID String: {string.Join(" ", readValue.Select(b => $"{b:X2}"))}");
             if (readDataFifoResonse.Fail)
             {
                 throw new ViperException(ErrorCodes.DeviceIDMismatch, "Device ID Error !!! ");
@@ -275,8 +272,7 @@ namespace WellaVia.AlgoS28H
 
         private void DoIdCheck()
         {
-            // The number of ID bytes read comes from ChipId's length. The log line below still
-            // indexes six bytes, so a ChipId shorter than six throws an index error.
+            // The number of ID bytes read comes from ChipId's length.
             uint idLen = (uint)_parms.ChipId.Length;
             if (idLen == 0)
             {
@@ -298,9 +294,7 @@ namespace WellaVia.AlgoS28H
                 1,
                 idLen,
                 out byte[] readValue);
-            Logger.Info($"ID String: {readValue[0]:X2} " +
-                $"{readValue[1]:X2} {readValue[2]:X2} {readValue[3]:X2} " +
-                $"{readValue[4]:X2} {readValue[5]:X2}");
+            Logger.Info($"ID String: {string.Join(" ", readValue.Select(b => $"{b:X2}"))}");
             if (execResponse.Fail)
             {
                 throw new ViperException(ErrorCodes.DeviceIDMismatch, "Device ID Error !!! ");

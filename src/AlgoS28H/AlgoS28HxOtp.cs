@@ -287,9 +287,9 @@ public class AlgoS28HxCheckOtpBits : IRun, IOperation
             }
             string Upper_Lower = "";
 
-            // The label comes from the parity of the index. It is used only in log and exception
-            // text.
-            if (i % 2 == 0)
+            // The label comes from the parity of the index; register 0 has only a lower byte. It is
+            // used only in log and exception text.
+            if (i % 2 == 0 && i != 0)
             {
                 Upper_Lower = "Upper";
             }

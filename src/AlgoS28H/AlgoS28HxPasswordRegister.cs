@@ -166,13 +166,13 @@ namespace WellaVia.AlgoS28H
             byte[] readValue = new byte[8];
             for (uint i = 0; i < 8; i++)
             {
-                // The results of these reads are not checked, and each one takes a single byte
-                // into slot i.
-                _api.ReadDataFifo(rdpwdCmd,
+                // Each read takes a single byte into slot i; a failed read stops the step.
+                if (_api.ReadDataFifo(rdpwdCmd,
                     0x00000020 + i,
                     1,
                     1,
-                    out byte[] _readValue);
+                    out byte[] _readValue).Fail)
+                    throw new ViperException(ErrorCodes.ApiException, "Failed to Read Password Register");
                 readValue[i] = _readValue[0];
             }
             return readValue;
@@ -188,12 +188,13 @@ namespace WellaVia.AlgoS28H
                      addressLength: 4,
                      numDummbyBytes: 0,
                      dataLength: 8);
-            _api.ReadDataFifo(
+            if (_api.ReadDataFifo(
                 ReadASPRegCmdParam,
                 0x00000030,
                 1,
                 1,
-                out byte[] ReadValue);
+                out byte[] ReadValue).Fail)
+                throw new ViperException(ErrorCodes.ApiException, "Failed to Read ASP Register");
             // Bit 2 of ASP register 0x30 equal to zero means password protection mode is on.
             return (ReadValue[0] & (1 << 2)) == (0 << 2);
         }

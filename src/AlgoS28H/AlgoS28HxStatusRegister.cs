@@ -137,7 +137,11 @@ namespace WellaVia.AlgoS28H
                 0, 8);
             // The read byte is masked before comparison, so bits outside StatusRegisterMask are
             // ignored.
-            _api.ReadDataFifo(cmdParam, 0x00, 1, 1, out byte[] data);
+            if (_api.ReadDataFifo(cmdParam, 0x00, 1, 1, out byte[] data).Fail)
+            {
+                throw new ViperException(ErrorCodes.FLASH_READ_VERIFY,
+                    "Fail to Read Status Register");
+            }
 
             //Verify the status register bits and mask bits
             if (_parameters.Ref.StatusReg != (data[0] & _parameters.StatusRegisterMask))
