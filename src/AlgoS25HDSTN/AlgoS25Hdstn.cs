@@ -21,22 +21,22 @@ namespace WellaVia.AlgoS25HDSTN
     /// </summary>
     public class AlgoS25Hdstn : AlgoS25Hx
     {
-        [Configurable("Status Register (Bit: 7-0)", (ConfigurationAccess)305, "See Notes for more info... ", (ConfigurationPresentation)2)]
+        [Configurable("Status Register (Bit: 7-0)", ConfigurationAccess.PrePostRegister, "See Notes for more info... ", ConfigurationPresentation.Hex)]
         public byte StatusReg { get; set; }
 
-        [Configurable("Nonvolatile Configuration Register 1 (Bit: 7-0) Setup", (ConfigurationAccess)305, "See Notes for more info... ", (ConfigurationPresentation)2)]
+        [Configurable("Nonvolatile Configuration Register 1 (Bit: 7-0) Setup", ConfigurationAccess.PrePostRegister, "See Notes for more info... ", ConfigurationPresentation.Hex)]
         public byte NonVolatileConfReg1 { get; set; }
 
-        [Configurable("Nonvolatile Configuration Register 2 (Bit: 7-0) Setup", (ConfigurationAccess)305, "See Notes for more info... ", (ConfigurationPresentation)2)]
+        [Configurable("Nonvolatile Configuration Register 2 (Bit: 7-0) Setup", ConfigurationAccess.PrePostRegister, "See Notes for more info... ", ConfigurationPresentation.Hex)]
         public byte NonVolatileConfReg2 { get; set; }
 
-        [Configurable("Nonvolatile Configuration Register 3 (Bit: 7-0) Setup", (ConfigurationAccess)305, "See Notes for more info... ", (ConfigurationPresentation)2)]
+        [Configurable("Nonvolatile Configuration Register 3 (Bit: 7-0) Setup", ConfigurationAccess.PrePostRegister, "See Notes for more info... ", ConfigurationPresentation.Hex)]
         public byte NonVolatileConfReg3 { get; set; }
 
-        [Configurable("Nonvolatile Configuration Register 4 (Bit: 7-0) Setup", (ConfigurationAccess)305, "See Notes for more info... ", (ConfigurationPresentation)2)]
+        [Configurable("Nonvolatile Configuration Register 4 (Bit: 7-0) Setup", ConfigurationAccess.PrePostRegister, "See Notes for more info... ", ConfigurationPresentation.Hex)]
         public byte NonVolatileConfReg4 { get; set; }
 
-        [Configurable("EnduraFlex Architecture Selection Register 0 Bit: (1-0) Setup ", (ConfigurationAccess)305, "See Notes for more info... ", (ConfigurationPresentation)2)]
+        [Configurable("EnduraFlex Architecture Selection Register 0 Bit: (1-0) Setup ", ConfigurationAccess.PrePostRegister, "See Notes for more info... ", ConfigurationPresentation.Hex)]
         public byte EndureFlex0X50dtn { get; set; }
 
         /// <summary>
@@ -186,7 +186,7 @@ namespace WellaVia.AlgoS25HDSTN
                 ConfigurationRegisterMask2 = new byte[] { 0b11101111 },
                 ConfigurationRegisterMask3 = new byte[] { 0b11111101 },
                 ConfigurationRegisterMask4 = new byte[] { 0b11111111 },
-                StatusRegisterMask = (byte)156, // SR mask for checking bad erase Status bits - 0b10011100
+                StatusRegisterMask = 156, // SR mask for checking bad erase Status bits - 0b10011100
                 SectorSetup = new S25XSectorStructureType[] { S25XSectorStructureType.BottomHybridConfiguration },
                 InterfaceMode = S25XInterfaceMode.Spi,
                 DoHighLowVerify = true, // High-Low verify is enabled with Valderia
@@ -278,7 +278,7 @@ namespace WellaVia.AlgoS25HDSTN
                 // check, so 3 and 4 do both; the enum below has no member for 4.
                 if (jobBceProcessEnum == 4 || jobBceProcessEnum == 3 || jobBceProcessEnum == 1)
                 {
-                    operations.Enqueue(new DriverOperation((DriverOperationType)3, EraseOperation));
+                    operations.Enqueue(new DriverOperation(DriverOperationType.Erase, EraseOperation));
                 }
 
                 // The power cycle makes the device reload the nonvolatile registers just written,
@@ -293,7 +293,7 @@ namespace WellaVia.AlgoS25HDSTN
                 // Do a verify erase
                 if (jobBceProcessEnum == 4 || jobBceProcessEnum == 3 || jobBceProcessEnum == 2)
                 {
-                    operations.Enqueue(new DriverOperation((DriverOperationType)9, null, new int[] { 0 }));
+                    operations.Enqueue(new DriverOperation(DriverOperationType.VerifyErasedOperation, null, new int[] { 0 }));
                 }
                 operations.Enqueue(new DriverOperation((DriverOperationType)2, PowerDown));
                 operations.Enqueue(new DriverOperation((DriverOperationType)1, PowerUp));
@@ -333,7 +333,7 @@ namespace WellaVia.AlgoS25HDSTN
             else if (type == ExecutionFlowType.BlankCheck) // For handlers etc. - runs limited flow
             {
                 // Not supported by this algo - try to run anyway (maybe the flow is being tested)
-                Parameters.JobOperation = 0; // None - not doing an Erase or Program
+                Parameters.JobOperation = JobOperation.None; // not doing an Erase or Program
 
                 operations.Enqueue(new DriverOperation(DriverOperationType.FunctionOperation, PreRegionOperations[0]));
                 operations.Enqueue(new DriverOperation(DriverOperationType.FunctionOperation, PreRegionOperations[1]));
