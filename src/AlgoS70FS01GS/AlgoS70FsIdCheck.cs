@@ -90,9 +90,9 @@ namespace WellaVia.AlgoS70FS01GS
             // it back on only at the very end.
             _algoS25HxData.SetStatusCheck(false);
 
-            // tempState always holds Quad here, because line 77 has just set it, so the restore on
-            // line 94 also selects Quad.
-            S25XInterfaceMode tempState = _parms.InterfaceMode;
+            // prevInterfaceMode always holds Quad here, because the mode has just been set to Quad,
+            // so the restore in the loop also selects Quad.
+            S25XInterfaceMode prevInterfaceMode = _parms.InterfaceMode;
             _algoS25HxData.Set4ByteAddressing(false);
             // Each die is reached through its own address window: die n starts at n * DieOffset,
             // so with DieOffset 0x4000000 die 1 starts at 0x04000000.
@@ -112,8 +112,8 @@ namespace WellaVia.AlgoS70FS01GS
                 _algoS25HxData.ReadAnyRegister4(0x800005 + dieAddressOffset, "Volatile Config Register 4: ", true);
 
                 // The first two writes are issued with the mode saved before the loop; the third
-                // on line 100 always uses Quad.
-                _parms.InterfaceMode = tempState;
+                // always uses Quad.
+                _parms.InterfaceMode = prevInterfaceMode;
                 _algoS25HxData.WriteAnyRegister_0x65(0x800002 + dieAddressOffset, 0x02, "Volatile Config Register 1: ",
                     false, 0);
                 _algoS25HxData.WriteAnyRegister_0x65(0x800003 + dieAddressOffset, 0x88, "Volatile Config Register 2: ",

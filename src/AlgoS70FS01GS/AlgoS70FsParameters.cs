@@ -124,8 +124,8 @@ namespace WellaVia.AlgoS70FS01GS
 					break;
 				case JobOperation.JobProgram:
 					// Bit 7 of status register 1 is cleared for the first write so the other
-					// non-volatile registers can still be written; the full value goes in only on
-					// line 662.
+					// non-volatile registers can still be written; the full value goes in only with
+					// the last write of status register 1.
 					byte statusRegisterConf = _parameters.NonVolatileConfRegister[die][0];
                     if ( (_parameters.NonVolatileConfRegister[die][0] & 0x80) == 0x80 ) {
                         statusRegisterConf &= 0x7f;
@@ -193,7 +193,7 @@ namespace WellaVia.AlgoS70FS01GS
                     _algoS25HxData.ResetWren();                                                                             // just in case
 				    _algoS25HxData.SetStatusCheck(false);
                 
-					// Verify runs with status checking off, since line 665 turns it off.
+					// Verify runs with status checking off, since SetStatusCheck(false) above turns it off.
 					VerifyRegisters(die, dieAddressOffset);
 					break;
 				case JobOperation.JobBce:
