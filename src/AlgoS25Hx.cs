@@ -195,11 +195,8 @@ namespace WellaVia
             var uniqueDeviceId = new UniqueDeviceId<string>(FpgaApi.CreateStringFromBuffer("", Parameters.UniqueId));
             var protectionStates = new ProtectionStates();
 
-            string tempString =
-                JsonConvert.SerializeObject(new ManufacturerAndProtocol<UniqueDeviceId<string>, ProtectionStates>(uniqueDeviceId,
-                    protectionStates));
-
-            return tempString;
+            return JsonConvert.SerializeObject(new ManufacturerAndProtocol<UniqueDeviceId<string>, ProtectionStates>(uniqueDeviceId,
+                protectionStates));
         }
 
         public virtual Queue<DriverOperation> ConstructOperationQueue(ExecutionFlowType type, int[] enabledRegions)

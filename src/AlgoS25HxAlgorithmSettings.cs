@@ -91,11 +91,7 @@ namespace WellaVia
                     else if (sector == 0x20)
                         taddress = 0X20000;
                     else if (sector > 0x20)
-                    {
-                        uint temp = 0;
-                        temp = (sector - 0x21);
-                        taddress = 0X40000 + (temp * 0x40000);
-                    }
+                        taddress = 0X40000 + ((sector - 0x21) * 0x40000);
                     break;
                 case S25XSectorStructureType.TopHybridConfiguration:
                     // With 544 sectors, sector 510 is at 0x7F80000 and sector 511 at 0x7FC0000.
@@ -105,11 +101,7 @@ namespace WellaVia
                     else if (sector == (numberOfSectors - 0x21))
                         taddress = HybridSize;
                     else if (sector > (numberOfSectors - 0x21))
-                    {
-                        uint temp = 0;
-                        temp = sector - numberOfSectors + 0x20;
-                        taddress = HybridSize + 0X20000 + (temp * 0x1000);
-                    }
+                        taddress = HybridSize + 0X20000 + ((sector - numberOfSectors + 0x20) * 0x1000);
                     break;
                 case S25XSectorStructureType.HybridConfiguration:
                     // Sixteen 4 KB sectors sit at the bottom, sector 16 at 0x10000 and sector 17
@@ -120,19 +112,11 @@ namespace WellaVia
                     else if (sector == 0X10)
                         taddress = 0X10000;
                     else if ((sector > 0X10) & (sector < (numberOfSectors - 0X11)))
-                    {
-                        uint temp = 0;
-                        temp = (sector - 0x11);
-                        taddress = 0X40000 + (temp * 0x40000);
-                    }
+                        taddress = 0X40000 + ((sector - 0x11) * 0x40000);
                     else if (sector == (numberOfSectors - 0X11))
                         taddress = HybridSize;
                     else if (sector > (numberOfSectors - 0X11))
-                    {
-                        uint temp = 0;
-                        temp = sector - numberOfSectors + 0x10;
-                        taddress = HybridSize + 0X30000 + (temp * 0x1000);
-                    }
+                        taddress = HybridSize + 0X30000 + ((sector - numberOfSectors + 0x10) * 0x1000);
                     break;
             }
             return taddress;

@@ -316,7 +316,7 @@ namespace WellaVia
         {
             // The carry out of byte 0 is thrown away, so the array is shifted, not rotated. The
             // same array is changed in place and returned.
-            bool carry = ShiftLeft(bytes);
+            ShiftLeft(bytes);
 
             return bytes;
         }

@@ -231,8 +231,7 @@ namespace WellaVia
             var deviceInfo = new { Device_Info = uniqueId, Security_Register = securityRegister };
 
             // Serialize the anonymous type to a JSON string
-            string jsonString = JsonConvert.SerializeObject(deviceInfo);
-            return jsonString;
+            return JsonConvert.SerializeObject(deviceInfo);
         }
 
         /// <inheritdoc />

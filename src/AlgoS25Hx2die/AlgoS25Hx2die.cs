@@ -207,12 +207,6 @@ ConfigurationPresentation.Hex)]
 
             FpgaApiV04 = FpgaApi as AlgoFpgaApiv04;
 
-            // 0x03 READ 4-Byte AddressinG
-            var readWithDummyCommand = new SQspiCommandParameters(
-                    "Read 4 Byte Addressing",
-                    0x03, 1, 1, 1,
-                    4, 0, 0);
-
             // 0x02 Page Program 4-Byte AddressinG
             var pageProgramCommand = new SQspiCommandParameters(
                 "Write 4 Byte Addressing",
@@ -223,10 +217,6 @@ ConfigurationPresentation.Hex)]
             var readQuadWithDummyCommand = new SQspiCommandParameters(
                     "Read 4 Byte Addressing - Quad",
                     0x6C, 1, 1, 4, 4, 0, 8);
-            // Uses opcode 0x02 with one data line, the same settings as the single-line program
-            // command.
-            var pageProgramQuadCommand = new SQspiCommandParameters("Write 4 Byte Addressing - Quad",
-                    0x02, 1, 1, 1, 4, 0, 0, 0x65, 6, 0xfffffffc, 0x00, 0xffffffbf);
 
             // Every two-element mask array is indexed by die, with 0 for die 1 and 1 for die 2, to
             // match DieCount = 2.
@@ -302,8 +292,7 @@ ConfigurationPresentation.Hex)]
             var otp = new Otp<string>(FpgaApi.CreateStringFromBuffer("", Parameters.UniqueId));
             var sfdp = new Sfdp();
 
-            string jres = JsonConvert.SerializeObject(new DeviceInformation<Otp<string>, Sfdp>(otp, sfdp));
-            return jres;
+            return JsonConvert.SerializeObject(new DeviceInformation<Otp<string>, Sfdp>(otp, sfdp));
         }
         #region Queue
         /// <summary>

@@ -67,7 +67,7 @@ public class AlgoS28HxClearStatusRegister : IRun, IOperation
                                                                         0xFE, 0x00, 0xFF);
             // The write result is not checked here. A failed write shows up only when
             // VerifyStatusRegister finds a mismatch.
-            var resultsW = _api.WriteCmdFifoData(cmdPrms, 0x00000000, new byte[] { _statusRegisterValue }, true, true);
+            _api.WriteCmdFifoData(cmdPrms, 0x00000000, new byte[] { _statusRegisterValue }, true, true);
 
             VerifyStatusRegister(_statusRegisterValue);
         }
