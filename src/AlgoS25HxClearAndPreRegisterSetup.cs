@@ -99,10 +99,9 @@ namespace WellaVia
                 _algoS25HxData.WriteAnyRegister4(0x5, configurationRegisterValues[3], "NonVolatile Config Register 4: ");
                 _algoS25HxData.WriteAnyRegister4(0x4, configurationRegisterValues[2], "NonVolatile Config Register 3: ");
 
-                uint cmdTimeout = 0;
                 // SendCommand returning true is treated as a failure and reported with the timeout
                 // value.
-                if (_api.SendCommand(out cmdTimeout, 0x4))
+                if (_api.SendCommand(out uint cmdTimeout, 0x4))
                     throw new ViperException(ErrorCodes.IdCheckError, $" Failed to reset WREN: {cmdTimeout} ");
 
                 VerifyStatusRegister(_statusRegisterValue);

@@ -248,7 +248,7 @@ namespace WellaVia
         {
             // 40 bytes are read, but only 8 are kept as the unique ID.
             uint idLength = 40;
-            apiResponseDetails readIdResponseDetails = null;
+            apiResponseDetails readIdResponseDetails;
 
             if (_parms.InterfaceMode == S25XInterfaceMode.Qpi)
             {

@@ -116,15 +116,6 @@ namespace WellaVia
         /// </summary>
         public void Run()
         {
-            SQspiCommandParameters commandParams = new SQspiCommandParameters("Write Register",
-                    0x01, 1, 1, 1, // command
-                    1, 0,
-                    0,
-                    5, 6, //dummy 
-                    0xFFFFFFFE, // data 
-                    0,   // data offset
-                    0xFFFFFFFF); // data mask unmasked
-
             // All register traffic in this method runs at the SIO/8 clock. The clock speed from
             // the settings is put back only after the switch completes.
             _api.ClockSpeed = ClockFrequency.ClkSioDiv8;

@@ -335,39 +335,39 @@ namespace WellaVia
             // the mask in must leave the mask unchanged. For example, with StatusRegisterMask 0x1C
             // a value of 0x0C passes, while 0x02 gives 0x1E, which differs from 0x1C, and is
             // reported.
-            if ((StatusReg | (Parameters as AlgoS28HAlgorithmSettings)!.StatusRegisterMask) != (Parameters as AlgoS28HAlgorithmSettings)!.StatusRegisterMask)
+            if ((StatusReg | Parameters.StatusRegisterMask) != Parameters.StatusRegisterMask)
             {
-                errors.Add(new DriverValidationError((int)ErrorGroup.DriverApi, $"Invalid value in Status Register - Value:0x{StatusReg:X2} - Usable bit Mask:0x{(Parameters as AlgoS28HAlgorithmSettings)!.StatusRegisterMask:X2} "));
+                errors.Add(new DriverValidationError((int)ErrorGroup.DriverApi, $"Invalid value in Status Register - Value:0x{StatusReg:X2} - Usable bit Mask:0x{Parameters.StatusRegisterMask:X2} "));
                 noError = true;
             }
 
-            if ((NonVolatileConfReg1 | (Parameters as AlgoS28HAlgorithmSettings)!.ConfigurationRegisterMask1[0]) != (Parameters as AlgoS28HAlgorithmSettings)!.ConfigurationRegisterMask1[0])
+            if ((NonVolatileConfReg1 | Parameters.ConfigurationRegisterMask1[0]) != Parameters.ConfigurationRegisterMask1[0])
             {
-                errors.Add(new DriverValidationError((int)ErrorGroup.DriverApi, $"Invalid value in Non Volatile Configuration Register 1 - Value:0x{NonVolatileConfReg1:X2} - Usable bit Mask:0x{(Parameters as AlgoS28HAlgorithmSettings)!.ConfigurationRegisterMask1[0]:X2} "));
+                errors.Add(new DriverValidationError((int)ErrorGroup.DriverApi, $"Invalid value in Non Volatile Configuration Register 1 - Value:0x{NonVolatileConfReg1:X2} - Usable bit Mask:0x{Parameters.ConfigurationRegisterMask1[0]:X2} "));
                 noError = true;
             }
 
-            if ((NonVolatileConfReg2 | (Parameters as AlgoS28HAlgorithmSettings)!.ConfigurationRegisterMask2[0]) != (Parameters as AlgoS28HAlgorithmSettings)!.ConfigurationRegisterMask2[0])
+            if ((NonVolatileConfReg2 | Parameters.ConfigurationRegisterMask2[0]) != Parameters.ConfigurationRegisterMask2[0])
             {
-                errors.Add(new DriverValidationError((int)ErrorGroup.DriverApi, $"Invalid value in Non Volatile Configuration Register 2 - Value:0x{NonVolatileConfReg2:X2} - Usable bit Mask:0x{(Parameters as AlgoS28HAlgorithmSettings)!.ConfigurationRegisterMask2[0]:X2} "));
+                errors.Add(new DriverValidationError((int)ErrorGroup.DriverApi, $"Invalid value in Non Volatile Configuration Register 2 - Value:0x{NonVolatileConfReg2:X2} - Usable bit Mask:0x{Parameters.ConfigurationRegisterMask2[0]:X2} "));
                 noError = true;
             }
 
-            if ((NonVolatileConfReg3 | (Parameters as AlgoS28HAlgorithmSettings)!.ConfigurationRegisterMask3[0]) != (Parameters as AlgoS28HAlgorithmSettings)!.ConfigurationRegisterMask3[0])
+            if ((NonVolatileConfReg3 | Parameters.ConfigurationRegisterMask3[0]) != Parameters.ConfigurationRegisterMask3[0])
             {
-                errors.Add(new DriverValidationError((int)ErrorGroup.DriverApi, $"Invalid value in Non Volatile Configuration Register 3 - Value:0x{NonVolatileConfReg3:X2} - Usable bit Mask:0x{(Parameters as AlgoS28HAlgorithmSettings)!.ConfigurationRegisterMask3[0]:X2} "));
+                errors.Add(new DriverValidationError((int)ErrorGroup.DriverApi, $"Invalid value in Non Volatile Configuration Register 3 - Value:0x{NonVolatileConfReg3:X2} - Usable bit Mask:0x{Parameters.ConfigurationRegisterMask3[0]:X2} "));
                 noError = true;
             }
 
-            if ((NonVolatileConfReg4 | (Parameters as AlgoS28HAlgorithmSettings)!.ConfigurationRegisterMask4[0]) != (Parameters as AlgoS28HAlgorithmSettings)!.ConfigurationRegisterMask4[0])
+            if ((NonVolatileConfReg4 | Parameters.ConfigurationRegisterMask4[0]) != Parameters.ConfigurationRegisterMask4[0])
             {
-                errors.Add(new DriverValidationError((int)ErrorGroup.DriverApi, $"Invalid value in Non Volatile Configuration Register 4 - Value:0x{NonVolatileConfReg4:X2} - Usable bit Mask:0x{(Parameters as AlgoS28HAlgorithmSettings)!.ConfigurationRegisterMask4[0]:X2} "));
+                errors.Add(new DriverValidationError((int)ErrorGroup.DriverApi, $"Invalid value in Non Volatile Configuration Register 4 - Value:0x{NonVolatileConfReg4:X2} - Usable bit Mask:0x{Parameters.ConfigurationRegisterMask4[0]:X2} "));
                 noError = true;
             }
 
-            if ((NonVolatileConfReg5 | (Parameters as AlgoS28HAlgorithmSettings)!.ConfigurationRegisterMask5[0]) != (Parameters as AlgoS28HAlgorithmSettings)!.ConfigurationRegisterMask5[0])
+            if ((NonVolatileConfReg5 | Parameters.ConfigurationRegisterMask5[0]) != Parameters.ConfigurationRegisterMask5[0])
             {
-                errors.Add(new DriverValidationError((int)ErrorGroup.DriverApi, $"Invalid value in Non Volatile Configuration Register 5 - Value:0x{NonVolatileConfReg5:X2} - Usable bit Mask:0x{(Parameters as AlgoS28HAlgorithmSettings)!.ConfigurationRegisterMask5[0]:X2} "));
+                errors.Add(new DriverValidationError((int)ErrorGroup.DriverApi, $"Invalid value in Non Volatile Configuration Register 5 - Value:0x{NonVolatileConfReg5:X2} - Usable bit Mask:0x{Parameters.ConfigurationRegisterMask5[0]:X2} "));
                 noError = true;
             }
 
@@ -388,12 +388,12 @@ namespace WellaVia
                 noError = true;
             }
 
-            (Parameters as AlgoS28HAlgorithmSettings)!.NonVolatileConfRegister[0][0] = StatusReg;
-            (Parameters as AlgoS28HAlgorithmSettings)!.NonVolatileConfRegister[0][1] = NonVolatileConfReg1;
-            (Parameters as AlgoS28HAlgorithmSettings)!.NonVolatileConfRegister[0][2] = NonVolatileConfReg2;
-            (Parameters as AlgoS28HAlgorithmSettings)!.NonVolatileConfRegister[0][3] = NonVolatileConfReg3;
-            (Parameters as AlgoS28HAlgorithmSettings)!.NonVolatileConfRegister[0][4] = NonVolatileConfReg4;
-            (Parameters as AlgoS28HAlgorithmSettings)!.NonVolatileConfRegister[0][5] = NonVolatileConfReg5;
+            Parameters.NonVolatileConfRegister[0][0] = StatusReg;
+            Parameters.NonVolatileConfRegister[0][1] = NonVolatileConfReg1;
+            Parameters.NonVolatileConfRegister[0][2] = NonVolatileConfReg2;
+            Parameters.NonVolatileConfRegister[0][3] = NonVolatileConfReg3;
+            Parameters.NonVolatileConfRegister[0][4] = NonVolatileConfReg4;
+            Parameters.NonVolatileConfRegister[0][5] = NonVolatileConfReg5;
 
             // Validate relies on Init having built Parameters as AlgoS28HAlgorithmSettings, with
             // NonVolatileConfRegister[0] holding six bytes. The register values are copied in this

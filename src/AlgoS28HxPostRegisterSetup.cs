@@ -73,9 +73,6 @@ public class AlgoS28HxPostRegisterSetup : IRun, IOperation
     /// </summary>
     public void Run()
     {
-        var command = new SQspiCommandParameters("Write Register", 0x1, 1, 1, 1, 1, 0, 0,
-            0x05, (uint)S25FlCommands.WREN);
-
         _api.ClockSpeed = ClockFrequency.C50MHz;
         switch (_parameters.JobOperation)
         {

@@ -111,11 +111,11 @@ namespace WellaVia
                 // example die 1 with an offset of 0x08000000 reads its status register at that
                 // offset plus the register address.
                 uint offset = i * _parameters.DieOffset;
-                _algoS25HxData.ReadAnyRegister4(offset + (uint)RegisterAddress.Status1V, "Volatile Status Register 1: ", true, 0);
-                _algoS25HxData.ReadAnyRegister4(offset + (uint)RegisterAddress.Config1V, "Volatile Config Register 1: ", true, 0);
-                _algoS25HxData.ReadAnyRegister4(offset + (uint)RegisterAddress.Config2V, "Volatile Config Register 2: ", true, 0);
-                _algoS25HxData.ReadAnyRegister4(offset + (uint)RegisterAddress.Config3V, "Volatile Config Register 3: ", true, 0);
-                _algoS25HxData.ReadAnyRegister4(offset + (uint)RegisterAddress.Config4V, "Volatile Config Register 4: ", true, 0);
+                _algoS25HxData.ReadAnyRegister4(offset + RegisterAddress.Status1V, "Volatile Status Register 1: ", true, 0);
+                _algoS25HxData.ReadAnyRegister4(offset + RegisterAddress.Config1V, "Volatile Config Register 1: ", true, 0);
+                _algoS25HxData.ReadAnyRegister4(offset + RegisterAddress.Config2V, "Volatile Config Register 2: ", true, 0);
+                _algoS25HxData.ReadAnyRegister4(offset + RegisterAddress.Config3V, "Volatile Config Register 3: ", true, 0);
+                _algoS25HxData.ReadAnyRegister4(offset + RegisterAddress.Config4V, "Volatile Config Register 4: ", true, 0);
             }
             /******************************************************************
              * Clear the configuration registers if requested
@@ -186,12 +186,12 @@ namespace WellaVia
                     Logger.Info(" ***** Die #: {0} - Offset: 0x{1:X8} ******", i, offset);
                     // The volatile status register is cleared first, then CR3 is written before
                     // CR1 and CR2. CR4 is left as it is.
-                    _algoS25HxData.WriteAnyRegister_0x65(offset + (uint)RegisterAddress.Status1V,                   0,                                          "Volatile Status Register: ",       false);
+                    _algoS25HxData.WriteAnyRegister_0x65(offset + RegisterAddress.Status1V,                   0,                                          "Volatile Status Register: ",       false);
                     // _configurationRegisterValues holds CR1, CR2 and CR3 at indexes 0, 1 and 2,
                     // so it must have at least three entries.
-                    _algoS25HxData.WriteAnyRegister_0x65(offset + (uint)RegisterAddress.Config3V,           _configurationRegisterValues[2],            "Volatile Config Register 3: ",     false);
-                    _algoS25HxData.WriteAnyRegister_0x65(offset + (uint)RegisterAddress.Config1V,           _configurationRegisterValues[0],            "Volatile Config Register 1: ",     false);
-                    _algoS25HxData.WriteAnyRegister_0x65(offset + (uint)RegisterAddress.Config2V,           _configurationRegisterValues[1],            "Volatile Config Register 2: ",     false);
+                    _algoS25HxData.WriteAnyRegister_0x65(offset + RegisterAddress.Config3V,           _configurationRegisterValues[2],            "Volatile Config Register 3: ",     false);
+                    _algoS25HxData.WriteAnyRegister_0x65(offset + RegisterAddress.Config1V,           _configurationRegisterValues[0],            "Volatile Config Register 1: ",     false);
+                    _algoS25HxData.WriteAnyRegister_0x65(offset + RegisterAddress.Config2V,           _configurationRegisterValues[1],            "Volatile Config Register 2: ",     false);
 
                     //Better for the non-volatile writes.
                     _parameters.InterfaceMode = S25XInterfaceMode.Quad;
@@ -265,11 +265,11 @@ namespace WellaVia
                     /******************************************************************
                      * Verify the configuration registers are where they should be
                      ******************************************************************/
-                    _algoS25HxData.ReadAnyRegister4(offset + (uint)RegisterAddress.Status1V, "Volatile STATUS Register 1: ", true, 0);
-                    _algoS25HxData.ReadAnyRegister4(offset + (uint)RegisterAddress.Config1V, "Volatile Config Register 1: ", true, 0);
-                    _algoS25HxData.ReadAnyRegister4(offset + (uint)RegisterAddress.Config2V, "Volatile Config Register 2: ", true, 0);
-                    _algoS25HxData.ReadAnyRegister4(offset + (uint)RegisterAddress.Config3V, "Volatile Config Register 3: ", true, 0);
-                    _algoS25HxData.ReadAnyRegister4(offset + (uint)RegisterAddress.Config4V, "Volatile Config Register 4: ", true, 0);
+                    _algoS25HxData.ReadAnyRegister4(offset + RegisterAddress.Status1V, "Volatile STATUS Register 1: ", true, 0);
+                    _algoS25HxData.ReadAnyRegister4(offset + RegisterAddress.Config1V, "Volatile Config Register 1: ", true, 0);
+                    _algoS25HxData.ReadAnyRegister4(offset + RegisterAddress.Config2V, "Volatile Config Register 2: ", true, 0);
+                    _algoS25HxData.ReadAnyRegister4(offset + RegisterAddress.Config3V, "Volatile Config Register 3: ", true, 0);
+                    _algoS25HxData.ReadAnyRegister4(offset + RegisterAddress.Config4V, "Volatile Config Register 4: ", true, 0);
                     _algoS25HxData.ReadAnyRegister4(offset,                                             "NonVolatile STATUS Register 1: ",  true, 0);
                     _algoS25HxData.ReadAnyRegister4(offset + 2,                                         "NonVolatile Config Register 1: ",  true, 0);
                     _algoS25HxData.ReadAnyRegister4(offset + 3,                                         "NonVolatile Config Register 2: ",  true, 0);

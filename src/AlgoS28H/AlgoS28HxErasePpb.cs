@@ -57,7 +57,7 @@ namespace WellaVia.AlgoS28H
 
 
             // Register 0x30 is the one whose low bits are tested below.
-            if (_api.ReadDataFifo(ReadParamterRegCmdParam, (uint)0x0030, 1, 1, out byte[] ASPbyte).Fail)
+            if (_api.ReadDataFifo(ReadParamterRegCmdParam, 0x0030, 1, 1, out byte[] ASPbyte).Fail)
                 throw new ViperException(ErrorCodes.ApiException, "Failed to Read ASP Register");
 
             // A cleared bit 0 or a cleared bit 3 means the PPBs cannot be erased, so the run stops

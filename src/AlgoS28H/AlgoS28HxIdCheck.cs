@@ -208,14 +208,14 @@ namespace WellaVia.AlgoS28H
         {
 
             // Bit n of data drives pin EX(9+n). For example, 0x71 sets EX9, EX13, EX14 and EX15.
-            _api.SetPin("EX9", (data & (byte)0x01) == (byte)0x01);
-            _api.SetPin("EX10", (data & (byte)0x02) == (byte)0x02);
-            _api.SetPin("EX11", (data & (byte)0x04) == (byte)0x04);
-            _api.SetPin("EX12", (data & (byte)0x08) == (byte)0x08);
-            _api.SetPin("EX13", (data & (byte)0x10) == (byte)0x10);
-            _api.SetPin("EX14", (data & (byte)0x20) == (byte)0x20);
-            _api.SetPin("EX15", (data & (byte)0x40) == (byte)0x40);
-            _api.SetPin("EX16", (data & (byte)0x80) == (byte)0x80);
+            _api.SetPin("EX9", (data & 0x01) == 0x01);
+            _api.SetPin("EX10", (data & 0x02) == 0x02);
+            _api.SetPin("EX11", (data & 0x04) == 0x04);
+            _api.SetPin("EX12", (data & 0x08) == 0x08);
+            _api.SetPin("EX13", (data & 0x10) == 0x10);
+            _api.SetPin("EX14", (data & 0x20) == 0x20);
+            _api.SetPin("EX15", (data & 0x40) == 0x40);
+            _api.SetPin("EX16", (data & 0x80) == 0x80);
         }
 
         private void IdentifyInterfaceMode()

@@ -285,17 +285,17 @@ public class AlgoS28HxCheckOtpBits : IRun, IOperation
             {
                 sector = 4;
             }
-            string Upper_Lower = "";
+            string registerHalf;
 
             // The label comes from the parity of the index; register 0 has only a lower byte. It is
             // used only in log and exception text.
             if (i % 2 == 0 && i != 0)
             {
-                Upper_Lower = "Upper";
+                registerHalf = "Upper";
             }
             else
             {
-                Upper_Lower = "Lower";
+                registerHalf = "Lower";
             }
             byte[] readData;
 
@@ -303,13 +303,13 @@ public class AlgoS28HxCheckOtpBits : IRun, IOperation
             {
                 throw new ViperException(ErrorCodes.OtpProtectionBits, $" Failed to read Endurance Flex Architecture Register");
             }
-            Logger.Info($"Device Endurance Flex Architecture Register {Upper_Lower} {sector} Value: {readData[0]:X2}");
+            Logger.Info($"Device Endurance Flex Architecture Register {registerHalf} {sector} Value: {readData[0]:X2}");
             // This is a subset test: every bit set in the reference must be set on the device. For
             // example, reference 0x05 with device 0x04 gives 0x04, which is not 0x05, so it
             // throws. Extra device bits are accepted.
             if ((value[i] & readData[0]) != value[i])
             {
-                throw new ViperException(ErrorCodes.OtpFailedToClear, $"Unable to write already programmed OTP Bit to default. Endurance Flex Architecture Register {Upper_Lower} {sector} - Expected: 0x{value[i]:X2} - Actual: 0x{readData[0]:X2}");
+                throw new ViperException(ErrorCodes.OtpFailedToClear, $"Unable to write already programmed OTP Bit to default. Endurance Flex Architecture Register {registerHalf} {sector} - Expected: 0x{value[i]:X2} - Actual: 0x{readData[0]:X2}");
             }
         }
     }

@@ -35,7 +35,7 @@ namespace WellaVia.AlgoS70FS01GS
             AlgoTypeVersion = 1;
             Version = 0;
             AlgoFlavor = 0;
-            StatusReg = (byte)0;
+            StatusReg = 0;
 
             // Device identification
             DeviceId = 0x57AF;
@@ -48,16 +48,16 @@ namespace WellaVia.AlgoS70FS01GS
             // Flash size
             NumUserPages = 256 * 1024; // 256K pages with 512 bytes per page
 
-            NonVolatileConfReg1 = (byte)0x00;
-            NonVolatileConfReg2 = (byte)0x08;
-            NonVolatileConfReg3 = (byte)0x00;
-            NonVolatileConfReg4 = (byte)0x10;
+            NonVolatileConfReg1 = 0x00;
+            NonVolatileConfReg2 = 0x08;
+            NonVolatileConfReg3 = 0x00;
+            NonVolatileConfReg4 = 0x10;
 
             // Die 2 defaults mirror die 1, so both halves start with the same configuration.
-            Die2NonVolatileConfReg1 = (byte)0x00;
-            Die2NonVolatileConfReg2 = (byte)0x08;
-            Die2NonVolatileConfReg3 = (byte)0x00;
-            Die2NonVolatileConfReg4 = (byte)0x10;
+            Die2NonVolatileConfReg1 = 0x00;
+            Die2NonVolatileConfReg2 = 0x08;
+            Die2NonVolatileConfReg3 = 0x00;
+            Die2NonVolatileConfReg4 = 0x10;
 
             OptimizedProgrammingConfiguration = new byte[] { 0x02, 0x88, 0x30, 0x10 }; // Set optmized key for efficiency on programming
 
