@@ -191,13 +191,13 @@ namespace WellaVia
             // This 16-byte read is only logged; its data is discarded and only the next read is
             // compared.
             ReadDeviceId(16);//Used to determine Die Density in QUAD or QPI (with DDR support)
-            apiResponseDetails apiResponse_ = ReadDeviceId(idLength);
-            if (!apiResponse_.ResponseData.SequenceEqual(_parms.ChipId))
+            apiResponseDetails readIdResponseDetails = ReadDeviceId(idLength);
+            if (!readIdResponseDetails.ResponseData.SequenceEqual(_parms.ChipId))
             {
                 throw new ViperException(ErrorCodes.IdCheckError,
                 string.Format("Device ID Error -  {0} -  {1} !!! ",
                 _api.CreateStringFromBuffer("Expected: ", _parms.ChipId),
-                _api.CreateStringFromBuffer("From Chip: ", apiResponse_.ResponseData)));
+                _api.CreateStringFromBuffer("From Chip: ", readIdResponseDetails.ResponseData)));
             }
 
             // Reached only when the ID matched.

@@ -51,12 +51,12 @@ namespace WellaVia
             for (uint die = 0; die < _parameters.DieCount; ++die)
             {
                 Logger.Info(" ***** Die #: {0} ******", die);
-                uint dieAddresOffset = die * _parameters.DieOffset;
-                _algoS25HxData.ReadAnyRegister4(dieAddresOffset, "NonVolatile Status Register 1: ");
-                _algoS25HxData.ReadAnyRegister4(dieAddresOffset + 2, "NonVolatile Config Register 1: ");
-                _algoS25HxData.ReadAnyRegister4(dieAddresOffset + 3, "NonVolatile Config Register 2: ");
-                _algoS25HxData.ReadAnyRegister4(dieAddresOffset + 4, "NonVolatile Config Register 3: ");
-                _algoS25HxData.ReadAnyRegister4(dieAddresOffset + 5, "NonVolatile Config Register 4: ");
+                uint dieAddressOffset = die * _parameters.DieOffset;
+                _algoS25HxData.ReadAnyRegister4(dieAddressOffset, "NonVolatile Status Register 1: ");
+                _algoS25HxData.ReadAnyRegister4(dieAddressOffset + 2, "NonVolatile Config Register 1: ");
+                _algoS25HxData.ReadAnyRegister4(dieAddressOffset + 3, "NonVolatile Config Register 2: ");
+                _algoS25HxData.ReadAnyRegister4(dieAddressOffset + 4, "NonVolatile Config Register 3: ");
+                _algoS25HxData.ReadAnyRegister4(dieAddressOffset + 5, "NonVolatile Config Register 4: ");
             }
 
             // Only a program job writes defaults. Other jobs only log the registers.
@@ -75,12 +75,12 @@ namespace WellaVia
                 {
                     Logger.Info(" ***** Die #: {0} ******", die);
                     _algoS25HxData.WriteBufferToLogFile("Customer Config: ", _parameters.NonVolatileConfRegister[die]);
-                    uint dieAddresOffset = die * _parameters.DieOffset;
-                    _algoS25HxData.ReadAnyRegister4(dieAddresOffset, "NonVolatile Status Register 1: ");
-                    _algoS25HxData.ReadAnyRegister4(dieAddresOffset + 2, "NonVolatile Config Register 1: ");
-                    _algoS25HxData.ReadAnyRegister4(dieAddresOffset + 3, "NonVolatile Config Register 2: ");
-                    _algoS25HxData.ReadAnyRegister4(dieAddresOffset + 4, "NonVolatile Config Register 3: ");
-                    _algoS25HxData.ReadAnyRegister4(dieAddresOffset + 5, "NonVolatile Config Register 4: ");
+                    uint dieAddressOffset = die * _parameters.DieOffset;
+                    _algoS25HxData.ReadAnyRegister4(dieAddressOffset, "NonVolatile Status Register 1: ");
+                    _algoS25HxData.ReadAnyRegister4(dieAddressOffset + 2, "NonVolatile Config Register 1: ");
+                    _algoS25HxData.ReadAnyRegister4(dieAddressOffset + 3, "NonVolatile Config Register 2: ");
+                    _algoS25HxData.ReadAnyRegister4(dieAddressOffset + 4, "NonVolatile Config Register 3: ");
+                    _algoS25HxData.ReadAnyRegister4(dieAddressOffset + 5, "NonVolatile Config Register 4: ");
                     // Starts from the defaults passed to the constructor: Status 1, then Config
                     // 1..4. _configurationRegisterValues must hold at least four bytes.
                     byte[] newConfigValues = new byte[5] { _statusRegisterValue, _configurationRegisterValues[0], _configurationRegisterValues[1], _configurationRegisterValues[2], _configurationRegisterValues[3] };
@@ -106,11 +106,11 @@ namespace WellaVia
                     }
                     Logger.Info("   DUT{0} - Sector Setup detected: {1} ", _parameters.DutId, _parameters.SectorSetup[die].ToString());
                     Logger.Info(_api.CreateStringFromBuffer("Config - Updated: ", newConfigValues));
-                    _algoS25HxData.ReadAnyRegister4(dieAddresOffset, "NonVolatile Status Register 1: ");
-                    _algoS25HxData.ReadAnyRegister4(dieAddresOffset + 2, "NonVolatile Config Register 1: ");
-                    _algoS25HxData.ReadAnyRegister4(dieAddresOffset + 3, "NonVolatile Config Register 2: ");
-                    _algoS25HxData.ReadAnyRegister4(dieAddresOffset + 4, "NonVolatile Config Register 3: ");
-                    _algoS25HxData.ReadAnyRegister4(dieAddresOffset + 5, "NonVolatile Config Register 4: ");
+                    _algoS25HxData.ReadAnyRegister4(dieAddressOffset, "NonVolatile Status Register 1: ");
+                    _algoS25HxData.ReadAnyRegister4(dieAddressOffset + 2, "NonVolatile Config Register 1: ");
+                    _algoS25HxData.ReadAnyRegister4(dieAddressOffset + 3, "NonVolatile Config Register 2: ");
+                    _algoS25HxData.ReadAnyRegister4(dieAddressOffset + 4, "NonVolatile Config Register 3: ");
+                    _algoS25HxData.ReadAnyRegister4(dieAddressOffset + 5, "NonVolatile Config Register 4: ");
 
                     // Keeps the customer's sector layout bits over the defaults, so the layout
                     // does not change between clear and post setup. Example: default 0x00 with
@@ -124,19 +124,19 @@ namespace WellaVia
                     // last, presumably because it affects the interface and addressing mode used
                     // for later commands. Only the first write uses the default verify flag. The
                     // others pass false and rely on the readback that follows.
-                    _algoS25HxData.WriteAnyRegister_0x65(dieAddresOffset, newConfigValues[0], "NonVolatile Status Register 1: ");
-                    _algoS25HxData.WriteAnyRegister_0x65(dieAddresOffset + 5, newConfigValues[4], "NonVolatile Config Register 4: ", false);
-                    _algoS25HxData.WriteAnyRegister_0x65(dieAddresOffset + 4, newConfigValues[3], "NonVolatile Config Register 3: ", false);
-                    _algoS25HxData.WriteAnyRegister_0x65(dieAddresOffset + 2, newConfigValues[1], "NonVolatile Config Register 1: ", false);
-                    _algoS25HxData.WriteAnyRegister_0x65(dieAddresOffset + 3, newConfigValues[2], "NonVolatile Config Register 2: ", false);
+                    _algoS25HxData.WriteAnyRegister_0x65(dieAddressOffset, newConfigValues[0], "NonVolatile Status Register 1: ");
+                    _algoS25HxData.WriteAnyRegister_0x65(dieAddressOffset + 5, newConfigValues[4], "NonVolatile Config Register 4: ", false);
+                    _algoS25HxData.WriteAnyRegister_0x65(dieAddressOffset + 4, newConfigValues[3], "NonVolatile Config Register 3: ", false);
+                    _algoS25HxData.WriteAnyRegister_0x65(dieAddressOffset + 2, newConfigValues[1], "NonVolatile Config Register 1: ", false);
+                    _algoS25HxData.WriteAnyRegister_0x65(dieAddressOffset + 3, newConfigValues[2], "NonVolatile Config Register 2: ", false);
                     // Clears write enable before the readback, so no write stays armed.
                     _algoS25HxData.ResetWren();
-                    _algoS25HxData.ReadAnyRegister4(dieAddresOffset, "NonVolatile Status Register 1: ");
-                    _algoS25HxData.ReadAnyRegister4(dieAddresOffset + 2, "NonVolatile Config Register 1: ");
-                    _algoS25HxData.ReadAnyRegister4(dieAddresOffset + 3, "NonVolatile Config Register 2: ");
-                    _algoS25HxData.ReadAnyRegister4(dieAddresOffset + 4, "NonVolatile Config Register 3: ");
-                    _algoS25HxData.ReadAnyRegister4(dieAddresOffset + 5, "NonVolatile Config Register 4: ");
-                    VerifyNonvolatileConfigurationRegister(newConfigValues, dieAddresOffset);
+                    _algoS25HxData.ReadAnyRegister4(dieAddressOffset, "NonVolatile Status Register 1: ");
+                    _algoS25HxData.ReadAnyRegister4(dieAddressOffset + 2, "NonVolatile Config Register 1: ");
+                    _algoS25HxData.ReadAnyRegister4(dieAddressOffset + 3, "NonVolatile Config Register 2: ");
+                    _algoS25HxData.ReadAnyRegister4(dieAddressOffset + 4, "NonVolatile Config Register 3: ");
+                    _algoS25HxData.ReadAnyRegister4(dieAddressOffset + 5, "NonVolatile Config Register 4: ");
+                    VerifyNonvolatileConfigurationRegister(newConfigValues, dieAddressOffset);
                 }
             }
         }
@@ -148,24 +148,24 @@ namespace WellaVia
         /// </summary>
         private void VerifyNonvolatileConfigurationRegister(byte[] configBytes, uint addressOffset)
         {
-            uint dummytOffset = 0;
+            uint dummyOffset = 0;
             for (uint counter = 0; counter < 5; ++counter)
             {
                 string info = "Non Volatile Status Register 1: ";
                 if (counter > 0)
                 {
                     info = $"Non Volatile Config Register {counter}: ";
-                    dummytOffset = 1;
+                    dummyOffset = 1;
                 }
                 // Register addresses per die: offset+0 is Status 1 and offsets +2..+5 are Config
                 // 1..4, with nothing at +1. So from counter 1 on, one is added to skip that gap,
                 // e.g. counter 3 reads offset+4 (Config 3).
-                uint dieAddresOffset = addressOffset + dummytOffset + counter;
-                byte configValue = _algoS25HxData.ReadAnyRegister4(dieAddresOffset, info, false);
+                uint dieAddressOffset = addressOffset + dummyOffset + counter;
+                byte configValue = _algoS25HxData.ReadAnyRegister4(dieAddressOffset, info, false);
 
                 if (configBytes[counter] != configValue)
                 {
-                    throw new ViperExceptions.ViperException(ErrorCodes.VerifyFailed, String.Format("{0} - Address:0x{1:X8}, Expected:0x{2:X2} - Actual:0x{3:X2}  ", info, dieAddresOffset, configBytes[counter], configValue));
+                    throw new ViperExceptions.ViperException(ErrorCodes.VerifyFailed, String.Format("{0} - Address:0x{1:X8}, Expected:0x{2:X2} - Actual:0x{3:X2}  ", info, dieAddressOffset, configBytes[counter], configValue));
                 }
             }
         }
@@ -241,7 +241,7 @@ namespace WellaVia
             for (uint die = 0; die < _parameters.DieCount; ++die)
             {
                 Logger.Info(" ***** Die #: {0} ******", die);
-                uint dieAddresOffset = die * _parameters.DieOffset;
+                uint dieAddressOffset = die * _parameters.DieOffset;
                 switch (_parameters.JobOperation)
                 {
                     case JobOperation.Program:
@@ -252,13 +252,13 @@ namespace WellaVia
                             statusRegisterValue &= 0x7F;
                         }
 
-                        _algoS25HxData.WriteAnyRegister_0x65(dieAddresOffset + 5, _parameters.NonVolatileConfRegister[die][4], "NonVolatile Config Register 4: ");
+                        _algoS25HxData.WriteAnyRegister_0x65(dieAddressOffset + 5, _parameters.NonVolatileConfRegister[die][4], "NonVolatile Config Register 4: ");
                         // Config 3 bits 0xC0 set up the bank change. Config 3 is written first and
                         // then polled until it reads back the requested value.
                         if ((_parameters.NonVolatileConfRegister[die][3] & 0xC0) != 0)
                         {
                             //Write the configuration 3 register with the bits necesary to activate the banks to perform bank size change
-                            _algoS25HxData.WriteAnyRegister_0x65(dieAddresOffset + 4, _parameters.NonVolatileConfRegister[die][3], "NonVolatile Config Register 3: ", false);
+                            _algoS25HxData.WriteAnyRegister_0x65(dieAddressOffset + 4, _parameters.NonVolatileConfRegister[die][3], "NonVolatile Config Register 3: ", false);
                             _timer.Restart();
                             byte testConfiguration3 = 0xFF;
                             // Polls every 10 ms. If the value is not seen within 1000 ms, it
@@ -267,7 +267,7 @@ namespace WellaVia
                             // without any read.
                             while (testConfiguration3 != _parameters.NonVolatileConfRegister[die][3])
                             {
-                                testConfiguration3 = _algoS25HxData.ReadAnyRegister4(dieAddresOffset + 4, "Non-Volatile Config Register 3: ", false);
+                                testConfiguration3 = _algoS25HxData.ReadAnyRegister4(dieAddressOffset + 4, "Non-Volatile Config Register 3: ", false);
                                 Thread.Sleep(10);
                                 if (_timer.Elapsed.TotalMilliseconds > 1000)
                                 {
@@ -280,30 +280,30 @@ namespace WellaVia
                             // of a register. Here volatile Config 3 gets the customer value with
                             // the top two bits cleared, e.g. 0xC5 gives 0x05. The write is
                             // repeated after Config 1 and Status 1.
-                            _algoS25HxData.WriteAnyRegister_0x65(dieAddresOffset + (8 * 1024 * 1024) + 4, (byte)(_parameters.NonVolatileConfRegister[die][3] & 0x3F), "Volatile Config Register 3: ", false);
+                            _algoS25HxData.WriteAnyRegister_0x65(dieAddressOffset + (8 * 1024 * 1024) + 4, (byte)(_parameters.NonVolatileConfRegister[die][3] & 0x3F), "Volatile Config Register 3: ", false);
                             Thread.Sleep(10);
-                            _algoS25HxData.WriteAnyRegister_0x65(dieAddresOffset + 2, _parameters.NonVolatileConfRegister[die][1], "NonVolatile Config Register 1: ", false);
-                            _algoS25HxData.WriteAnyRegister_0x65(dieAddresOffset, statusRegisterValue, "NonVolatile Status Register 1: ", false);
-                            _algoS25HxData.WriteAnyRegister_0x65(dieAddresOffset + (8 * 1024 * 1024) + 4, (byte)(_parameters.NonVolatileConfRegister[die][3] & 0x3F), "Volatile Config Register 3: ", false);
+                            _algoS25HxData.WriteAnyRegister_0x65(dieAddressOffset + 2, _parameters.NonVolatileConfRegister[die][1], "NonVolatile Config Register 1: ", false);
+                            _algoS25HxData.WriteAnyRegister_0x65(dieAddressOffset, statusRegisterValue, "NonVolatile Status Register 1: ", false);
+                            _algoS25HxData.WriteAnyRegister_0x65(dieAddressOffset + (8 * 1024 * 1024) + 4, (byte)(_parameters.NonVolatileConfRegister[die][3] & 0x3F), "Volatile Config Register 3: ", false);
                             Thread.Sleep(10);
                         }
                         else
                         {
-                            _algoS25HxData.WriteAnyRegister_0x65(dieAddresOffset + 4, _parameters.NonVolatileConfRegister[die][3], "NonVolatile Config Register 3: ");
-                            _algoS25HxData.WriteAnyRegister_0x65(dieAddresOffset + 2, _parameters.NonVolatileConfRegister[die][1], "NonVolatile Config Register 1: ");
-                            _algoS25HxData.WriteAnyRegister_0x65(dieAddresOffset, statusRegisterValue, "NonVolatile Status Register 1: ");
+                            _algoS25HxData.WriteAnyRegister_0x65(dieAddressOffset + 4, _parameters.NonVolatileConfRegister[die][3], "NonVolatile Config Register 3: ");
+                            _algoS25HxData.WriteAnyRegister_0x65(dieAddressOffset + 2, _parameters.NonVolatileConfRegister[die][1], "NonVolatile Config Register 1: ");
+                            _algoS25HxData.WriteAnyRegister_0x65(dieAddressOffset, statusRegisterValue, "NonVolatile Status Register 1: ");
                         }
 
                         // Config 2 bit 0x40 switches to QPI. This write is not verified, and
                         // InterfaceMode is set to QPI so the next commands use that mode.
                         if ((_parameters.NonVolatileConfRegister[die][2] & 0x40) == 0x40)
                         {
-                            _algoS25HxData.WriteAnyRegister_0x65(dieAddresOffset + 3, _parameters.NonVolatileConfRegister[die][2], "NonVolatile Config Register 2: ", false);
+                            _algoS25HxData.WriteAnyRegister_0x65(dieAddressOffset + 3, _parameters.NonVolatileConfRegister[die][2], "NonVolatile Config Register 2: ", false);
                             _parameters.InterfaceMode = S25XInterfaceMode.Qpi;
                         }
                         else
                         {
-                            _algoS25HxData.WriteAnyRegister_0x65(dieAddresOffset + 3, _parameters.NonVolatileConfRegister[die][2], "NonVolatile Config Register 2: ");
+                            _algoS25HxData.WriteAnyRegister_0x65(dieAddressOffset + 3, _parameters.NonVolatileConfRegister[die][2], "NonVolatile Config Register 2: ");
                         }
 
                         _algoS25HxData.ResetWren();
@@ -317,30 +317,30 @@ namespace WellaVia
                         // Forces the volatile registers to Config 1 0x02 and Config 2 0x88, so
                         // that verify and the following dies run in quad mode whatever the
                         // nonvolatile values are.
-                        _algoS25HxData.WriteAnyRegister_0x65(dieAddresOffset + (8 * 1024 * 1024) + 2, 0x02, "Volatile Config Register 1: ", false);
-                        _algoS25HxData.WriteAnyRegister_0x65(dieAddresOffset + (8 * 1024 * 1024) + 3, 0x88, "Volatile Config Register 2: ", false);
+                        _algoS25HxData.WriteAnyRegister_0x65(dieAddressOffset + (8 * 1024 * 1024) + 2, 0x02, "Volatile Config Register 1: ", false);
+                        _algoS25HxData.WriteAnyRegister_0x65(dieAddressOffset + (8 * 1024 * 1024) + 3, 0x88, "Volatile Config Register 2: ", false);
                         _parameters.InterfaceMode = S25XInterfaceMode.Quad;
                         Thread.Sleep(10);
-                        _algoS25HxData.ReadAnyRegister4(dieAddresOffset + (8 * 1024 * 1024) + 3, "Volatile Config Register 2: ");
+                        _algoS25HxData.ReadAnyRegister4(dieAddressOffset + (8 * 1024 * 1024) + 3, "Volatile Config Register 2: ");
                         _parameters.InterfaceMode = S25XInterfaceMode.Quad;
-                        _algoS25HxData.ReadAnyRegister4(dieAddresOffset + (8 * 1024 * 1024) + 3, "Volatile Config Register 2: "); //need two reads in quad mode
+                        _algoS25HxData.ReadAnyRegister4(dieAddressOffset + (8 * 1024 * 1024) + 3, "Volatile Config Register 2: "); //need two reads in quad mode
                         // Writes Config 1 and Status 1 again, with the verify flag set to true.
                         // This time Status 1 gets the unmasked customer value.
-                        _algoS25HxData.WriteAnyRegister_0x65(dieAddresOffset + 2, _parameters.NonVolatileConfRegister[die][1], "NonVolatile Config Register 1: ", true);
-                        _algoS25HxData.WriteAnyRegister_0x65(dieAddresOffset, _parameters.NonVolatileConfRegister[die][0], "NonVolatile Status Register 1: ", true);
-                        VerifyRegisters(die, dieAddresOffset);
+                        _algoS25HxData.WriteAnyRegister_0x65(dieAddressOffset + 2, _parameters.NonVolatileConfRegister[die][1], "NonVolatile Config Register 1: ", true);
+                        _algoS25HxData.WriteAnyRegister_0x65(dieAddressOffset, _parameters.NonVolatileConfRegister[die][0], "NonVolatile Status Register 1: ", true);
+                        VerifyRegisters(die, dieAddressOffset);
                         break;
                     case JobOperation.Verify:
-                        VerifyRegisters(die, dieAddresOffset);
+                        VerifyRegisters(die, dieAddressOffset);
                         break;
                     case JobOperation.ReadId:
                         // Read stores the values in _parameters.Ref, which is shared by all dies,
                         // so the last die's values are the ones kept.
-                        _parameters.Ref.StatusReg = _algoS25HxData.ReadAnyRegister4(dieAddresOffset, "NonVolatile Status Register 1: ");
-                        _parameters.Ref.NonVolatileConfReg1 = _algoS25HxData.ReadAnyRegister4(dieAddresOffset + 2, "NonVolatile Config Register 1: ");
-                        _parameters.Ref.NonVolatileConfReg2 = _algoS25HxData.ReadAnyRegister4(dieAddresOffset + 3, "NonVolatile Config Register 2: ");
-                        _parameters.Ref.NonVolatileConfReg3 = _algoS25HxData.ReadAnyRegister4(dieAddresOffset + 4, "NonVolatile Config Register 3: ");
-                        _parameters.Ref.NonVolatileConfReg4 = _algoS25HxData.ReadAnyRegister4(dieAddresOffset + 5, "NonVolatile Config Register 4: ");
+                        _parameters.Ref.StatusReg = _algoS25HxData.ReadAnyRegister4(dieAddressOffset, "NonVolatile Status Register 1: ");
+                        _parameters.Ref.NonVolatileConfReg1 = _algoS25HxData.ReadAnyRegister4(dieAddressOffset + 2, "NonVolatile Config Register 1: ");
+                        _parameters.Ref.NonVolatileConfReg2 = _algoS25HxData.ReadAnyRegister4(dieAddressOffset + 3, "NonVolatile Config Register 2: ");
+                        _parameters.Ref.NonVolatileConfReg3 = _algoS25HxData.ReadAnyRegister4(dieAddressOffset + 4, "NonVolatile Config Register 3: ");
+                        _parameters.Ref.NonVolatileConfReg4 = _algoS25HxData.ReadAnyRegister4(dieAddressOffset + 5, "NonVolatile Config Register 4: ");
                         break;
                     default:
                         break;

@@ -329,7 +329,7 @@ namespace WellaVia
         /// <inheritdoc />
         public override bool Validate(ref Collection<DriverValidationError> errors)
         {
-            var noError = ValidateOperations(ref errors, PreRegionOperations, PreRegionOperationsSet2, PostRegionOperations, PostRegionOperationsSet2);
+            var hasError = ValidateOperations(ref errors, PreRegionOperations, PreRegionOperationsSet2, PostRegionOperations, PostRegionOperationsSet2);
 
             // A register value is accepted only if it has no bit outside its usable mask: OR-ing
             // the mask in must leave the mask unchanged. For example, with StatusRegisterMask 0x1C
@@ -338,37 +338,37 @@ namespace WellaVia
             if ((StatusReg | Parameters.StatusRegisterMask) != Parameters.StatusRegisterMask)
             {
                 errors.Add(new DriverValidationError((int)ErrorGroup.DriverApi, $"Invalid value in Status Register - Value:0x{StatusReg:X2} - Usable bit Mask:0x{Parameters.StatusRegisterMask:X2} "));
-                noError = true;
+                hasError = true;
             }
 
             if ((NonVolatileConfReg1 | Parameters.ConfigurationRegisterMask1[0]) != Parameters.ConfigurationRegisterMask1[0])
             {
                 errors.Add(new DriverValidationError((int)ErrorGroup.DriverApi, $"Invalid value in Non Volatile Configuration Register 1 - Value:0x{NonVolatileConfReg1:X2} - Usable bit Mask:0x{Parameters.ConfigurationRegisterMask1[0]:X2} "));
-                noError = true;
+                hasError = true;
             }
 
             if ((NonVolatileConfReg2 | Parameters.ConfigurationRegisterMask2[0]) != Parameters.ConfigurationRegisterMask2[0])
             {
                 errors.Add(new DriverValidationError((int)ErrorGroup.DriverApi, $"Invalid value in Non Volatile Configuration Register 2 - Value:0x{NonVolatileConfReg2:X2} - Usable bit Mask:0x{Parameters.ConfigurationRegisterMask2[0]:X2} "));
-                noError = true;
+                hasError = true;
             }
 
             if ((NonVolatileConfReg3 | Parameters.ConfigurationRegisterMask3[0]) != Parameters.ConfigurationRegisterMask3[0])
             {
                 errors.Add(new DriverValidationError((int)ErrorGroup.DriverApi, $"Invalid value in Non Volatile Configuration Register 3 - Value:0x{NonVolatileConfReg3:X2} - Usable bit Mask:0x{Parameters.ConfigurationRegisterMask3[0]:X2} "));
-                noError = true;
+                hasError = true;
             }
 
             if ((NonVolatileConfReg4 | Parameters.ConfigurationRegisterMask4[0]) != Parameters.ConfigurationRegisterMask4[0])
             {
                 errors.Add(new DriverValidationError((int)ErrorGroup.DriverApi, $"Invalid value in Non Volatile Configuration Register 4 - Value:0x{NonVolatileConfReg4:X2} - Usable bit Mask:0x{Parameters.ConfigurationRegisterMask4[0]:X2} "));
-                noError = true;
+                hasError = true;
             }
 
             if ((NonVolatileConfReg5 | Parameters.ConfigurationRegisterMask5[0]) != Parameters.ConfigurationRegisterMask5[0])
             {
                 errors.Add(new DriverValidationError((int)ErrorGroup.DriverApi, $"Invalid value in Non Volatile Configuration Register 5 - Value:0x{NonVolatileConfReg5:X2} - Usable bit Mask:0x{Parameters.ConfigurationRegisterMask5[0]:X2} "));
-                noError = true;
+                hasError = true;
             }
 
             // Bits 1-0 of CFR5 equal to 10b means SDRDDR is set while OPI-IT is clear, so DDR is
@@ -377,7 +377,7 @@ namespace WellaVia
             if ((NonVolatileConfReg5 & 3) == 2)
             {
                 errors.Add(new DriverValidationError((int)ErrorGroup.DriverApi, $"Invalid value in Non Volatile Configuration Register 5 - Value:0x{NonVolatileConfReg5:X2} - OPI DDR can not be enabled on its own. "));
-                noError = true;
+                hasError = true;
             }
             
             // Bit 6 of CFR5 is reserved and must stay 1. A value such as 0x03 passes the 0x43 mask
@@ -385,7 +385,7 @@ namespace WellaVia
             if ((NonVolatileConfReg5 & 64) != 64)
             {
                 errors.Add(new DriverValidationError((int)ErrorGroup.DriverApi, $"Invalid value in Non Volatile Configuration Register 5 - Value:0x{NonVolatileConfReg5:X2} - Reserved Bit 6 must be 1. "));
-                noError = true;
+                hasError = true;
             }
 
             Parameters.NonVolatileConfRegister[0][0] = StatusReg;
@@ -399,7 +399,7 @@ namespace WellaVia
             // NonVolatileConfRegister[0] holding six bytes. The register values are copied in this
             // order even when errors were added above: index 0 is the status register and indexes
             // 1 to 5 are CFR1 to CFR5.
-            return noError;
+            return hasError;
         }
     }
 }

@@ -453,14 +453,14 @@ namespace WellaVia
 
             // Item 2 - Create memory regions & set erase and program options
             // 2-1 FlashCrc32 region
-            var scPrograms = new Dictionary<string, string>
+            var flashIndependentOperationArguments = new Dictionary<string, string>
             {
                 {"MaxSubRangeSize", "8388608"} // AE5-3373, AE5-3408
             };
 
             // The read command is passed twice, presumably for two read roles, together with the
             // program command. Each range works on at most 8 MiB (8388608 bytes).
-            FlashCrc32 = new FlashOperationCrc32("Flash", NumUserPages, scPrograms, FpgaApiV04,
+            FlashCrc32 = new FlashOperationCrc32("Flash", NumUserPages, flashIndependentOperationArguments, FpgaApiV04,
                                                                 Parameters, readData4Addr, readData4Addr, programPage4Addr);
             MemoryRegions.Add(FlashCrc32);
 
@@ -539,7 +539,7 @@ namespace WellaVia
             ConstructOperationQueue(ExecutionFlowType type, int[] enabledRegions)
         {
             var operationQueue = new Queue<DriverOperation>();
-            int tmpDevJobState = Convert.ToInt32(JobProcessEnum);
+            int job = Convert.ToInt32(JobProcessEnum);
             // The queue is built in a fixed order. The ID check comes first, then unlock and
             // protection checks, then register setup, blank check, erase, erase check and
             // program/verify per region. The register-write operations from PostRegionOperations
@@ -549,7 +549,7 @@ namespace WellaVia
             {
                 // JobProcessEnum 0 is treated as Program and any other value as Verify. Only
                 // Program adds the unlock, protection and configuration steps that follow.
-                Parameters.JobOperation = (tmpDevJobState == 0)
+                Parameters.JobOperation = (job == 0)
                     ? JobOperation.Program
                     : JobOperation.Verify;
 
@@ -595,10 +595,10 @@ namespace WellaVia
                             DriverOperationType.SingleOperation, PreRegionOperations[9]));
                 }
 
-                int tmpBce = Convert.ToInt32(JobBceProcessEnum);
+                int bce = Convert.ToInt32(JobBceProcessEnum);
 
                 // A blank check before erase is queued only for the BlankAndErase job mode.
-                if (tmpBce == (int)JobBlankCheckErase.BlankAndErase)
+                if (bce == (int)JobBlankCheckErase.BlankAndErase)
                 {
                     operationQueue.Enqueue(new DriverOperation(DriverOperationType.BlankCheck,
                                                                null,
@@ -607,9 +607,9 @@ namespace WellaVia
 
                 // Erase runs for the Erase, BlankAndErase and EraseAndProgramOperation modes. It
                 // is never queued for BlankCheck alone.
-                if (tmpBce == (int)JobBlankCheckErase.Erase ||
-                    tmpBce == (int)JobBlankCheckErase.BlankAndErase ||
-                    tmpBce == (int)JobBlankCheckErase.EraseAndProgramOperation)
+                if (bce == (int)JobBlankCheckErase.Erase ||
+                    bce == (int)JobBlankCheckErase.BlankAndErase ||
+                    bce == (int)JobBlankCheckErase.EraseAndProgramOperation)
                 {
                     operationQueue.Enqueue(
                        new DriverOperation(
@@ -619,9 +619,9 @@ namespace WellaVia
 
                 // Erase-check is queued for BlankCheck as well as after an erase.
                 // EraseAndProgramOperation erases without it.
-                if (tmpBce == (int)JobBlankCheckErase.Erase ||
-                    tmpBce == (int)JobBlankCheckErase.BlankAndErase||
-                    tmpBce == (int)JobBlankCheckErase.BlankCheck)
+                if (bce == (int)JobBlankCheckErase.Erase ||
+                    bce == (int)JobBlankCheckErase.BlankAndErase||
+                    bce == (int)JobBlankCheckErase.BlankCheck)
                 {
                     operationQueue.Enqueue(new DriverOperation(DriverOperationType.EraseCheck,
                                                                null,
@@ -636,7 +636,7 @@ namespace WellaVia
                 {
                     // Program is always followed by Verify of the same region. Any other job state
                     // adds nothing for this region.
-                    switch(tmpDevJobState)
+                    switch(job)
                     {
                         case(int) ProcessEnum.Program:
                             operationQueue.Enqueue(
@@ -657,7 +657,7 @@ namespace WellaVia
 
                 if (enabledRegions != null && enabledRegions.Contains(1))
                 {
-                    switch (tmpDevJobState)
+                    switch (job)
                     {
                         case (int)ProcessEnum.Program:
                             operationQueue.Enqueue(

@@ -136,14 +136,14 @@ public class AlgoS28HxPostRegisterSetup : IRun, IOperation
                             8, 8);
 
                         // Send the new configuration to the CR5 register at address 0x00800006.
-                        var pData2 = new byte[]
+                        var configData = new byte[]
                         {
                             (byte)S25FlCommands.WRAR, 0x00, 0x80,
                             0x00,
                             0x06,
                             0x40
                         };
-                        _api.WriteCmdFifoData(configRegCommand, 0, pData2);
+                        _api.WriteCmdFifoData(configRegCommand, 0, configData);
 
                     }
 

@@ -121,11 +121,11 @@ namespace WellaVia
 
 				// Position of this slice inside slice.Data. This uses i alone because the data
 				// buffer starts at the first slice of this call, not at the region start.
-				UInt32 respIndex2 = (UInt32)(i * _parms.OtpPageSize);
+				UInt32 dataIndex = (UInt32)(i * _parms.OtpPageSize);
 
 				// ExpectedBuffer is reused for every page, so it must be exactly one page long.
 				// The constructor sizes it from OtpPageSize.
-				Array.Copy(slice.Data, respIndex2, ExpectedBuffer, 0, _parms.OtpPageSize);
+				Array.Copy(slice.Data, dataIndex, ExpectedBuffer, 0, _parms.OtpPageSize);
 
 				// Any single differing byte fails the whole operation. Both buffers are logged
 				// before throwing, so the difference can be found afterwards.

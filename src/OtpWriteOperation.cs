@@ -110,8 +110,8 @@ namespace WellaVia
 
                 // Data is taken from slice.Data relative to the start of the slice, not the
                 // region. The offset in the data is sliceIndex * OtpPageSize.
-                uint Dwordindex = (uint)(sliceIndex * _parms.OtpPageSize);
-                Array.Copy(slice.Data, Dwordindex, _writeBuffer, 0, _parms.OtpPageSize);
+                uint dataIndex = (uint)(sliceIndex * _parms.OtpPageSize);
+                Array.Copy(slice.Data, dataIndex, _writeBuffer, 0, _parms.OtpPageSize);
 
                 // A 0x06 write enable goes before every page program.
                 _api.WriteSpecialMemory(new byte[] { 0x06 },               //write enable command / command.

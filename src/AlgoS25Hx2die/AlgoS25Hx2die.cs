@@ -306,12 +306,12 @@ ConfigurationPresentation.Hex)]
             var queue = new Queue<DriverOperation>();
             // 0 means program; any other value makes the predefined flow verify. Only 0 and 1
             // queue region work below.
-            var operation = Convert.ToInt32(JobProcessEnum);
+            var job = Convert.ToInt32(JobProcessEnum);
 
 
             if (type == ExecutionFlowType.Predefined)
             {
-                Parameters.JobOperation = (operation == 0) ? JobOperation.Program : JobOperation.Verify;
+                Parameters.JobOperation = (job == 0) ? JobOperation.Program : JobOperation.Verify;
 
                 queue.Enqueue(new DriverOperation(DriverOperationType.DriverRun, PreRegionOperations[0], null));
 
@@ -347,7 +347,7 @@ ConfigurationPresentation.Hex)]
                 // the single flow.
                 if (enabledRegions != null && enabledRegions.Contains(0))
                 {
-                    switch (operation)
+                    switch (job)
                     {
                         case 0:
                             // The CRC step follows programming of the same region, so it sees the
@@ -367,7 +367,7 @@ ConfigurationPresentation.Hex)]
 
                 if (enabledRegions != null && enabledRegions.Contains(1))
                 {
-                    switch (operation)
+                    switch (job)
                     {
                         case 0:
                             queue.Enqueue(new DriverOperation(DriverOperationType.Program, null, new int[] { 1 }));

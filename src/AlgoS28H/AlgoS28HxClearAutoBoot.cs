@@ -74,11 +74,11 @@ public class AlgoS28HxClearAutoBoot : IRun, IOperation
             {
                 // Each byte is written separately at 0x42 + i, giving 0x42 for bits 7–0 up to 0x45
                 // for bits 31–24.
-                var resultsW = _api.WriteCmdFifoData(cmdPrms, 0x42 + i, new byte[] { _clearValue }, true, true);
-                if (resultsW.Fail)
+                var response = _api.WriteCmdFifoData(cmdPrms, 0x42 + i, new byte[] { _clearValue }, true, true);
+                if (response.Fail)
                 {
                     throw new ViperException(ErrorCodes.OtpProtectionBits,
-                        $"Failed to write Auto Boot Register {name[i]} - Status:0x{resultsW.ResponseValue:X8} - {resultsW.ResponseString}");
+                        $"Failed to write Auto Boot Register {name[i]} - Status:0x{response.ResponseValue:X8} - {response.ResponseString}");
                 }
             }
             uint sr1;

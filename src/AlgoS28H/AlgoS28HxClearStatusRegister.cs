@@ -79,10 +79,10 @@ public class AlgoS28HxClearStatusRegister : IRun, IOperation
 
     private void VerifyStatusRegister(byte statusRegisterValue)
     {
-        SQspiCommandParameters cmdPrms1 = new SQspiCommandParameters("Read Status Register", 0x05, 1, 0, 0x1, 0, 0, 0, 8);
+        SQspiCommandParameters cmdPrms = new SQspiCommandParameters("Read Status Register", 0x05, 1, 0, 0x1, 0, 0, 0, 8);
 
         byte[] readData;
-        if (_api.ReadDataFifo(cmdPrms1, 0x00000000, 1, 1, out readData).Fail)
+        if (_api.ReadDataFifo(cmdPrms, 0x00000000, 1, 1, out readData).Fail)
         {
             throw new ViperException(ErrorCodes.OtpProtectionBits, "Fail to Read Status Register");
         }

@@ -113,12 +113,12 @@ namespace WellaVia.AlgoS28H
                             byte[] wretxData = new byte[] { 0x06 };
                             _api.WriteCmdFifoData(wreParameters, 0x00000000, wretxData, false);
 
-                            SQspiCommandParameters wreParameters2 = new SQspiCommandParameters("Write Any Register", (byte)S25FlCommands.WRAR, 8, 8, 8, 0, 0, 0);
+                            SQspiCommandParameters wrarParameters = new SQspiCommandParameters("Write Any Register", (byte)S25FlCommands.WRAR, 8, 8, 8, 0, 0, 0);
                             // This payload matches the bytes that ResetOpiDdrToSpi drives on the
                             // pins: the command, a four-byte address, and the value 0x40 written
                             // to volatile register 5.
-                            byte[] wretxData2 = new byte[] { 0x71, 0x00, 0x80, 0x00, 0x06, 0x40 };
-                            _api.WriteCmdFifoData(wreParameters2, 0x00000000, wretxData2, false);
+                            byte[] wrartxData = new byte[] { 0x71, 0x00, 0x80, 0x00, 0x06, 0x40 };
+                            _api.WriteCmdFifoData(wrarParameters, 0x00000000, wrartxData, false);
                         }
 
                         // This delay gives the device time to settle in SPI before the host mode

@@ -45,7 +45,7 @@ namespace WellaVia.AlgoS28H
 
         public void Run()
         {
-            SQspiCommandParameters ReadParamterRegCmdParam = new SQspiCommandParameters(name: "Read Register",
+            SQspiCommandParameters ReadASPRegCmdParam = new SQspiCommandParameters(name: "Read Register",
                 commandCode: AlgoS28Hx.READ_ANY_REGISTER4,
                 cycle: 1,
                 readPortWidth: 1,
@@ -57,7 +57,7 @@ namespace WellaVia.AlgoS28H
 
 
             // Register 0x30 is the one whose low bits are tested below.
-            if (_api.ReadDataFifo(ReadParamterRegCmdParam, 0x0030, 1, 1, out byte[] ASPbyte).Fail)
+            if (_api.ReadDataFifo(ReadASPRegCmdParam, 0x0030, 1, 1, out byte[] ASPbyte).Fail)
                 throw new ViperException(ErrorCodes.ApiException, "Failed to Read ASP Register");
 
             // A cleared bit 0 or a cleared bit 3 means the PPBs cannot be erased, so the run stops
@@ -69,7 +69,7 @@ namespace WellaVia.AlgoS28H
 
 
 
-            SQspiCommandParameters mySQspiCommandParameters = new SQspiCommandParameters(name: "Unlock PPB Lock",
+            SQspiCommandParameters unlockPpbLockCommand = new SQspiCommandParameters(name: "Unlock PPB Lock",
                 commandCode: 113,
                 cycle: 1,
                 readPortWidth: 1,
@@ -86,7 +86,7 @@ namespace WellaVia.AlgoS28H
             // The single data byte 0x01 is written to register 0x0080009B to open the PPB lock.
             // That same address is read back right after.
             spiApiResponse response = _api.WriteCmdFifoData(
-                mySQspiCommandParameters,
+                unlockPpbLockCommand,
                 0x0080009B,
                 new byte[1] { 0x01 },
                 true,
@@ -115,7 +115,7 @@ namespace WellaVia.AlgoS28H
 
 
             //Erase the PPB Bits
-            SQspiCommandParameters myEraseCommand = new SQspiCommandParameters(name: "Erase Persistent Protection Bits",
+            SQspiCommandParameters eraseCommand = new SQspiCommandParameters(name: "Erase Persistent Protection Bits",
                  commandCode: AlgoS28Hx.ERASE_PPB,
                  cycle: 1 | (0 << 4),
                  readPortWidth: 0,
@@ -131,7 +131,7 @@ namespace WellaVia.AlgoS28H
 
             // The erase takes no address and no data, so the address is 0 and the payload is an
             // empty array.
-            spiApiResponse execResponse = _api.WriteCmdFifoData(myEraseCommand,
+            spiApiResponse execResponse = _api.WriteCmdFifoData(eraseCommand,
                 0,
                 Array.Empty<byte>(),
                 true,

@@ -133,14 +133,14 @@ namespace WellaVia.AlgoS28H
                 addressLength: 0,
                 numDummbyBytes: 0,
                 dataLength: 0);
-            spiApiResponse readDataFifoResonse = _api.ReadDataFifo(
+            spiApiResponse readDataFifoResponse = _api.ReadDataFifo(
                 MultiIoReadIdParameters,
                 0,
                 1,
                 6,
                 out byte[] readValue);
             Logger.Info($"ID String: {string.Join(" ", readValue.Select(b => $"{b:X2}"))}");
-            if (readDataFifoResonse.Fail)
+            if (readDataFifoResponse.Fail)
             {
                 throw new ViperException(ErrorCodes.DeviceIDMismatch, "Device ID Error !!! ");
             }
@@ -162,8 +162,8 @@ namespace WellaVia.AlgoS28H
             Logger.Info("Octal DDR --> SPI");
             SQspiCommandParameters instructionWREN = new SQspiCommandParameters("WREN",
                 0x06, 8, 8, 8, 0, 0, 0);
-            byte[] nullArray = new byte[] { };
-            _api.WriteCmdFifoData(instructionWREN, 0, nullArray, false, false);
+            byte[] noData = new byte[] { };
+            _api.WriteCmdFifoData(instructionWREN, 0, noData, false, false);
             // While the octal command is sent, the data bus is driven by hand one byte at a time
             // using the EX pins. EX18 acts as the strobe and EX1 as the select.
             _api.SetPin("EX18", false);
@@ -350,7 +350,7 @@ namespace WellaVia.AlgoS28H
 
         private void UnlockDevice()
         {
-            SQspiCommandParameters myUnlockCmd = new SQspiCommandParameters(name: "Password Unlock",
+            SQspiCommandParameters unlockCommand = new SQspiCommandParameters(name: "Password Unlock",
                 commandCode: 0xE9,
                 cycle: 1,
                 readPortWidth: 0,
@@ -365,7 +365,7 @@ namespace WellaVia.AlgoS28H
                 instructionReg0Data: 0xFF);
             // The password comes from the settings, where Validate in AlgoS28HxPasswordRegister
             // copies it.
-            spiApiResponse execResponse = _api.WriteCmdFifoData(myUnlockCmd,
+            spiApiResponse execResponse = _api.WriteCmdFifoData(unlockCommand,
                 0,
                 _parms.Ref.Password,
                 false,

@@ -62,7 +62,7 @@ namespace WellaVia.AlgoS28H
                         if (!Password.SequenceEqual(_defaultPassword) && ReadPasswordRegister().SequenceEqual(_defaultPassword))
                         {
 
-                            SQspiCommandParameters myWPWDCmd = new SQspiCommandParameters(name: "Write Password Register",
+                            SQspiCommandParameters writePasswordCommand = new SQspiCommandParameters(name: "Write Password Register",
                                 commandCode: 0x71,
                                 cycle: 1,
                                 readPortWidth: 1,
@@ -80,7 +80,7 @@ namespace WellaVia.AlgoS28H
                             // 0x20 + i, so addresses 0x20 to 0x27 hold the 8 bytes.
                             for (uint i = 0; i < 8; ++i)
                             {
-                                spiApiResponse wpwdApiResponse = _api.WriteCmdFifoData(myWPWDCmd,
+                                spiApiResponse wpwdApiResponse = _api.WriteCmdFifoData(writePasswordCommand,
                                 0x00000020 + i,
                                 new byte[] { Password[i] },
                                 true,

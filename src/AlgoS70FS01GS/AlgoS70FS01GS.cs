@@ -302,7 +302,7 @@ namespace WellaVia.AlgoS70FS01GS
 
             // 4194304 bytes is 4 MiB, which is 8192 pages of 512 bytes. That gives 16 sub-ranges
             // per die and 32 over the whole part.
-            var s25HxFlags = new Dictionary<string, string> { { "MaxSubRangeSize", "4194304" } };
+            var flashIndependentOperationArguments = new Dictionary<string, string> { { "MaxSubRangeSize", "4194304" } };
 
             // These values are copied once, when Init runs. Later changes to the non-register
             // properties do not reach the hardware parameters. Only the register values are
@@ -353,7 +353,7 @@ namespace WellaVia.AlgoS70FS01GS
 
 
             // Set CRC properties
-            FlashCrc32 = new FlashOperationCrc32("Flash", NumUserPages, s25HxFlags, FpgaApiV04, S70FsParameters, linCommandRead4Byte, linCommandWrite4Byte);
+            FlashCrc32 = new FlashOperationCrc32("Flash", NumUserPages, flashIndependentOperationArguments, FpgaApiV04, S70FsParameters, linCommandRead4Byte, linCommandWrite4Byte);
             // The CRC region is the one memory region this driver registers.
             MemoryRegions.Add(FlashCrc32);
 
@@ -403,12 +403,12 @@ namespace WellaVia.AlgoS70FS01GS
 
             // 0 selects the program path. Any other value makes the job a BCE job, which skips the
             // register setup below.
-            int jobPe = Convert.ToInt32(JobProcessEnum);
+            int job = Convert.ToInt32(JobProcessEnum);
             // Create the operation queue.
             switch (type)
             {
             case ExecutionFlowType.ProgramVerify:
-                S70FsParameters.JobOperation = jobPe == 0 ? JobOperation.JobProgram : JobOperation.JobBce;
+                S70FsParameters.JobOperation = job == 0 ? JobOperation.JobProgram : JobOperation.JobBce;
 
                 //Check the ID from the flash
                 opQueue.Enqueue(new DriverOperation(DriverOperationType.RunOperation, PreRegionOperations[0]));
@@ -453,10 +453,10 @@ namespace WellaVia.AlgoS70FS01GS
                 //Add PR 0
                 if (enabledRegions != null && enabledRegions.Contains(0))
                 {
-                    // Region 0 is programmed and then verified when jobPe is 0, and only verified
+                    // Region 0 is programmed and then verified when the job is 0, and only verified
                     // when it is 1. Other values queue nothing. A null or empty region list skips
                     // the region entirely.
-                    switch (jobPe)
+                    switch (job)
                     {
                     //JobProgram
                     case 0:
@@ -479,7 +479,7 @@ namespace WellaVia.AlgoS70FS01GS
                 if (enabledRegions != null && enabledRegions.Contains(1))
                 {
                     // Region 1 follows the same rules as region 0 and is always queued after it.
-                    switch (jobPe)
+                    switch (job)
                     {
                     //JobProgram
                     case 0:
