@@ -22,12 +22,12 @@ namespace WellaVia
         protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
 
         /// <summary>
-        /// Both fields are nullable but dereferenced without a null check; the constructor must be
-        /// given non-null objects.
+        /// Both fields are dereferenced without a null check; the constructor must be given
+        /// non-null objects.
         /// </summary>
-        IAlgoApi? _api;
+        IAlgoApi _api;
         AlgoS25HxAlgorithmSettings _parms;
-        AlgoS25HxData? _algoS25HxData;
+        AlgoS25HxData _algoS25HxData;
 
         /// <summary>
         /// Return True Indicates that the step should not be run in fast mode.

@@ -820,7 +820,7 @@ namespace WellaVia
                 hasError = true;
             }
 
-            // Bit 6 is reserved and must stay 1, so the default 0x40 and any value without it
+            // Bit 6 is reserved and must stay 1, as in the default 0x40, so any value without it
             // fails. The mask check above allows bit 6 but does not require it, which is why this
             // separate test is needed.
             if ((NonVolatileConfReg5 & 0x40) != 0x40)

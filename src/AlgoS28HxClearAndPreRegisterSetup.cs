@@ -17,7 +17,7 @@ public class AlgoS28HxClearAndPreRegisterSetup : IRun, IOperation
     private IAlgoApi _api;
     private AlgoS25HxAlgorithmSettings _parameters;
     private AlgoS25HxData _algoS25HxData;
-    private AlgoS28Hx? _refAlgoS28Hx;
+    private AlgoS28Hx _refAlgoS28Hx;
 
     private byte _statusRegisterValue;
     private byte[] _configurationRegisterValues;

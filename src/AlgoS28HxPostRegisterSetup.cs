@@ -18,7 +18,7 @@ public class AlgoS28HxPostRegisterSetup : IRun, IOperation
     private AlgoFpgaApiv04 _api;
     private AlgoS25HxAlgorithmSettings _parameters;
     private AlgoS25HxData _algoS25HxData;
-    private AlgoS28Hx? _refAlgoS28Hx;
+    private AlgoS28Hx _refAlgoS28Hx;
 
     /// <summary>
     /// Init.
