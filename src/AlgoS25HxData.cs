@@ -63,13 +63,13 @@ namespace WellaVia
             //however, the convention in this tester is to create a buffer and then write Most significant first,
             //so we do not use the Mask and CLock settings the tester offers for writes.
 
-            SQspiCommandParameters _EvWriteParameters = new SQspiCommandParameters("Write Any Register", 0x71, 1, 1, 1, 4, 0, 0, 5, 6, 0xFFFFFFFE, 0u, 0xFFFFFF9Fu);
+            SQspiCommandParameters writeParameters = new SQspiCommandParameters("Write Any Register", 0x71, 1, 1, 1, 4, 0, 0, 5, 6, 0xFFFFFFFE, 0u, 0xFFFFFF9Fu);
 
             // In QPI the command, address and data phases all go on four lines, so the serial
             // widths of 1 are replaced by 4.
             if (_parms.InterfaceMode == S25XInterfaceMode.Qpi)
             {
-                _EvWriteParameters = new SQspiCommandParameters("Write Any Register", 0x71, 4, 4, 4, 4, 0, 0, 5, 6, 0xFFFFFFFE, 0u, 0xFFFFFF9Fu);
+                writeParameters = new SQspiCommandParameters("Write Any Register", 0x71, 4, 4, 4, 4, 0, 0, 5, 6, 0xFFFFFFFE, 0u, 0xFFFFFF9Fu);
             }
 
             if (logInfo)
@@ -79,7 +79,7 @@ namespace WellaVia
 
             // Nothing is thrown when reportError is false, so callers that pass false must accept
             // a silent failure.
-            spiApiResponse result = _api.WriteRegister(_EvWriteParameters, address, value, 5);
+            spiApiResponse result = _api.WriteRegister(writeParameters, address, value, 5);
             if (result.Fail == true && reportError == true)
             {
                 throw new ViperExceptions.ViperException(ErrorCodes.ApiError, string.Format(" Failed to write Register: Address 0x{0:X8} - Value: 0x{1:X2} - Status: 0x{2:X8}  ", address, value, result.ResponseValue));
@@ -109,16 +109,16 @@ namespace WellaVia
 
             // Uses 101 where WriteAnyRegister4 uses 5, and takes its dummy clock count from the
             // caller.
-            SQspiCommandParameters _EvWriteParameters = new SQspiCommandParameters("Write Any Register", 0x71, 1, 1, 1, 4, 0, dummyClocks, 101, 6, 0xFFFFFFFE, 0u, 0xFFFFFF9Fu);
+            SQspiCommandParameters writeParameters = new SQspiCommandParameters("Write Any Register", 0x71, 1, 1, 1, 4, 0, dummyClocks, 101, 6, 0xFFFFFFFE, 0u, 0xFFFFFF9Fu);
             if (_parms.InterfaceMode == S25XInterfaceMode.Qpi)
             {
-                _EvWriteParameters = new SQspiCommandParameters("Write Any Register", 0x71, 4, 4, 4, 4, 0, dummyClocks, 101, 6, 0xFFFFFFFE, 0u, 0xFFFFFF9Fu);
+                writeParameters = new SQspiCommandParameters("Write Any Register", 0x71, 4, 4, 4, 4, 0, dummyClocks, 101, 6, 0xFFFFFFFE, 0u, 0xFFFFFF9Fu);
             }
 
             // Always logs, unlike WriteAnyRegister4, which logs only when asked.
             Logger.Info("   DUT{0} - Write Any Register: Address 0x{1:X8}, Value 0x{2:X2}, {3} ", _parms.DutId, address, value, info);
 
-            spiApiResponse result = _api.WriteRegister(_EvWriteParameters, address, value, 5);
+            spiApiResponse result = _api.WriteRegister(writeParameters, address, value, 5);
             if (result.Fail == true && reportError == true)
             {
                 throw new ViperExceptions.ViperException(ErrorCodes.ApiError, string.Format(" Failed to write Register: Address 0x{0:X8} - Value: 0x{1:X2} - Status: 0x{2:X8}  ", address, value, result.ResponseValue));
@@ -186,9 +186,9 @@ namespace WellaVia
         {
             // Always QPI widths with 16 dummy clocks, whatever InterfaceMode says. Only use it
             // once the device has entered quad mode.
-            SQspiCommandParameters _EvWriteParameters = new SQspiCommandParameters("Write Any NV Register QUAD", 0x71, 4, 4, 4, 4, 0, 16, 101, 6, 0xFFFFFFFE, 0u, 0xFFFFFF9Fu);
+            SQspiCommandParameters writeParameters = new SQspiCommandParameters("Write Any NV Register QUAD", 0x71, 4, 4, 4, 4, 0, 16, 101, 6, 0xFFFFFFFE, 0u, 0xFFFFFF9Fu);
 
-            spiApiResponse result = _api.WriteRegister(_EvWriteParameters, address, value, 5);
+            spiApiResponse result = _api.WriteRegister(writeParameters, address, value, 5);
             if (result.Fail == true && reportError == true)
             {
                 throw new ViperExceptions.ViperException(ErrorCodes.ApiError, string.Format(" Failed to write Register: Address 0x{0:X8} - Value: 0x{1:X2} - Status: 0x{2:X8}  ", address, value, result.ResponseValue));

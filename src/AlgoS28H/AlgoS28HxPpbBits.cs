@@ -166,11 +166,11 @@ namespace WellaVia.AlgoS28H
             // unprogrammed entries are checked too.
             for (uint index = 0; index < Regions.Length; index++)
             {
-                uint i = AlgoS25HxAlgorithmSettings.GetSectorAddress(index, _parms.SectorSetup[0],
+                uint sectorAddress = AlgoS25HxAlgorithmSettings.GetSectorAddress(index, _parms.SectorSetup[0],
                     (uint)_numberOfPpbRegisters);
                 // read the ppb register
                 SQspiCommandParameters cmdParam = new SQspiCommandParameters("Read PPB", 0xE2, 1, 1, 1, 4, 0, 8);
-                spiApiResponse res = _api.ReadDataFifo(cmdParam, i, 1, 1, out byte[] data);
+                spiApiResponse res = _api.ReadDataFifo(cmdParam, sectorAddress, 1, 1, out byte[] data);
                 // A read value of 0 is reported as protected, the same rule FormatValue uses.
                 if (data[0] == 0)
                 {
@@ -186,7 +186,7 @@ namespace WellaVia.AlgoS28H
                 if (data[0] != Regions[index])
                 {
                     throw new ViperException(ErrorCodes.FLASH_VERIFY_ERROR,
-                        $"Verify Lock Bits Error: Lock Bits Index {index} - Address 0x{i:X4} - Expected:0x{Regions[index]:X2} - Actual:0x{data[0]:X2} ");
+                        $"Verify Lock Bits Error: Lock Bits Index {index} - Address 0x{sectorAddress:X4} - Expected:0x{Regions[index]:X2} - Actual:0x{data[0]:X2} ");
                 }
 
             }
