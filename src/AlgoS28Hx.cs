@@ -451,8 +451,8 @@ namespace WellaVia
             // Initialize data object for storing FPGA register settings of algorithm
             AlgoS25HxData.Init(FpgaApiV04, Parameters);
 
-            // Item 2 - Create memory regions & set erase and program options
-            // 2-1 FlashCrc32 region
+            // Create memory regions & set erase and program options
+            // FlashCrc32 region
             var flashIndependentOperationArguments = new Dictionary<string, string>
             {
                 {"MaxSubRangeSize", "8388608"} // AE5-3373, AE5-3408
@@ -473,11 +473,11 @@ namespace WellaVia
                 new AlgoS25HxSsr("Secure Silicon Region", otpMemOptions, FpgaApiV04, Parameters);
             MemoryRegions.Add(OtpRegion);
 
-            // Item 3 - Power Up and Down chips operation
+            // Power Up and Down chips operation
             PowerUp = new PowerUpOperation(FpgaApiV04, Parameters);
             PowerDown = new PowerDownOperation(FpgaApiV04, Parameters);
 
-            // Item 4 - Process inside and outside of region operations
+            // Process inside and outside of region operations
 
             // Pre Region
             PreRegionOperations.Add(new AlgoS28HxIdCheck(FpgaApiV04, Parameters, AlgoS25HxData));
@@ -511,7 +511,7 @@ namespace WellaVia
             PostRegionOperations.Add(new AlgoS25HxRegionLockBitsSsr(FpgaApiV04,
                                                                      Parameters));
 
-            // Item 5 - Erase operation
+            // Erase operation
             EraseOperation = new AlgoS25HxErase(FpgaApiV04, Parameters,AlgoS25HxData);
         }
 
