@@ -100,7 +100,7 @@ public class AlgoS28HxClearAutoBoot : IRun, IOperation
     {
         string[] name = { "(7-0)", "(15-8)", "(23-16)", "(31-24)" };
 
-        SQspiCommandParameters cmdPrms = new SQspiCommandParameters("Read Auto Boot Register", 0x65, 1, 1, 0x1, 4, 0, 8);
+        SQspiCommandParameters cmdPrms = new SQspiCommandParameters("Read Auto Boot Register", AlgoS28Hx.READ_ANY_REGISTER4, 1, 1, 0x1, 4, 0, 8);
 
         for (uint i = 0; i < 4; i++)
         {

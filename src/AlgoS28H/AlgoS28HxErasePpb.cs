@@ -70,7 +70,7 @@ namespace WellaVia.AlgoS28H
 
 
             SQspiCommandParameters unlockPpbLockCommand = new SQspiCommandParameters(name: "Unlock PPB Lock",
-                commandCode: 113,
+                commandCode: (uint)S25FlCommands.WRAR,
                 cycle: 1,
                 readPortWidth: 1,
                 writePortWidth: 1,

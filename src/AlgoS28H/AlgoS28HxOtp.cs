@@ -77,7 +77,7 @@ public class AlgoS28HxConfigurationRegisterOtpBit : IRun, IOperation
                 VerifyRegister();
                 break;
             case JobOperation.None:
-                SQspiCommandParameters cmdParms = new SQspiCommandParameters("Read Register", 0x65, 1, 1, 0x1, 4, 0, 8);
+                SQspiCommandParameters cmdParms = new SQspiCommandParameters("Read Register", AlgoS28Hx.READ_ANY_REGISTER4, 1, 1, 0x1, 4, 0, 8);
                 byte[] readData;
                 if (_api.ReadDataFifo(cmdParms, 0x00000002, 1, 1, out readData).Fail)
                 {
@@ -98,7 +98,7 @@ public class AlgoS28HxConfigurationRegisterOtpBit : IRun, IOperation
 
     private void VerifyRegister()
     {
-        SQspiCommandParameters cmdPrms = new SQspiCommandParameters("Read Register", 0x65, 1, 1, 0x1, 4, 0, 8);
+        SQspiCommandParameters cmdPrms = new SQspiCommandParameters("Read Register", AlgoS28Hx.READ_ANY_REGISTER4, 1, 1, 0x1, 4, 0, 8);
         byte[] readData;
         if (_api.ReadDataFifo(cmdPrms, 0x00000002, 1, 1, out readData).Fail)
         {
@@ -181,7 +181,7 @@ public class AlgoS28HxCheckOtpBits : IRun, IOperation
     public void Run()
     {
         //Check OTP bit in configuration register 1
-        SQspiCommandParameters cmdPrms = new SQspiCommandParameters("Read Register", 0x65, 1, 1, 0x1, 4, 0, 8);
+        SQspiCommandParameters cmdPrms = new SQspiCommandParameters("Read Register", AlgoS28Hx.READ_ANY_REGISTER4, 1, 1, 0x1, 4, 0, 8);
         byte[] readData;
         if (_api.ReadDataFifo(cmdPrms, 0x00000002, 1, 1, out readData).Fail)
         {
@@ -242,7 +242,7 @@ public class AlgoS28HxCheckOtpBits : IRun, IOperation
         // Address 0x51 is skipped, to match register 0 having only a lower byte.
         uint[] AddrList = new uint[] { 0x50, 0x52, 0x53, 0x54, 0x55, 0x56, 0x57, 0x58, 0x59 };
 
-        SQspiCommandParameters cmdPrms = new SQspiCommandParameters("Read Endurance Flex Architecture Register", 0x65, 1, 1, 0x1, 4, 0, 8);
+        SQspiCommandParameters cmdPrms = new SQspiCommandParameters("Read Endurance Flex Architecture Register", AlgoS28Hx.READ_ANY_REGISTER4, 1, 1, 0x1, 4, 0, 8);
         uint sector = 0;
 
         // The if chain maps index to register number: 0 gives 0, 1–2 give 1, 3–4 give 2, 5–6 give

@@ -169,7 +169,7 @@ namespace WellaVia.AlgoS28H
                 uint sectorAddress = AlgoS25HxAlgorithmSettings.GetSectorAddress(index, _parms.SectorSetup[0],
                     (uint)_numberOfPpbRegisters);
                 // read the ppb register
-                SQspiCommandParameters cmdParam = new SQspiCommandParameters("Read PPB", 0xE2, 1, 1, 1, 4, 0, 8);
+                SQspiCommandParameters cmdParam = new SQspiCommandParameters("Read PPB", AlgoS28Hx.READ_PPB_BITS, 1, 1, 1, 4, 0, 8);
                 spiApiResponse res = _api.ReadDataFifo(cmdParam, sectorAddress, 1, 1, out byte[] data);
                 // A read value of 0 is reported as protected, the same rule FormatValue uses.
                 if (data[0] == 0)
@@ -199,7 +199,7 @@ namespace WellaVia.AlgoS28H
         /// </summary>
         private void ReadSectorProtection()
         {
-            SQspiCommandParameters cmdParam = new SQspiCommandParameters("Read PPB", 0xE2, 1, 1, 1, 4, 0, 8);
+            SQspiCommandParameters cmdParam = new SQspiCommandParameters("Read PPB", AlgoS28Hx.READ_PPB_BITS, 1, 1, 1, 4, 0, 8);
             // Sector 0 is read first so the running value starts out equal to sector 0, and the
             // loop logs nothing at index 0.
             spiApiResponse res = _api.ReadDataFifo(cmdParam,
