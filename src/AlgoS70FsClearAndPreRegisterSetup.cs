@@ -82,24 +82,24 @@ namespace WellaVia
         {
             // One row per die holding the wanted status register and CR1 to CR4 non-volatile
             // values; only two rows exist, so a DieCount above two would index past them.
-            byte[][] statusRegisterValue = new byte[][]
+            byte[][] wantedRegisterValues = new byte[][]
             {
                 new byte[5],
                 new byte[5]
             };
 
-            byte[] statusRegisterValue_Readback = new byte[5];
-            statusRegisterValue[0][0] = _parameters.S70Ref.StatusReg;
-            statusRegisterValue[0][1] = _parameters.S70Ref.NonVolatileConfReg1;
-            statusRegisterValue[0][2] = _parameters.S70Ref.NonVolatileConfReg2;
-            statusRegisterValue[0][3] = _parameters.S70Ref.NonVolatileConfReg3;
-            statusRegisterValue[0][4] = _parameters.S70Ref.NonVolatileConfReg4;
+            byte[] newRegisterValues = new byte[5];
+            wantedRegisterValues[0][0] = _parameters.S70Ref.StatusReg;
+            wantedRegisterValues[0][1] = _parameters.S70Ref.NonVolatileConfReg1;
+            wantedRegisterValues[0][2] = _parameters.S70Ref.NonVolatileConfReg2;
+            wantedRegisterValues[0][3] = _parameters.S70Ref.NonVolatileConfReg3;
+            wantedRegisterValues[0][4] = _parameters.S70Ref.NonVolatileConfReg4;
 
-            statusRegisterValue[1][0] = _parameters.S70Ref.Die2StatusReg;
-            statusRegisterValue[1][1] = _parameters.S70Ref.Die2NonVolatileConfReg1;
-            statusRegisterValue[1][2] = _parameters.S70Ref.Die2NonVolatileConfReg2;
-            statusRegisterValue[1][3] = _parameters.S70Ref.Die2NonVolatileConfReg3;
-            statusRegisterValue[1][4] = _parameters.S70Ref.Die2NonVolatileConfReg4;
+            wantedRegisterValues[1][0] = _parameters.S70Ref.Die2StatusReg;
+            wantedRegisterValues[1][1] = _parameters.S70Ref.Die2NonVolatileConfReg1;
+            wantedRegisterValues[1][2] = _parameters.S70Ref.Die2NonVolatileConfReg2;
+            wantedRegisterValues[1][3] = _parameters.S70Ref.Die2NonVolatileConfReg3;
+            wantedRegisterValues[1][4] = _parameters.S70Ref.Die2NonVolatileConfReg4;
 
             /******************************************************************
              * Print Volatile for debug
@@ -145,37 +145,37 @@ namespace WellaVia
                     // set bit on the chip that the wanted value clears fails the job. For example,
                     // chip 0x24 masked to 0x04 with wanted 0x06 passes, since 0x06 & 0x04 is 0x04;
                     // wanted 0x02 fails.
-                    if (device_configurationRegister1Value != (statusRegisterValue[i][1] & device_configurationRegister1Value))
-                        throw new ViperExceptions.ViperException(AlgoFoundation.ErrorCodes.PreRegisterConfig_FAIL, $"Unable to write new value to CR1NV - Value:0x{device_configurationRegister1Value:X2} - From Chip:0x{statusRegisterValue[i][1]:X2} ");
+                    if (device_configurationRegister1Value != (wantedRegisterValues[i][1] & device_configurationRegister1Value))
+                        throw new ViperExceptions.ViperException(AlgoFoundation.ErrorCodes.PreRegisterConfig_FAIL, $"Unable to write new value to CR1NV - Value:0x{device_configurationRegister1Value:X2} - From Chip:0x{wantedRegisterValues[i][1]:X2} ");
                     //Means S70FS is used, thus OTP mask need to be relaxed for these bits
                     if ((device_configurationRegister1Value & (1 << 5)) == (1 << 5))
                     {
                         device_statusRegisterValue &= _parameters.ConfigOtpMasksBytes[0];
-                        if (device_statusRegisterValue != (statusRegisterValue[i][0] & device_statusRegisterValue))
-                            throw new ViperExceptions.ViperException(AlgoFoundation.ErrorCodes.PreRegisterConfig_FAIL, $"Unable to write new value to Status Register - Value:0x{device_statusRegisterValue:X2} - From Chip:0x{statusRegisterValue[i][0]:X2} ");
+                        if (device_statusRegisterValue != (wantedRegisterValues[i][0] & device_statusRegisterValue))
+                            throw new ViperExceptions.ViperException(AlgoFoundation.ErrorCodes.PreRegisterConfig_FAIL, $"Unable to write new value to Status Register - Value:0x{device_statusRegisterValue:X2} - From Chip:0x{wantedRegisterValues[i][0]:X2} ");
                     }
 
 
                     byte device_configurationRegister2Value = _algoS25HxData.ReadAnyRegister4(offset + 3, "NonVolatile Config Register 2: ", true, 0);
                     _parameters.DeviceNvConfRegisterValue[i][2] = device_configurationRegister2Value;
                     device_configurationRegister2Value &= _parameters.ConfigOtpMasksBytes[2];
-                    if (device_configurationRegister2Value != (statusRegisterValue[i][2] & device_configurationRegister2Value))
+                    if (device_configurationRegister2Value != (wantedRegisterValues[i][2] & device_configurationRegister2Value))
                     {
-                        if (device_configurationRegister2Value != (statusRegisterValue[i][2] & device_configurationRegister2Value))
-                            throw new ViperExceptions.ViperException(AlgoFoundation.ErrorCodes.PreRegisterConfig_FAIL, $"Unable to write new value to CR2NV - Value:0x{device_configurationRegister2Value:X2} - From Chip:0x{statusRegisterValue[i][2]:X2} ");
+                        if (device_configurationRegister2Value != (wantedRegisterValues[i][2] & device_configurationRegister2Value))
+                            throw new ViperExceptions.ViperException(AlgoFoundation.ErrorCodes.PreRegisterConfig_FAIL, $"Unable to write new value to CR2NV - Value:0x{device_configurationRegister2Value:X2} - From Chip:0x{wantedRegisterValues[i][2]:X2} ");
                     }
                     
                     byte device_configurationRegister3Value = _algoS25HxData.ReadAnyRegister4(offset + 4, "NonVolatile Config Register 3: ", true, 0);
                     _parameters.DeviceNvConfRegisterValue[i][3] = device_configurationRegister3Value;
                     device_configurationRegister3Value &= _parameters.ConfigOtpMasksBytes[3];
-                    if (device_configurationRegister3Value != (statusRegisterValue[i][3] & device_configurationRegister3Value))
-                        throw new ViperExceptions.ViperException(AlgoFoundation.ErrorCodes.PreRegisterConfig_FAIL, $"Unable to write new value to CR3NV - Value:0x{device_configurationRegister3Value:X2} - From Chip:0x{statusRegisterValue[i][3]:X2} ");
+                    if (device_configurationRegister3Value != (wantedRegisterValues[i][3] & device_configurationRegister3Value))
+                        throw new ViperExceptions.ViperException(AlgoFoundation.ErrorCodes.PreRegisterConfig_FAIL, $"Unable to write new value to CR3NV - Value:0x{device_configurationRegister3Value:X2} - From Chip:0x{wantedRegisterValues[i][3]:X2} ");
                     
                     byte device_configurationRegister4Value = _algoS25HxData.ReadAnyRegister4(offset + 5, "NonVolatile Config Register 4: ", true, 0);
                     _parameters.DeviceNvConfRegisterValue[i][4] = device_configurationRegister4Value;
                     device_configurationRegister4Value &= _parameters.ConfigOtpMasksBytes[4];
-                    if (device_configurationRegister4Value != (statusRegisterValue[i][4] & device_configurationRegister4Value))
-                        throw new ViperExceptions.ViperException(AlgoFoundation.ErrorCodes.PreRegisterConfig_FAIL, $"Unable to write new value to CR4NV - Value:0x{device_configurationRegister4Value:X2} - From Chip:0x{statusRegisterValue[i][4]:X2} ");
+                    if (device_configurationRegister4Value != (wantedRegisterValues[i][4] & device_configurationRegister4Value))
+                        throw new ViperExceptions.ViperException(AlgoFoundation.ErrorCodes.PreRegisterConfig_FAIL, $"Unable to write new value to CR4NV - Value:0x{device_configurationRegister4Value:X2} - From Chip:0x{wantedRegisterValues[i][4]:X2} ");
                 }
                 Logger.Info(_api.CreateStringFromBuffer("Set Volatile to optimum Setting for programming: ", _configurationRegisterValues));
 
@@ -228,37 +228,37 @@ namespace WellaVia
                     }
                     Logger.Info("   DUT{0} - Sector Setup detected: {1} ", _parameters.DutId, _parameters.SectorSetup[i].ToString());
 
-                    Logger.Info(_api.CreateStringFromBuffer("Config - Updated: ", statusRegisterValue[i]));
+                    Logger.Info(_api.CreateStringFromBuffer("Config - Updated: ", wantedRegisterValues[i]));
 
                     // Index 2 and 4 of this readback buffer are never assigned, so they stay zero
                     // from the allocation and are only logged, not written.
-                    statusRegisterValue_Readback[0] = 0;
+                    newRegisterValues[0] = 0;
                     // Only bits 2 and 6 of the customer CR1NV are carried into the value written,
                     // and only bit 3 of CR3NV; all other bits of these registers are written as
                     // zero.
-                    statusRegisterValue_Readback[1] = (byte)(_parameters.NonVolatileConfRegister[i][1] & (0b01000100)); /*Bit2+Bit6=64+4=0b01000100*/
-                    statusRegisterValue_Readback[3] = (byte)(_parameters.NonVolatileConfRegister[i][3] & (1 << 3));
+                    newRegisterValues[1] = (byte)(_parameters.NonVolatileConfRegister[i][1] & (0b01000100)); /*Bit2+Bit6=64+4=0b01000100*/
+                    newRegisterValues[3] = (byte)(_parameters.NonVolatileConfRegister[i][3] & (1 << 3));
                          
-                    Logger.Info(_api.CreateStringFromBuffer("Config - Updated with new Sector Structure and already programmed OTP bits. 0, 1 & 3: ", statusRegisterValue_Readback));
+                    Logger.Info(_api.CreateStringFromBuffer("Config - Updated with new Sector Structure and already programmed OTP bits. 0, 1 & 3: ", newRegisterValues));
 
                     // Each non-volatile write is skipped when the chip already holds the target
                     // byte, which avoids needless permanent write cycles on unchanged registers.
-                    if (_parameters.DeviceNvConfRegisterValue[i][0] != statusRegisterValue_Readback[0])
+                    if (_parameters.DeviceNvConfRegisterValue[i][0] != newRegisterValues[0])
                     {
-                        _algoS25HxData.WriteAnyRegister_0x65(offset, statusRegisterValue_Readback[0], "NonVolatile Status Register 1: ", true, 8);
+                        _algoS25HxData.WriteAnyRegister_0x65(offset, newRegisterValues[0], "NonVolatile Status Register 1: ", true, 8);
                     }
 
                     // CR3NV is written before CR1NV, matching the order the sector layout is
                     // decided in: the uniform flag in CR3 takes precedence over the hybrid choice
                     // in CR1.
-                    if (_parameters.DeviceNvConfRegisterValue[i][3] != statusRegisterValue_Readback[3])
+                    if (_parameters.DeviceNvConfRegisterValue[i][3] != newRegisterValues[3])
                     {
-                        _algoS25HxData.WriteAnyRegister_0x65(offset + 4, statusRegisterValue_Readback[3], "NonVolatile Config Register 3: ", true, 8);
+                        _algoS25HxData.WriteAnyRegister_0x65(offset + 4, newRegisterValues[3], "NonVolatile Config Register 3: ", true, 8);
                     }
 
-                    if (_parameters.DeviceNvConfRegisterValue[i][1] != statusRegisterValue_Readback[1])
+                    if (_parameters.DeviceNvConfRegisterValue[i][1] != newRegisterValues[1])
                     {
-                        _algoS25HxData.WriteAnyRegister_0x65(offset + 2, statusRegisterValue_Readback[1], "NonVolatile Config Register 1: ", true, 8);
+                        _algoS25HxData.WriteAnyRegister_0x65(offset + 2, newRegisterValues[1], "NonVolatile Config Register 1: ", true, 8);
                     }
 
                     _algoS25HxData.SetStatusCheck(false);
