@@ -72,10 +72,9 @@ namespace WellaVia.AlgoS28H
 
             // Identify the device interface mode - allows for initializing unsupported modes out to run in SPI mode
             IdentifyInterfaceMode();
-            bool command4byte = false; // default to 3 byte addressing
-            _algoS25HxData.Set4ByteAddressing(command4byte);
-            // The volatile configuration registers 2 and 3 are written with 3-byte addressing
-            // chosen just before. The same writes are repeated after a password unlock.
+            _algoS25HxData.Set4ByteAddressing(false);
+            // The volatile configuration registers 2 and 3 are written once 0xB7 has put the
+            // device in 4-byte addressing. The same writes are repeated after a password unlock.
             _algoS25HxData.WriteAnyRegister4(0x00800003, 0x88, "Volatile Config Register 2: ", false, false);
             _algoS25HxData.WriteAnyRegister4(0x00800004, 0x30, "Volatile Config Register 3: ", false, false);
             DoIdCheck();
@@ -103,8 +102,7 @@ namespace WellaVia.AlgoS28H
 
                 Logger.Info("Unlock Device in Read Password Protection Mode");
                 ReadUniqueId();
-                bool command4byte = false;
-                _algoS25HxData.Set4ByteAddressing(command4byte);
+                _algoS25HxData.Set4ByteAddressing(false);
                 // The unlock may leave these registers changed, so they are written again with the
                 // values set in Initialize.
                 _algoS25HxData.WriteAnyRegister4(0x00800003, 0x88, "Volatile Config Register 2: ", false, false);
@@ -196,8 +194,8 @@ namespace WellaVia.AlgoS28H
 
             _api.SetPin("EX9", true);
             _api.ReadPin("EX10");
-            _api.SetPin("EX11", true); ;
-            _api.SetPin("EX12", true); ;
+            _api.SetPin("EX11", true);
+            _api.SetPin("EX12", true);
             _api.ReadPin("EX13");
             _api.ReadPin("EX14");
             _api.ReadPin("EX15");
