@@ -54,7 +54,7 @@ namespace WellaVia
                 {
                     // Leaves QPI by writing 0x88 to the register at 0x3 before any other write, so
                     // the later writes are issued in Quad.
-                    _algoS25HxData.WriteAnyRegister4Quad(0x3, 0x88, " Reset QFI mode to QUAD and 4Byte addressing", false);
+                    _algoS25HxData.WriteAnyRegister4Quad(RegisterAddress.Config2Nv, 0x88, " Reset QFI mode to QUAD and 4Byte addressing", false);
                     _parameters.InterfaceMode = S25XInterfaceMode.Quad;
                 }
 
@@ -93,11 +93,11 @@ namespace WellaVia
                  
                 Logger.Info(_api.CreateStringFromBuffer("Config - Updated: ", configurationRegisterValues));
                 // The writes go out in this order: status, config 2, config 1, config 4, config 3.
-                _algoS25HxData.WriteAnyRegister4(0x0, _statusRegisterValue, "NonVolatile Status Register 1: ");
-                _algoS25HxData.WriteAnyRegister4(0x3, configurationRegisterValues[1], "NonVolatile Config Register 2: ");
-                _algoS25HxData.WriteAnyRegister4(0x2, configurationRegisterValues[0], "NonVolatile Config Register 1: ");
-                _algoS25HxData.WriteAnyRegister4(0x5, configurationRegisterValues[3], "NonVolatile Config Register 4: ");
-                _algoS25HxData.WriteAnyRegister4(0x4, configurationRegisterValues[2], "NonVolatile Config Register 3: ");
+                _algoS25HxData.WriteAnyRegister4(RegisterAddress.Status1Nv, _statusRegisterValue, "NonVolatile Status Register 1: ");
+                _algoS25HxData.WriteAnyRegister4(RegisterAddress.Config2Nv, configurationRegisterValues[1], "NonVolatile Config Register 2: ");
+                _algoS25HxData.WriteAnyRegister4(RegisterAddress.Config1Nv, configurationRegisterValues[0], "NonVolatile Config Register 1: ");
+                _algoS25HxData.WriteAnyRegister4(RegisterAddress.Config4Nv, configurationRegisterValues[3], "NonVolatile Config Register 4: ");
+                _algoS25HxData.WriteAnyRegister4(RegisterAddress.Config3Nv, configurationRegisterValues[2], "NonVolatile Config Register 3: ");
 
                 // SendCommand returning true is treated as a failure and reported with the timeout
                 // value.
@@ -139,7 +139,7 @@ namespace WellaVia
             {
                 string info = $"Non Volatile Config Register {i + 1}: ";
 
-                byte readData = _algoS25HxData.ReadAnyRegister4(0x2 + i, info);
+                byte readData = _algoS25HxData.ReadAnyRegister4(RegisterAddress.Config1Nv + i, info);
 
                 if (configBytes[i] != readData)
                 {

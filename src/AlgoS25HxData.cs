@@ -244,9 +244,9 @@ namespace WellaVia
             Logger.Info("Placing the device into QPI Mode");
 
             // Read-modify-write keeps the other bits of the register; only 0x40 is set.
-            byte config2 = ReadAnyRegister4(0x800003, "Volatile Configuration Register 2");
+            byte config2 = ReadAnyRegister4(RegisterAddress.Config2V, "Volatile Configuration Register 2");
 
-            WriteAnyRegister4(0x800003, (byte)(config2 | 0x40UL), "Volatile Configuration Register 2", false);
+            WriteAnyRegister4(RegisterAddress.Config2V, (byte)(config2 | 0x40UL), "Volatile Configuration Register 2", false);
             // InterfaceMode is switched without reading back the register, so every later command
             // assumes QPI even if the write failed. The write passes reportError false, so failure
             // is silent and the 100 ms delay applies.
@@ -258,11 +258,11 @@ namespace WellaVia
         {
             Logger.Info("Placing the device into SPI Mode");
 
-            byte config2 = ReadAnyRegister4(0x800003, "Volatile Configuration Register 2");
+            byte config2 = ReadAnyRegister4(RegisterAddress.Config2V, "Volatile Configuration Register 2");
 
             // Clears only bit 0x40 while the other bits are kept as read; the mode is then set to
             // SPI without a read-back.
-            WriteAnyRegister4(0x800003, (byte)(config2 & ~0x40UL), "Volatile Configuration Register 2", false);
+            WriteAnyRegister4(RegisterAddress.Config2V, (byte)(config2 & ~0x40UL), "Volatile Configuration Register 2", false);
             _parms.InterfaceMode = S25XInterfaceMode.Spi;
         }
 

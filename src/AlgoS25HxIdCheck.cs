@@ -106,21 +106,21 @@ namespace WellaVia
             ReadUniqueId();
 
             // Write Volatile Config Register 1
-            _algoS25HxData.WriteAnyRegister4(0x800002, 0x02, "Volatile Config Register 1: ", false);
+            _algoS25HxData.WriteAnyRegister4(RegisterAddress.Config1V, 0x02, "Volatile Config Register 1: ", false);
 
             // Write Volatile Config Register 2
-            _algoS25HxData.WriteAnyRegister4(0x800003, 0x88, "Volatile Config Register 2: ", false);
+            _algoS25HxData.WriteAnyRegister4(RegisterAddress.Config2V, 0x88, "Volatile Config Register 2: ", false);
 
             //Check output of Table 8.14 Configuration Register Factory Defaults compared to Initial Delivery State
             _parms.InterfaceMode = S25XInterfaceMode.Quad;
 
             // Read at Quad setting, which goes through the serial path of ReadAnyRegister4.
             // Results are only fetched, not checked.
-            _algoS25HxData.ReadAnyRegister4(0x00, "NonVolatile Status Register 1: ");
-            _algoS25HxData.ReadAnyRegister4(0x02, "NonVolatile Config Register 1: ");
-            _algoS25HxData.ReadAnyRegister4(0x03, "NonVolatile Config Register 2: ");
-            _algoS25HxData.ReadAnyRegister4(0x04, "NonVolatile Config Register 3: ");
-            _algoS25HxData.ReadAnyRegister4(0x05, "NonVolatile Config Register 4: ");
+            _algoS25HxData.ReadAnyRegister4(RegisterAddress.Status1Nv, "NonVolatile Status Register 1: ");
+            _algoS25HxData.ReadAnyRegister4(RegisterAddress.Config1Nv, "NonVolatile Config Register 1: ");
+            _algoS25HxData.ReadAnyRegister4(RegisterAddress.Config2Nv, "NonVolatile Config Register 2: ");
+            _algoS25HxData.ReadAnyRegister4(RegisterAddress.Config3Nv, "NonVolatile Config Register 3: ");
+            _algoS25HxData.ReadAnyRegister4(RegisterAddress.Config4Nv, "NonVolatile Config Register 4: ");
 
             // Reached only when no earlier step threw; on an exception the fixed clock is left in
             // place.

@@ -76,14 +76,14 @@ namespace WellaVia
                 uint dieOffset = die * 0x8000000;
 
                 _parms.InterfaceMode = prevInterfaceMode;
-                _algoS25HxData.WriteAnyRegister_0x65(dieOffset + 0x800002, 0x2, "Volatile Config Register 1: ", false);
-                _algoS25HxData.WriteAnyRegister_0x65(dieOffset + 0x800003, 0x88, "Volatile Config Register 2: ", false);
+                _algoS25HxData.WriteAnyRegister_0x65(dieOffset + RegisterAddress.Config1V, 0x2, "Volatile Config Register 1: ", false);
+                _algoS25HxData.WriteAnyRegister_0x65(dieOffset + RegisterAddress.Config2V, 0x88, "Volatile Config Register 2: ", false);
 
                 /// The code snippet read (might be SPI or QUAD) then write DS and LCR with 0x65, and finally the QPI mode is executed as following.
                 _parms.InterfaceMode = S25XInterfaceMode.Quad;
                 // From this write onward the command is issued in Quad, whatever mode was
                 // detected.
-                _algoS25HxData.WriteAnyRegister_0x65(dieOffset + 0x800004, 0x08, "Volatile Config Register 3: ", false);
+                _algoS25HxData.WriteAnyRegister_0x65(dieOffset + RegisterAddress.Config3V, 0x08, "Volatile Config Register 3: ", false);
             }
 
             // The ID and unique ID reads always run in Quad, so ReadDeviceId takes the plain
@@ -93,11 +93,11 @@ namespace WellaVia
             ReadUniqueId();
 
             //Display all Nonvolatile registers
-            _algoS25HxData.ReadAnyRegister4(0x0, "NonVolatile Status Register 1: ", true);
-            _algoS25HxData.ReadAnyRegister4(0x2, "NonVolatile Config Register 1: ", true);
-            _algoS25HxData.ReadAnyRegister4(0x3, "NonVolatile Config Register 2: ", true);
-            _algoS25HxData.ReadAnyRegister4(0x4, "NonVolatile Config Register 3: ", true);
-            _algoS25HxData.ReadAnyRegister4(0x5, "NonVolatile Config Register 4: ", true);
+            _algoS25HxData.ReadAnyRegister4(RegisterAddress.Status1Nv, "NonVolatile Status Register 1: ", true);
+            _algoS25HxData.ReadAnyRegister4(RegisterAddress.Config1Nv, "NonVolatile Config Register 1: ", true);
+            _algoS25HxData.ReadAnyRegister4(RegisterAddress.Config2Nv, "NonVolatile Config Register 2: ", true);
+            _algoS25HxData.ReadAnyRegister4(RegisterAddress.Config3Nv, "NonVolatile Config Register 3: ", true);
+            _algoS25HxData.ReadAnyRegister4(RegisterAddress.Config4Nv, "NonVolatile Config Register 4: ", true);
 
             // Skipped if any earlier step throws, so the device stays at 25 MHz.
             _api.ClockSpeed = _parms.ClockSpeed;

@@ -160,10 +160,10 @@ namespace WellaVia
                     // Note: DO NOT Write SR1 to Program Registers - WRR command (01h) would clear the 
                     // Erase Fail Flag (SR1[2]) and Program Fail Flag (SR1[3]) so a subsequent ERR_STAT 
                     // register reads cannot identify these conditions.
-                    _algoS25HxData.WriteAnyRegister4(0x05, _parameters.Ref.NonVolatileConfReg4, "NonVolatile Config Register 4: ", true, false);
-                    _algoS25HxData.WriteAnyRegister4(0x04, _parameters.Ref.NonVolatileConfReg3, "NonVolatile Config Register 3: ", true, false);
-                    _algoS25HxData.WriteAnyRegister4(0x02, WriteNVConfigRegister1, "NonVolatile Config Register 1: ", true, false);
-                    _algoS25HxData.WriteAnyRegister4(0x00, WriteStatusRegister1, "NonVolatile Status Register 1: ", true, false);
+                    _algoS25HxData.WriteAnyRegister4(RegisterAddress.Config4Nv, _parameters.Ref.NonVolatileConfReg4, "NonVolatile Config Register 4: ", true, false);
+                    _algoS25HxData.WriteAnyRegister4(RegisterAddress.Config3Nv, _parameters.Ref.NonVolatileConfReg3, "NonVolatile Config Register 3: ", true, false);
+                    _algoS25HxData.WriteAnyRegister4(RegisterAddress.Config1Nv, WriteNVConfigRegister1, "NonVolatile Config Register 1: ", true, false);
+                    _algoS25HxData.WriteAnyRegister4(RegisterAddress.Status1Nv, WriteStatusRegister1, "NonVolatile Status Register 1: ", true, false);
 
 
                     // Bit 6 of CR2 decides how it is written. When the bit is set, the write
@@ -173,12 +173,12 @@ namespace WellaVia
                     if ((_parameters.Ref.NonVolatileConfReg2 & 0x40) == 0x40)
                     {
                         // Set Quad right away to save a retest
-                        _algoS25HxData.WriteAnyRegister4(0x03, _parameters.Ref.NonVolatileConfReg2, "NonVolatile Config Register 2: ", false, false);
+                        _algoS25HxData.WriteAnyRegister4(RegisterAddress.Config2Nv, _parameters.Ref.NonVolatileConfReg2, "NonVolatile Config Register 2: ", false, false);
                         _parameters.InterfaceMode = S25XInterfaceMode.Qpi;
                     }
                     else if ((_parameters.Ref.NonVolatileConfReg2 & 0x40) == 0x00)
                     {
-                        _algoS25HxData.WriteAnyRegister4(0x03, _parameters.Ref.NonVolatileConfReg2, "NonVolatile Config Register 2: ", true, false);
+                        _algoS25HxData.WriteAnyRegister4(RegisterAddress.Config2Nv, _parameters.Ref.NonVolatileConfReg2, "NonVolatile Config Register 2: ", true, false);
                     }
 
                     // If bit 7 of CR2 is clear, the device is switched back to 3-byte addressing
@@ -192,20 +192,20 @@ namespace WellaVia
                     // The volatile registers sit at 0x0080000x. Writing them sets the working
                     // configuration for the current session only, and the interface mode is then
                     // set to Quad for the transfers that follow.
-                    _algoS25HxData.WriteAnyRegister4(0x00800002, 0x02, "Volatile Config Register 1: ", false, false);
-                    _algoS25HxData.WriteAnyRegister4(0x00800003, 0x88, "Volatile Config Register 2: ", false, false); // all Dummy cycles
+                    _algoS25HxData.WriteAnyRegister4(RegisterAddress.Config1V, 0x02, "Volatile Config Register 1: ", false, false);
+                    _algoS25HxData.WriteAnyRegister4(RegisterAddress.Config2V, 0x88, "Volatile Config Register 2: ", false, false); // all Dummy cycles
                     _parameters.InterfaceMode = S25XInterfaceMode.Quad;
                     // There is a 10 ms pause between the volatile register write and the first
                     // read-back of register 2.
                     Thread.Sleep(10);
-                    _algoS25HxData.ReadAnyRegister4(0x00800003, "Volatile Config Register 2: ", false);
+                    _algoS25HxData.ReadAnyRegister4(RegisterAddress.Config2V, "Volatile Config Register 2: ", false);
                     _parameters.InterfaceMode = S25XInterfaceMode.Quad;
-                    _algoS25HxData.ReadAnyRegister4(0x00800003, "Volatile Config Register 2: ", false);
+                    _algoS25HxData.ReadAnyRegister4(RegisterAddress.Config2V, "Volatile Config Register 2: ", false);
 
                     // The second pass writes the unmasked Ref values of CR1 and SR1.
                     // VerifyRegisters then compares the device against these same full values.
-                    _algoS25HxData.WriteAnyRegister4(0x02, _parameters.Ref.NonVolatileConfReg1, "NonVolatile Config Register 1: ", true, false);
-                    _algoS25HxData.WriteAnyRegister4(0x00, _parameters.Ref.StatusReg, "NonVolatile Status Register 1: ", true, false);
+                    _algoS25HxData.WriteAnyRegister4(RegisterAddress.Config1Nv, _parameters.Ref.NonVolatileConfReg1, "NonVolatile Config Register 1: ", true, false);
+                    _algoS25HxData.WriteAnyRegister4(RegisterAddress.Status1Nv, _parameters.Ref.StatusReg, "NonVolatile Status Register 1: ", true, false);
                     VerifyRegisters();
                     break;
 
@@ -216,11 +216,11 @@ namespace WellaVia
                 case JobOperation.PreRegOnly: // Read configurations register
                     // The values read here replace those in Ref and in the EnduraFlex properties.
                     // A later Verify on this object therefore compares against what was read.
-                    _parameters.Ref.StatusReg = _algoS25HxData.ReadAnyRegister4(0, "NonVolatile Status Register 1: ", true);
-                    _parameters.Ref.NonVolatileConfReg1 = _algoS25HxData.ReadAnyRegister4(2, "NonVolatile Config Register 1: ", true);
-                    _parameters.Ref.NonVolatileConfReg2 = _algoS25HxData.ReadAnyRegister4(3, "NonVolatile Config Register 2: ", true);
-                    _parameters.Ref.NonVolatileConfReg3 = _algoS25HxData.ReadAnyRegister4(4, "NonVolatile Config Register 3: ", true);
-                    _parameters.Ref.NonVolatileConfReg4 = _algoS25HxData.ReadAnyRegister4(5, "NonVolatile Config Register 4: ", true);
+                    _parameters.Ref.StatusReg = _algoS25HxData.ReadAnyRegister4(RegisterAddress.Status1Nv, "NonVolatile Status Register 1: ", true);
+                    _parameters.Ref.NonVolatileConfReg1 = _algoS25HxData.ReadAnyRegister4(RegisterAddress.Config1Nv, "NonVolatile Config Register 1: ", true);
+                    _parameters.Ref.NonVolatileConfReg2 = _algoS25HxData.ReadAnyRegister4(RegisterAddress.Config2Nv, "NonVolatile Config Register 2: ", true);
+                    _parameters.Ref.NonVolatileConfReg3 = _algoS25HxData.ReadAnyRegister4(RegisterAddress.Config3Nv, "NonVolatile Config Register 3: ", true);
+                    _parameters.Ref.NonVolatileConfReg4 = _algoS25HxData.ReadAnyRegister4(RegisterAddress.Config4Nv, "NonVolatile Config Register 4: ", true);
 
                     EndureFlex0X50 = _algoS25HxData.ReadAnyRegister4(0x50, "EnduraFlex Register 0 [ 1:0]: ", true);
                     EndureFlex0X52 = _algoS25HxData.ReadAnyRegister4(0x52, "EnduraFlex Register 1 [ 7:0]: ", true);
@@ -241,11 +241,11 @@ namespace WellaVia
         //Verify register value and programmed value.
         private void VerifyRegisters()
         {
-            VerifyNonvolatileConfigurationRegister(0x00, _parameters.Ref.StatusReg, "NonVolatile Status Register 1: ");
-            VerifyNonvolatileConfigurationRegister(0x02, _parameters.Ref.NonVolatileConfReg1, "NonVolatile Config Register 1: ");
-            VerifyNonvolatileConfigurationRegister(0x03, _parameters.Ref.NonVolatileConfReg2, "NonVolatile Config Register 2: ");
-            VerifyNonvolatileConfigurationRegister(0x04, _parameters.Ref.NonVolatileConfReg3, "NonVolatile Config Register 3: ");
-            VerifyNonvolatileConfigurationRegister(0x05, _parameters.Ref.NonVolatileConfReg4, "NonVolatile Config Register 4: ");
+            VerifyNonvolatileConfigurationRegister(RegisterAddress.Status1Nv, _parameters.Ref.StatusReg, "NonVolatile Status Register 1: ");
+            VerifyNonvolatileConfigurationRegister(RegisterAddress.Config1Nv, _parameters.Ref.NonVolatileConfReg1, "NonVolatile Config Register 1: ");
+            VerifyNonvolatileConfigurationRegister(RegisterAddress.Config2Nv, _parameters.Ref.NonVolatileConfReg2, "NonVolatile Config Register 2: ");
+            VerifyNonvolatileConfigurationRegister(RegisterAddress.Config3Nv, _parameters.Ref.NonVolatileConfReg3, "NonVolatile Config Register 3: ");
+            VerifyNonvolatileConfigurationRegister(RegisterAddress.Config4Nv, _parameters.Ref.NonVolatileConfReg4, "NonVolatile Config Register 4: ");
 
             VerifyNonvolatileConfigurationRegister(0x50, EndureFlex0X50, "EnduraFlex Register 0 [ 1:0]: ");
             VerifyNonvolatileConfigurationRegister(0x52, EndureFlex0X52, "EnduraFlex Register 1 [ 7:0]: ");

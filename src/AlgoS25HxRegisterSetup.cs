@@ -53,10 +53,10 @@ namespace WellaVia
                 Logger.Info(" ***** Die #: {0} ******", die);
                 uint dieAddressOffset = die * _parameters.DieOffset;
                 _algoS25HxData.ReadAnyRegister4(dieAddressOffset, "NonVolatile Status Register 1: ");
-                _algoS25HxData.ReadAnyRegister4(dieAddressOffset + 2, "NonVolatile Config Register 1: ");
-                _algoS25HxData.ReadAnyRegister4(dieAddressOffset + 3, "NonVolatile Config Register 2: ");
-                _algoS25HxData.ReadAnyRegister4(dieAddressOffset + 4, "NonVolatile Config Register 3: ");
-                _algoS25HxData.ReadAnyRegister4(dieAddressOffset + 5, "NonVolatile Config Register 4: ");
+                _algoS25HxData.ReadAnyRegister4(dieAddressOffset + RegisterAddress.Config1Nv, "NonVolatile Config Register 1: ");
+                _algoS25HxData.ReadAnyRegister4(dieAddressOffset + RegisterAddress.Config2Nv, "NonVolatile Config Register 2: ");
+                _algoS25HxData.ReadAnyRegister4(dieAddressOffset + RegisterAddress.Config3Nv, "NonVolatile Config Register 3: ");
+                _algoS25HxData.ReadAnyRegister4(dieAddressOffset + RegisterAddress.Config4Nv, "NonVolatile Config Register 4: ");
             }
 
             // Only a program job writes defaults. Other jobs only log the registers.
@@ -68,7 +68,7 @@ namespace WellaVia
                 // match, so the next commands use the new mode.
                 if (_parameters.InterfaceMode == S25XInterfaceMode.Qpi)
                 {
-                    _algoS25HxData.WriteAnyRegister4Quad(3, 0x88, " Reset QFI mode to QUAD and 4Byte addressing", false);
+                    _algoS25HxData.WriteAnyRegister4Quad(RegisterAddress.Config2Nv, 0x88, " Reset QFI mode to QUAD and 4Byte addressing", false);
                     _parameters.InterfaceMode = S25XInterfaceMode.Quad;
                 }
                 for (uint die = 0; die < _parameters.DieCount; ++die)
@@ -77,10 +77,10 @@ namespace WellaVia
                     _algoS25HxData.WriteBufferToLogFile("Customer Config: ", _parameters.NonVolatileConfRegister[die]);
                     uint dieAddressOffset = die * _parameters.DieOffset;
                     _algoS25HxData.ReadAnyRegister4(dieAddressOffset, "NonVolatile Status Register 1: ");
-                    _algoS25HxData.ReadAnyRegister4(dieAddressOffset + 2, "NonVolatile Config Register 1: ");
-                    _algoS25HxData.ReadAnyRegister4(dieAddressOffset + 3, "NonVolatile Config Register 2: ");
-                    _algoS25HxData.ReadAnyRegister4(dieAddressOffset + 4, "NonVolatile Config Register 3: ");
-                    _algoS25HxData.ReadAnyRegister4(dieAddressOffset + 5, "NonVolatile Config Register 4: ");
+                    _algoS25HxData.ReadAnyRegister4(dieAddressOffset + RegisterAddress.Config1Nv, "NonVolatile Config Register 1: ");
+                    _algoS25HxData.ReadAnyRegister4(dieAddressOffset + RegisterAddress.Config2Nv, "NonVolatile Config Register 2: ");
+                    _algoS25HxData.ReadAnyRegister4(dieAddressOffset + RegisterAddress.Config3Nv, "NonVolatile Config Register 3: ");
+                    _algoS25HxData.ReadAnyRegister4(dieAddressOffset + RegisterAddress.Config4Nv, "NonVolatile Config Register 4: ");
                     // Starts from the defaults passed to the constructor: Status 1, then Config
                     // 1..4. _configurationRegisterValues must hold at least four bytes.
                     byte[] newConfigValues = new byte[5] { _statusRegisterValue, _configurationRegisterValues[0], _configurationRegisterValues[1], _configurationRegisterValues[2], _configurationRegisterValues[3] };
@@ -107,10 +107,10 @@ namespace WellaVia
                     Logger.Info("   DUT{0} - Sector Setup detected: {1} ", _parameters.DutId, _parameters.SectorSetup[die].ToString());
                     Logger.Info(_api.CreateStringFromBuffer("Config - Updated: ", newConfigValues));
                     _algoS25HxData.ReadAnyRegister4(dieAddressOffset, "NonVolatile Status Register 1: ");
-                    _algoS25HxData.ReadAnyRegister4(dieAddressOffset + 2, "NonVolatile Config Register 1: ");
-                    _algoS25HxData.ReadAnyRegister4(dieAddressOffset + 3, "NonVolatile Config Register 2: ");
-                    _algoS25HxData.ReadAnyRegister4(dieAddressOffset + 4, "NonVolatile Config Register 3: ");
-                    _algoS25HxData.ReadAnyRegister4(dieAddressOffset + 5, "NonVolatile Config Register 4: ");
+                    _algoS25HxData.ReadAnyRegister4(dieAddressOffset + RegisterAddress.Config1Nv, "NonVolatile Config Register 1: ");
+                    _algoS25HxData.ReadAnyRegister4(dieAddressOffset + RegisterAddress.Config2Nv, "NonVolatile Config Register 2: ");
+                    _algoS25HxData.ReadAnyRegister4(dieAddressOffset + RegisterAddress.Config3Nv, "NonVolatile Config Register 3: ");
+                    _algoS25HxData.ReadAnyRegister4(dieAddressOffset + RegisterAddress.Config4Nv, "NonVolatile Config Register 4: ");
 
                     // Keeps the customer's sector layout bits over the defaults, so the layout
                     // does not change between clear and post setup. Example: default 0x00 with
@@ -125,17 +125,17 @@ namespace WellaVia
                     // for later commands. Only the first write uses the default verify flag. The
                     // others pass false and rely on the readback that follows.
                     _algoS25HxData.WriteAnyRegister_0x65(dieAddressOffset, newConfigValues[0], "NonVolatile Status Register 1: ");
-                    _algoS25HxData.WriteAnyRegister_0x65(dieAddressOffset + 5, newConfigValues[4], "NonVolatile Config Register 4: ", false);
-                    _algoS25HxData.WriteAnyRegister_0x65(dieAddressOffset + 4, newConfigValues[3], "NonVolatile Config Register 3: ", false);
-                    _algoS25HxData.WriteAnyRegister_0x65(dieAddressOffset + 2, newConfigValues[1], "NonVolatile Config Register 1: ", false);
-                    _algoS25HxData.WriteAnyRegister_0x65(dieAddressOffset + 3, newConfigValues[2], "NonVolatile Config Register 2: ", false);
+                    _algoS25HxData.WriteAnyRegister_0x65(dieAddressOffset + RegisterAddress.Config4Nv, newConfigValues[4], "NonVolatile Config Register 4: ", false);
+                    _algoS25HxData.WriteAnyRegister_0x65(dieAddressOffset + RegisterAddress.Config3Nv, newConfigValues[3], "NonVolatile Config Register 3: ", false);
+                    _algoS25HxData.WriteAnyRegister_0x65(dieAddressOffset + RegisterAddress.Config1Nv, newConfigValues[1], "NonVolatile Config Register 1: ", false);
+                    _algoS25HxData.WriteAnyRegister_0x65(dieAddressOffset + RegisterAddress.Config2Nv, newConfigValues[2], "NonVolatile Config Register 2: ", false);
                     // Clears write enable before the readback, so no write stays armed.
                     _algoS25HxData.ResetWren();
                     _algoS25HxData.ReadAnyRegister4(dieAddressOffset, "NonVolatile Status Register 1: ");
-                    _algoS25HxData.ReadAnyRegister4(dieAddressOffset + 2, "NonVolatile Config Register 1: ");
-                    _algoS25HxData.ReadAnyRegister4(dieAddressOffset + 3, "NonVolatile Config Register 2: ");
-                    _algoS25HxData.ReadAnyRegister4(dieAddressOffset + 4, "NonVolatile Config Register 3: ");
-                    _algoS25HxData.ReadAnyRegister4(dieAddressOffset + 5, "NonVolatile Config Register 4: ");
+                    _algoS25HxData.ReadAnyRegister4(dieAddressOffset + RegisterAddress.Config1Nv, "NonVolatile Config Register 1: ");
+                    _algoS25HxData.ReadAnyRegister4(dieAddressOffset + RegisterAddress.Config2Nv, "NonVolatile Config Register 2: ");
+                    _algoS25HxData.ReadAnyRegister4(dieAddressOffset + RegisterAddress.Config3Nv, "NonVolatile Config Register 3: ");
+                    _algoS25HxData.ReadAnyRegister4(dieAddressOffset + RegisterAddress.Config4Nv, "NonVolatile Config Register 4: ");
                     VerifyNonvolatileConfigurationRegister(newConfigValues, dieAddressOffset);
                 }
             }
@@ -252,13 +252,13 @@ namespace WellaVia
                             statusRegisterValue &= 0x7F;
                         }
 
-                        _algoS25HxData.WriteAnyRegister_0x65(dieAddressOffset + 5, _parameters.NonVolatileConfRegister[die][4], "NonVolatile Config Register 4: ");
+                        _algoS25HxData.WriteAnyRegister_0x65(dieAddressOffset + RegisterAddress.Config4Nv, _parameters.NonVolatileConfRegister[die][4], "NonVolatile Config Register 4: ");
                         // Config 3 bits 0xC0 set up the bank change. Config 3 is written first and
                         // then polled until it reads back the requested value.
                         if ((_parameters.NonVolatileConfRegister[die][3] & 0xC0) != 0)
                         {
                             //Write the configuration 3 register with the bits necesary to activate the banks to perform bank size change
-                            _algoS25HxData.WriteAnyRegister_0x65(dieAddressOffset + 4, _parameters.NonVolatileConfRegister[die][3], "NonVolatile Config Register 3: ", false);
+                            _algoS25HxData.WriteAnyRegister_0x65(dieAddressOffset + RegisterAddress.Config3Nv, _parameters.NonVolatileConfRegister[die][3], "NonVolatile Config Register 3: ", false);
                             _timer.Restart();
                             byte testConfiguration3 = 0xFF;
                             // Polls every 10 ms. If the value is not seen within 1000 ms, it
@@ -267,7 +267,7 @@ namespace WellaVia
                             // without any read.
                             while (testConfiguration3 != _parameters.NonVolatileConfRegister[die][3])
                             {
-                                testConfiguration3 = _algoS25HxData.ReadAnyRegister4(dieAddressOffset + 4, "Non-Volatile Config Register 3: ", false);
+                                testConfiguration3 = _algoS25HxData.ReadAnyRegister4(dieAddressOffset + RegisterAddress.Config3Nv, "Non-Volatile Config Register 3: ", false);
                                 Thread.Sleep(10);
                                 if (_timer.Elapsed.TotalMilliseconds > 1000)
                                 {
@@ -282,15 +282,15 @@ namespace WellaVia
                             // repeated after Config 1 and Status 1.
                             _algoS25HxData.WriteAnyRegister_0x65(dieAddressOffset + (8 * 1024 * 1024) + 4, (byte)(_parameters.NonVolatileConfRegister[die][3] & 0x3F), "Volatile Config Register 3: ", false);
                             Thread.Sleep(10);
-                            _algoS25HxData.WriteAnyRegister_0x65(dieAddressOffset + 2, _parameters.NonVolatileConfRegister[die][1], "NonVolatile Config Register 1: ", false);
+                            _algoS25HxData.WriteAnyRegister_0x65(dieAddressOffset + RegisterAddress.Config1Nv, _parameters.NonVolatileConfRegister[die][1], "NonVolatile Config Register 1: ", false);
                             _algoS25HxData.WriteAnyRegister_0x65(dieAddressOffset, statusRegisterValue, "NonVolatile Status Register 1: ", false);
                             _algoS25HxData.WriteAnyRegister_0x65(dieAddressOffset + (8 * 1024 * 1024) + 4, (byte)(_parameters.NonVolatileConfRegister[die][3] & 0x3F), "Volatile Config Register 3: ", false);
                             Thread.Sleep(10);
                         }
                         else
                         {
-                            _algoS25HxData.WriteAnyRegister_0x65(dieAddressOffset + 4, _parameters.NonVolatileConfRegister[die][3], "NonVolatile Config Register 3: ");
-                            _algoS25HxData.WriteAnyRegister_0x65(dieAddressOffset + 2, _parameters.NonVolatileConfRegister[die][1], "NonVolatile Config Register 1: ");
+                            _algoS25HxData.WriteAnyRegister_0x65(dieAddressOffset + RegisterAddress.Config3Nv, _parameters.NonVolatileConfRegister[die][3], "NonVolatile Config Register 3: ");
+                            _algoS25HxData.WriteAnyRegister_0x65(dieAddressOffset + RegisterAddress.Config1Nv, _parameters.NonVolatileConfRegister[die][1], "NonVolatile Config Register 1: ");
                             _algoS25HxData.WriteAnyRegister_0x65(dieAddressOffset, statusRegisterValue, "NonVolatile Status Register 1: ");
                         }
 
@@ -298,12 +298,12 @@ namespace WellaVia
                         // InterfaceMode is set to QPI so the next commands use that mode.
                         if ((_parameters.NonVolatileConfRegister[die][2] & 0x40) == 0x40)
                         {
-                            _algoS25HxData.WriteAnyRegister_0x65(dieAddressOffset + 3, _parameters.NonVolatileConfRegister[die][2], "NonVolatile Config Register 2: ", false);
+                            _algoS25HxData.WriteAnyRegister_0x65(dieAddressOffset + RegisterAddress.Config2Nv, _parameters.NonVolatileConfRegister[die][2], "NonVolatile Config Register 2: ", false);
                             _parameters.InterfaceMode = S25XInterfaceMode.Qpi;
                         }
                         else
                         {
-                            _algoS25HxData.WriteAnyRegister_0x65(dieAddressOffset + 3, _parameters.NonVolatileConfRegister[die][2], "NonVolatile Config Register 2: ");
+                            _algoS25HxData.WriteAnyRegister_0x65(dieAddressOffset + RegisterAddress.Config2Nv, _parameters.NonVolatileConfRegister[die][2], "NonVolatile Config Register 2: ");
                         }
 
                         _algoS25HxData.ResetWren();
@@ -326,7 +326,7 @@ namespace WellaVia
                         _algoS25HxData.ReadAnyRegister4(dieAddressOffset + (8 * 1024 * 1024) + 3, "Volatile Config Register 2: "); //need two reads in quad mode
                         // Writes Config 1 and Status 1 again, with the verify flag set to true.
                         // This time Status 1 gets the unmasked customer value.
-                        _algoS25HxData.WriteAnyRegister_0x65(dieAddressOffset + 2, _parameters.NonVolatileConfRegister[die][1], "NonVolatile Config Register 1: ", true);
+                        _algoS25HxData.WriteAnyRegister_0x65(dieAddressOffset + RegisterAddress.Config1Nv, _parameters.NonVolatileConfRegister[die][1], "NonVolatile Config Register 1: ", true);
                         _algoS25HxData.WriteAnyRegister_0x65(dieAddressOffset, _parameters.NonVolatileConfRegister[die][0], "NonVolatile Status Register 1: ", true);
                         VerifyRegisters(die, dieAddressOffset);
                         break;
@@ -337,10 +337,10 @@ namespace WellaVia
                         // Read stores the values in _parameters.Ref, which is shared by all dies,
                         // so the last die's values are the ones kept.
                         _parameters.Ref.StatusReg = _algoS25HxData.ReadAnyRegister4(dieAddressOffset, "NonVolatile Status Register 1: ");
-                        _parameters.Ref.NonVolatileConfReg1 = _algoS25HxData.ReadAnyRegister4(dieAddressOffset + 2, "NonVolatile Config Register 1: ");
-                        _parameters.Ref.NonVolatileConfReg2 = _algoS25HxData.ReadAnyRegister4(dieAddressOffset + 3, "NonVolatile Config Register 2: ");
-                        _parameters.Ref.NonVolatileConfReg3 = _algoS25HxData.ReadAnyRegister4(dieAddressOffset + 4, "NonVolatile Config Register 3: ");
-                        _parameters.Ref.NonVolatileConfReg4 = _algoS25HxData.ReadAnyRegister4(dieAddressOffset + 5, "NonVolatile Config Register 4: ");
+                        _parameters.Ref.NonVolatileConfReg1 = _algoS25HxData.ReadAnyRegister4(dieAddressOffset + RegisterAddress.Config1Nv, "NonVolatile Config Register 1: ");
+                        _parameters.Ref.NonVolatileConfReg2 = _algoS25HxData.ReadAnyRegister4(dieAddressOffset + RegisterAddress.Config2Nv, "NonVolatile Config Register 2: ");
+                        _parameters.Ref.NonVolatileConfReg3 = _algoS25HxData.ReadAnyRegister4(dieAddressOffset + RegisterAddress.Config3Nv, "NonVolatile Config Register 3: ");
+                        _parameters.Ref.NonVolatileConfReg4 = _algoS25HxData.ReadAnyRegister4(dieAddressOffset + RegisterAddress.Config4Nv, "NonVolatile Config Register 4: ");
                         break;
                     default:
                         break;
@@ -357,10 +357,10 @@ namespace WellaVia
         private void VerifyRegisters(uint die, uint dieAddressOffset)
         {
             VerifyNonvolatileConfigurationRegister(dieAddressOffset, _parameters.NonVolatileConfRegister[die][0], "NonVolatile Status Register 1: ");
-            VerifyNonvolatileConfigurationRegister(dieAddressOffset + 2, _parameters.NonVolatileConfRegister[die][1], "NonVolatile Config Register 1: ");
-            VerifyNonvolatileConfigurationRegister(dieAddressOffset + 3, _parameters.NonVolatileConfRegister[die][2], "NonVolatile Config Register 2: ");
-            VerifyNonvolatileConfigurationRegister(dieAddressOffset + 4, _parameters.NonVolatileConfRegister[die][3], "NonVolatile Config Register 3: ");
-            VerifyNonvolatileConfigurationRegister(dieAddressOffset + 5, _parameters.NonVolatileConfRegister[die][4], "NonVolatile Config Register 4: ");
+            VerifyNonvolatileConfigurationRegister(dieAddressOffset + RegisterAddress.Config1Nv, _parameters.NonVolatileConfRegister[die][1], "NonVolatile Config Register 1: ");
+            VerifyNonvolatileConfigurationRegister(dieAddressOffset + RegisterAddress.Config2Nv, _parameters.NonVolatileConfRegister[die][2], "NonVolatile Config Register 2: ");
+            VerifyNonvolatileConfigurationRegister(dieAddressOffset + RegisterAddress.Config3Nv, _parameters.NonVolatileConfRegister[die][3], "NonVolatile Config Register 3: ");
+            VerifyNonvolatileConfigurationRegister(dieAddressOffset + RegisterAddress.Config4Nv, _parameters.NonVolatileConfRegister[die][4], "NonVolatile Config Register 4: ");
         }
 
         private void VerifyNonvolatileConfigurationRegister(uint address, byte configBytes, String info)

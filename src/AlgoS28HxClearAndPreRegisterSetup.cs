@@ -121,17 +121,17 @@ public class AlgoS28HxClearAndPreRegisterSetup : IRun, IOperation
                 // we allow only hybrid/bottom needs to setup the hybrid bit properly.
                 _configurationRegisterValues[2] |= (byte)(_parameters.Ref.NonVolatileConfReg3 & 0x08);
 
-                _algoS25HxData.WriteAnyRegister4(0, _statusRegisterValue, "NonVolatile Status Register 1: ");
-                _algoS25HxData.WriteAnyRegister4(3, _configurationRegisterValues[1],
+                _algoS25HxData.WriteAnyRegister4(RegisterAddress.Status1Nv, _statusRegisterValue, "NonVolatile Status Register 1: ");
+                _algoS25HxData.WriteAnyRegister4(RegisterAddress.Config2Nv, _configurationRegisterValues[1],
                     "NonVolatile Config Register 2: ");
                 // write the nonvolatile
-                _algoS25HxData.WriteAnyRegister4(2, _configurationRegisterValues[0],
+                _algoS25HxData.WriteAnyRegister4(RegisterAddress.Config1Nv, _configurationRegisterValues[0],
                     "NonVolatile Config Register 1: ");
-                _algoS25HxData.WriteAnyRegister4(5, _configurationRegisterValues[3],
+                _algoS25HxData.WriteAnyRegister4(RegisterAddress.Config4Nv, _configurationRegisterValues[3],
                     "NonVolatile Config Register 4: ");
-                _algoS25HxData.WriteAnyRegister4(4, _configurationRegisterValues[2],
+                _algoS25HxData.WriteAnyRegister4(RegisterAddress.Config3Nv, _configurationRegisterValues[2],
                     "NonVolatile Config Register 3: ");
-                _algoS25HxData.WriteAnyRegister4(6, _configurationRegisterValues[4],
+                _algoS25HxData.WriteAnyRegister4(RegisterAddress.Config5Nv, _configurationRegisterValues[4],
                     "NonVolatile Config Register 5: ");
 
                 // send reset WREN
@@ -184,7 +184,7 @@ public class AlgoS28HxClearAndPreRegisterSetup : IRun, IOperation
         {
             var regName = $"Non Volatile Config Register {address + 1}: ";
             var actualValue =
-                _algoS25HxData.ReadAnyRegister4(2 + address, regName, false);
+                _algoS25HxData.ReadAnyRegister4(RegisterAddress.Config1Nv + address, regName, false);
 
             if (configBytes[address] != actualValue)
             {

@@ -83,19 +83,19 @@ public class AlgoS28HxPostRegisterSetup : IRun, IOperation
                 if ((tempValue & (1 << 4)) == 1 << 4)
                     tempValue &= 0xef;
                 // write the nonvolatile
-                _algoS25HxData.WriteAnyRegister4(5,
+                _algoS25HxData.WriteAnyRegister4(RegisterAddress.Config4Nv,
                     _parameters.Ref.NonVolatileConfReg4, "NonVolatile Config Register 4: ");
-                _algoS25HxData.WriteAnyRegister4(0x800005,
+                _algoS25HxData.WriteAnyRegister4(RegisterAddress.Config4V,
                     _parameters.NonVolatileConfRegister[0][3], "Volatile Config Register 4: ");
-                _algoS25HxData.WriteAnyRegister4(4, _parameters.Ref.NonVolatileConfReg3,
+                _algoS25HxData.WriteAnyRegister4(RegisterAddress.Config3Nv, _parameters.Ref.NonVolatileConfReg3,
                     "NonVolatile Config Register 3: ", false);
-                _algoS25HxData.WriteAnyRegister4(0x800004,
+                _algoS25HxData.WriteAnyRegister4(RegisterAddress.Config3V,
                     _parameters.NonVolatileConfRegister[0][2], "Volatile Config Register 3: ");
 
-                _algoS25HxData.WriteAnyRegister4(2, tempValue, "NonVolatile Config Register 1: ");
-                _algoS25HxData.WriteAnyRegister4(0,
+                _algoS25HxData.WriteAnyRegister4(RegisterAddress.Config1Nv, tempValue, "NonVolatile Config Register 1: ");
+                _algoS25HxData.WriteAnyRegister4(RegisterAddress.Status1Nv,
                     _parameters.Ref.StatusReg, "NonVolatile Status Register 1: ");
-                _algoS25HxData.WriteAnyRegister4(3, _parameters.Ref.NonVolatileConfReg2,
+                _algoS25HxData.WriteAnyRegister4(RegisterAddress.Config2Nv, _parameters.Ref.NonVolatileConfReg2,
                     "NonVolatile Config Register 2: ");
 
                 // reset WREN for subsequent Write NV commands
@@ -107,7 +107,7 @@ public class AlgoS28HxPostRegisterSetup : IRun, IOperation
                     _algoS25HxData.Set4ByteAddressing(false);
                 }
 
-                _algoS25HxData.WriteAnyRegister4(0x800003,
+                _algoS25HxData.WriteAnyRegister4(RegisterAddress.Config2V,
                     _parameters.NonVolatileConfRegister[0][1],
                     "Volatile Config Register 2: ");
 
@@ -116,7 +116,7 @@ public class AlgoS28HxPostRegisterSetup : IRun, IOperation
                 {
                     // write NV 5 first - THIS CAN NOT BE EXECUTED BY MSPI API
                     _algoS25HxData.WriteAnyRegister4(
-                        6, _refAlgoS28Hx.NonVolatileConfReg5,
+                        RegisterAddress.Config5Nv, _refAlgoS28Hx.NonVolatileConfReg5,
                         "NonVolatile Config Register 5: ", false, true);
                     _parameters.InterfaceMode = S25XInterfaceMode.Opi;
                     if ((_refAlgoS28Hx.NonVolatileConfReg5 & (1 << 1)) == 1 << 1)
@@ -151,7 +151,7 @@ public class AlgoS28HxPostRegisterSetup : IRun, IOperation
                     _parameters.InterfaceMode = S25XInterfaceMode.Spi;
                 }
 
-                _algoS25HxData.WriteAnyRegister4(2, _parameters.Ref.NonVolatileConfReg1,
+                _algoS25HxData.WriteAnyRegister4(RegisterAddress.Config1Nv, _parameters.Ref.NonVolatileConfReg1,
                     "NonVolatile Config Register 1: ");
 
                 VerifyRegisters();
@@ -167,17 +167,17 @@ public class AlgoS28HxPostRegisterSetup : IRun, IOperation
             case JobOperation.Read:
                 // status: registers read; can not verify Enhanced Voltage register.
                 _parameters.Ref.StatusReg =
-                    _algoS25HxData.ReadAnyRegister4(0, "NonVolatile Status Register 1: ");
+                    _algoS25HxData.ReadAnyRegister4(RegisterAddress.Status1Nv, "NonVolatile Status Register 1: ");
                 _parameters.Ref.NonVolatileConfReg1 =
-                    _algoS25HxData.ReadAnyRegister4(2, "NonVolatile Config Register 1: ");
+                    _algoS25HxData.ReadAnyRegister4(RegisterAddress.Config1Nv, "NonVolatile Config Register 1: ");
                 _parameters.Ref.NonVolatileConfReg2 =
-                    _algoS25HxData.ReadAnyRegister4(3, "NonVolatile Config Register 2: ");
+                    _algoS25HxData.ReadAnyRegister4(RegisterAddress.Config2Nv, "NonVolatile Config Register 2: ");
                 _parameters.Ref.NonVolatileConfReg3 =
-                    _algoS25HxData.ReadAnyRegister4(4, "NonVolatile Config Register 3: ");
+                    _algoS25HxData.ReadAnyRegister4(RegisterAddress.Config3Nv, "NonVolatile Config Register 3: ");
                 _parameters.Ref.NonVolatileConfReg4 =
-                    _algoS25HxData.ReadAnyRegister4(5, "NonVolatile Config Register 4: ");
+                    _algoS25HxData.ReadAnyRegister4(RegisterAddress.Config4Nv, "NonVolatile Config Register 4: ");
                 _refAlgoS28Hx.NonVolatileConfReg5 =
-                    _algoS25HxData.ReadAnyRegister4(6, "NonVolatile Config Register 5: ");
+                    _algoS25HxData.ReadAnyRegister4(RegisterAddress.Config5Nv, "NonVolatile Config Register 5: ");
                 break;
         }
 
@@ -243,17 +243,17 @@ public class AlgoS28HxPostRegisterSetup : IRun, IOperation
     /// <exception cref="ViperException">ErrorCodes.DeviceComparison.</exception>
     private void VerifyRegisters()
     {
-        VerifyNonvolatileConfigurationRegister(0, _parameters.Ref.StatusReg,
+        VerifyNonvolatileConfigurationRegister(RegisterAddress.Status1Nv, _parameters.Ref.StatusReg,
             "NonVolatile Status Register 1: ");
-        VerifyNonvolatileConfigurationRegister(2, _parameters.Ref.NonVolatileConfReg1,
+        VerifyNonvolatileConfigurationRegister(RegisterAddress.Config1Nv, _parameters.Ref.NonVolatileConfReg1,
             "NonVolatile Config Register 1: ");
-        VerifyNonvolatileConfigurationRegister(3, _parameters.Ref.NonVolatileConfReg2,
+        VerifyNonvolatileConfigurationRegister(RegisterAddress.Config2Nv, _parameters.Ref.NonVolatileConfReg2,
             "NonVolatile Config Register 2: ");
-        VerifyNonvolatileConfigurationRegister(4, _parameters.Ref.NonVolatileConfReg3,
+        VerifyNonvolatileConfigurationRegister(RegisterAddress.Config3Nv, _parameters.Ref.NonVolatileConfReg3,
             "NonVolatile Config Register 3: ");
-        VerifyNonvolatileConfigurationRegister(5, _parameters.Ref.NonVolatileConfReg4,
+        VerifyNonvolatileConfigurationRegister(RegisterAddress.Config4Nv, _parameters.Ref.NonVolatileConfReg4,
             "NonVolatile Config Register 4: ");
-        VerifyNonvolatileConfigurationRegister(6, _refAlgoS28Hx.NonVolatileConfReg5,
+        VerifyNonvolatileConfigurationRegister(RegisterAddress.Config5Nv, _refAlgoS28Hx.NonVolatileConfReg5,
             "NonVolatile Config Register 5: ");
     }
 

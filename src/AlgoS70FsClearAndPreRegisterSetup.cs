@@ -138,7 +138,7 @@ namespace WellaVia
                     _parameters.DeviceNvConfRegisterValue[i][0] = device_statusRegisterValue;
                     
                     
-                    byte device_configurationRegister1Value = _algoS25HxData.ReadAnyRegister4(offset + 2, "NonVolatile Config Register 1: ", true, 0);
+                    byte device_configurationRegister1Value = _algoS25HxData.ReadAnyRegister4(offset + RegisterAddress.Config1Nv, "NonVolatile Config Register 1: ", true, 0);
                     _parameters.DeviceNvConfRegisterValue[i][1] = device_configurationRegister1Value;
                     device_configurationRegister1Value &= _parameters.ConfigOtpMasksBytes[1];
                     // The device bits kept by the OTP mask must be a subset of the wanted value: a
@@ -156,7 +156,7 @@ namespace WellaVia
                     }
 
 
-                    byte device_configurationRegister2Value = _algoS25HxData.ReadAnyRegister4(offset + 3, "NonVolatile Config Register 2: ", true, 0);
+                    byte device_configurationRegister2Value = _algoS25HxData.ReadAnyRegister4(offset + RegisterAddress.Config2Nv, "NonVolatile Config Register 2: ", true, 0);
                     _parameters.DeviceNvConfRegisterValue[i][2] = device_configurationRegister2Value;
                     device_configurationRegister2Value &= _parameters.ConfigOtpMasksBytes[2];
                     if (device_configurationRegister2Value != (wantedRegisterValues[i][2] & device_configurationRegister2Value))
@@ -165,13 +165,13 @@ namespace WellaVia
                             throw new ViperExceptions.ViperException(AlgoFoundation.ErrorCodes.PreRegisterConfig_FAIL, $"Unable to write new value to CR2NV - Value:0x{device_configurationRegister2Value:X2} - From Chip:0x{wantedRegisterValues[i][2]:X2} ");
                     }
                     
-                    byte device_configurationRegister3Value = _algoS25HxData.ReadAnyRegister4(offset + 4, "NonVolatile Config Register 3: ", true, 0);
+                    byte device_configurationRegister3Value = _algoS25HxData.ReadAnyRegister4(offset + RegisterAddress.Config3Nv, "NonVolatile Config Register 3: ", true, 0);
                     _parameters.DeviceNvConfRegisterValue[i][3] = device_configurationRegister3Value;
                     device_configurationRegister3Value &= _parameters.ConfigOtpMasksBytes[3];
                     if (device_configurationRegister3Value != (wantedRegisterValues[i][3] & device_configurationRegister3Value))
                         throw new ViperExceptions.ViperException(AlgoFoundation.ErrorCodes.PreRegisterConfig_FAIL, $"Unable to write new value to CR3NV - Value:0x{device_configurationRegister3Value:X2} - From Chip:0x{wantedRegisterValues[i][3]:X2} ");
                     
-                    byte device_configurationRegister4Value = _algoS25HxData.ReadAnyRegister4(offset + 5, "NonVolatile Config Register 4: ", true, 0);
+                    byte device_configurationRegister4Value = _algoS25HxData.ReadAnyRegister4(offset + RegisterAddress.Config4Nv, "NonVolatile Config Register 4: ", true, 0);
                     _parameters.DeviceNvConfRegisterValue[i][4] = device_configurationRegister4Value;
                     device_configurationRegister4Value &= _parameters.ConfigOtpMasksBytes[4];
                     if (device_configurationRegister4Value != (wantedRegisterValues[i][4] & device_configurationRegister4Value))
@@ -253,12 +253,12 @@ namespace WellaVia
                     // in CR1.
                     if (_parameters.DeviceNvConfRegisterValue[i][3] != newRegisterValues[3])
                     {
-                        _algoS25HxData.WriteAnyRegister_0x65(offset + 4, newRegisterValues[3], "NonVolatile Config Register 3: ", true, 8);
+                        _algoS25HxData.WriteAnyRegister_0x65(offset + RegisterAddress.Config3Nv, newRegisterValues[3], "NonVolatile Config Register 3: ", true, 8);
                     }
 
                     if (_parameters.DeviceNvConfRegisterValue[i][1] != newRegisterValues[1])
                     {
-                        _algoS25HxData.WriteAnyRegister_0x65(offset + 2, newRegisterValues[1], "NonVolatile Config Register 1: ", true, 8);
+                        _algoS25HxData.WriteAnyRegister_0x65(offset + RegisterAddress.Config1Nv, newRegisterValues[1], "NonVolatile Config Register 1: ", true, 8);
                     }
 
                     _algoS25HxData.SetStatusCheck(false);
@@ -271,10 +271,10 @@ namespace WellaVia
                     _algoS25HxData.ReadAnyRegister4(offset + RegisterAddress.Config3V, "Volatile Config Register 3: ", true, 0);
                     _algoS25HxData.ReadAnyRegister4(offset + RegisterAddress.Config4V, "Volatile Config Register 4: ", true, 0);
                     _algoS25HxData.ReadAnyRegister4(offset,                                             "NonVolatile STATUS Register 1: ",  true, 0);
-                    _algoS25HxData.ReadAnyRegister4(offset + 2,                                         "NonVolatile Config Register 1: ",  true, 0);
-                    _algoS25HxData.ReadAnyRegister4(offset + 3,                                         "NonVolatile Config Register 2: ",  true, 0);
-                    _algoS25HxData.ReadAnyRegister4(offset + 4,                                         "NonVolatile Config Register 3: ",  true, 0);
-                    _algoS25HxData.ReadAnyRegister4(offset + 5,                                         "NonVolatile Config Register 4: ",  true, 0);
+                    _algoS25HxData.ReadAnyRegister4(offset + RegisterAddress.Config1Nv,                                         "NonVolatile Config Register 1: ",  true, 0);
+                    _algoS25HxData.ReadAnyRegister4(offset + RegisterAddress.Config2Nv,                                         "NonVolatile Config Register 2: ",  true, 0);
+                    _algoS25HxData.ReadAnyRegister4(offset + RegisterAddress.Config3Nv,                                         "NonVolatile Config Register 3: ",  true, 0);
+                    _algoS25HxData.ReadAnyRegister4(offset + RegisterAddress.Config4Nv,                                         "NonVolatile Config Register 4: ",  true, 0);
                 }
                 _algoS25HxData.SetStatusCheck(true);
                 _api.ClockSpeed = _parameters.ClockSpeed;

@@ -105,7 +105,7 @@ namespace WellaVia.AlgoS25HDSTN
                 {
                     // Register address 2 is CFR1N, written with 0x04 here; address 80 is
                     // EnduraFlex 0, written with 0xFE.
-                    _algoS25HxData.WriteAnyRegister4(2, 4, "NonVolatile Config Register 1: ", true, true);
+                    _algoS25HxData.WriteAnyRegister4(RegisterAddress.Config1Nv, 4, "NonVolatile Config Register 1: ", true, true);
                 }
                 if (_enduraFlexFlag == 1)
                 {
@@ -114,7 +114,7 @@ namespace WellaVia.AlgoS25HDSTN
 
                 // Every Erase-path instance checks CFR1N; only flags 1 and 2 also check EnduraFlex
                 // 0, so flag 0 leaves it unchecked.
-                VerifyNonvolatileConfigurationRegister(2, 0b00000100, "Non Volatile Config Register 1");
+                VerifyNonvolatileConfigurationRegister(RegisterAddress.Config1Nv, 0b00000100, "Non Volatile Config Register 1");
                 if (_enduraFlexFlag == 1 || _enduraFlexFlag == 2)
                 {
                     VerifyNonvolatileConfigurationRegister(80, 0xFE, "EnduraFlex Register 0 [ 1:0]:");
@@ -142,7 +142,7 @@ namespace WellaVia.AlgoS25HDSTN
                 // Checking to ensure parameters were set properly
 
                 // Status Register in non volatile mem   (1)
-                VerifyNonvolatileConfigurationRegister(0, 0, "NonVolatile Status Register 1");
+                VerifyNonvolatileConfigurationRegister(RegisterAddress.Status1Nv, 0, "NonVolatile Status Register 1");
                 // Config Register 1 - 
                 byte[] configBytes = new byte[4] {
                         0b00000100, // -------Valderia-Custom 2023/09/17 -------
@@ -164,21 +164,21 @@ namespace WellaVia.AlgoS25HDSTN
         private void SetupInterface()
         {
             // Volatile Register - 1
-            _algoS25HxData.WriteAnyRegister4(0b100000000000000000000010, 6, "Volatile Config Register 1: ", true, true);
+            _algoS25HxData.WriteAnyRegister4(RegisterAddress.Config1V, 6, "Volatile Config Register 1: ", true, true);
 
             // Volatile Register - 2
-            _algoS25HxData.WriteAnyRegister4(0b100000000000000000000011, 0xC8, "Volatile Config Register 2: ", false, true);
+            _algoS25HxData.WriteAnyRegister4(RegisterAddress.Config2V, 0xC8, "Volatile Config Register 2: ", false, true);
 
             // Need to switch to Qpi now
             _parameters.InterfaceMode = S25XInterfaceMode.Qpi;
 
-            VerifyNonvolatileConfigurationRegister(0b100000000000000000000010, 6, "Volatile Config Register 1: ");
-            VerifyNonvolatileConfigurationRegister(0b100000000000000000000011, 0xC8, "Volatile Config Register 2: ");
+            VerifyNonvolatileConfigurationRegister(RegisterAddress.Config1V, 6, "Volatile Config Register 1: ");
+            VerifyNonvolatileConfigurationRegister(RegisterAddress.Config2V, 0xC8, "Volatile Config Register 2: ");
 
 
             // Optional HS 1.0 - table 8.181, Extended Read Parameters, Volatile Register
-            _algoS25HxData.WriteAnyRegister4(0b100000000000000000000100, 0x10, "Volatile Config Register 3: ", true, true);
-            VerifyNonvolatileConfigurationRegister(0b100000000000000000000100, 0x10, "Volatile Config Register 3: ");
+            _algoS25HxData.WriteAnyRegister4(RegisterAddress.Config3V, 0x10, "Volatile Config Register 3: ", true, true);
+            VerifyNonvolatileConfigurationRegister(RegisterAddress.Config3V, 0x10, "Volatile Config Register 3: ");
 
             // Write Not Enable
             _algoS25HxData.ResetWren();
@@ -193,7 +193,7 @@ namespace WellaVia.AlgoS25HDSTN
             for (uint registerOffset = 0u; registerOffset < 4u; registerOffset++)
             {
                 string info = $"Non Volatile Config Register {registerOffset + 1u}: ";
-                byte configByte = _algoS25HxData.ReadAnyRegister4(2 + registerOffset, info);
+                byte configByte = _algoS25HxData.ReadAnyRegister4(RegisterAddress.Config1Nv + registerOffset, info);
                 if (configBytes[registerOffset] != configByte)
                 {
                     throw new ViperException(ErrorCodes.DeviceFailedParameterVerification,

@@ -260,22 +260,22 @@ namespace WellaVia.AlgoS28H
             int mask = 0xFF; // All Bytes Checked
             // At addresses 0x06 and 0x800006 only bits 0 and 1 are compared, and the expected
             // value is reduced to those bits as well.
-            if ((address == 0x06) || (address == 0x800006))
+            if ((address == RegisterAddress.Config5Nv) || (address == RegisterAddress.Config5V))
             {
                 configBytes &= 0x03; // Bits 0 and 1 Checked Only
                 mask = 0x03;
             }
-            if (address == 0x02)
+            if (address == RegisterAddress.Config1Nv)
             {
                 // At address 0x02 bit 4 is ignored. The expected value is not masked here, so it
                 // must already have bit 4 clear.
                 mask = 0xEF;
             }
-            if (address == 0x800004)
+            if (address == RegisterAddress.Config3V)
             {
                 mask = 0xF0; // Bits 0 through 3 Not Checked
             }
-            if (address == 0x800005)
+            if (address == RegisterAddress.Config4V)
             {
                 mask = 0xFB; // Bits 2 Not Checked
             }
@@ -286,7 +286,7 @@ namespace WellaVia.AlgoS28H
 
             // Bit 6 is forced into the logged value at 0x06 only; the comparison above has already
             // been made.
-            if (address == 0x06)
+            if (address == RegisterAddress.Config5Nv)
                 readback |= 0x40;
 
             Logger.Info($"{info} {readback:X2}");

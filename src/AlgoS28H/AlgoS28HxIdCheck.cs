@@ -75,8 +75,8 @@ namespace WellaVia.AlgoS28H
             _algoS25HxData.Set4ByteAddressing(false);
             // The volatile configuration registers 2 and 3 are written once 0xB7 has put the
             // device in 4-byte addressing. The same writes are repeated after a password unlock.
-            _algoS25HxData.WriteAnyRegister4(0x00800003, 0x88, "Volatile Config Register 2: ", false, false);
-            _algoS25HxData.WriteAnyRegister4(0x00800004, 0x30, "Volatile Config Register 3: ", false, false);
+            _algoS25HxData.WriteAnyRegister4(RegisterAddress.Config2V, 0x88, "Volatile Config Register 2: ", false, false);
+            _algoS25HxData.WriteAnyRegister4(RegisterAddress.Config3V, 0x30, "Volatile Config Register 3: ", false, false);
             DoIdCheck();
 
             //Getting UID
@@ -105,18 +105,18 @@ namespace WellaVia.AlgoS28H
                 _algoS25HxData.Set4ByteAddressing(false);
                 // The unlock may leave these registers changed, so they are written again with the
                 // values set in Initialize.
-                _algoS25HxData.WriteAnyRegister4(0x00800003, 0x88, "Volatile Config Register 2: ", false, false);
-                _algoS25HxData.WriteAnyRegister4(0x00800004, 0x30, "Volatile Config Register 3: ", false, false);
+                _algoS25HxData.WriteAnyRegister4(RegisterAddress.Config2V, 0x88, "Volatile Config Register 2: ", false, false);
+                _algoS25HxData.WriteAnyRegister4(RegisterAddress.Config3V, 0x30, "Volatile Config Register 3: ", false, false);
             }
         }
 
         private void printVolatileConfig()
         {
-            _algoS25HxData.ReadAnyRegister4(0x00800002, "Volatile Config Register 1: ");
-            _algoS25HxData.ReadAnyRegister4(0x00800003, "Volatile Config Register 2: ");
-            _algoS25HxData.ReadAnyRegister4(0x00800004, "Volatile Config Register 3: ");
-            _algoS25HxData.ReadAnyRegister4(0x00800005, "Volatile Config Register 4: ");
-            _algoS25HxData.ReadAnyRegister4(0x00800006, "Volatile Config Register 5: ");
+            _algoS25HxData.ReadAnyRegister4(RegisterAddress.Config1V, "Volatile Config Register 1: ");
+            _algoS25HxData.ReadAnyRegister4(RegisterAddress.Config2V, "Volatile Config Register 2: ");
+            _algoS25HxData.ReadAnyRegister4(RegisterAddress.Config3V, "Volatile Config Register 3: ");
+            _algoS25HxData.ReadAnyRegister4(RegisterAddress.Config4V, "Volatile Config Register 4: ");
+            _algoS25HxData.ReadAnyRegister4(RegisterAddress.Config5V, "Volatile Config Register 5: ");
         }
 
 

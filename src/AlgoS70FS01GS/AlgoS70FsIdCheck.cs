@@ -105,21 +105,21 @@ namespace WellaVia.AlgoS70FS01GS
                 // Register addresses at 0x800000 and above within a die hit the volatile copies;
                 // the same offsets without 0x800000 reach the non-volatile copies read at the end
                 // of Run.
-                _algoS25HxData.ReadAnyRegister4(0x800000 + dieAddressOffset, "Volatile Status Register 1: ", true);
-                _algoS25HxData.ReadAnyRegister4(0x800002 + dieAddressOffset, "Volatile Config Register 1: ", true);
-                _algoS25HxData.ReadAnyRegister4(0x800003 + dieAddressOffset, "Volatile Config Register 2: ", true);
-                _algoS25HxData.ReadAnyRegister4(0x800004 + dieAddressOffset, "Volatile Config Register 3: ", true);
-                _algoS25HxData.ReadAnyRegister4(0x800005 + dieAddressOffset, "Volatile Config Register 4: ", true);
+                _algoS25HxData.ReadAnyRegister4(RegisterAddress.Status1V + dieAddressOffset, "Volatile Status Register 1: ", true);
+                _algoS25HxData.ReadAnyRegister4(RegisterAddress.Config1V + dieAddressOffset, "Volatile Config Register 1: ", true);
+                _algoS25HxData.ReadAnyRegister4(RegisterAddress.Config2V + dieAddressOffset, "Volatile Config Register 2: ", true);
+                _algoS25HxData.ReadAnyRegister4(RegisterAddress.Config3V + dieAddressOffset, "Volatile Config Register 3: ", true);
+                _algoS25HxData.ReadAnyRegister4(RegisterAddress.Config4V + dieAddressOffset, "Volatile Config Register 4: ", true);
 
                 // The first two writes are issued with the mode saved before the loop; the third
                 // always uses Quad.
                 _parms.InterfaceMode = prevInterfaceMode;
-                _algoS25HxData.WriteAnyRegister_0x65(0x800002 + dieAddressOffset, 0x02, "Volatile Config Register 1: ",
+                _algoS25HxData.WriteAnyRegister_0x65(RegisterAddress.Config1V + dieAddressOffset, 0x02, "Volatile Config Register 1: ",
                     false, 0);
-                _algoS25HxData.WriteAnyRegister_0x65(0x800003 + dieAddressOffset, 0x88, "Volatile Config Register 2: ",
+                _algoS25HxData.WriteAnyRegister_0x65(RegisterAddress.Config2V + dieAddressOffset, 0x88, "Volatile Config Register 2: ",
                     false, 0);
                 _parms.InterfaceMode = S25XInterfaceMode.Quad;
-                _algoS25HxData.WriteAnyRegister_0x65(0x800004 + dieAddressOffset, 0x30, "Volatile Config Register 3: ",
+                _algoS25HxData.WriteAnyRegister_0x65(RegisterAddress.Config3V + dieAddressOffset, 0x30, "Volatile Config Register 3: ",
                     false, 0);
 
                 // A write may have turned status checking on again, so it is forced off before the
@@ -128,11 +128,11 @@ namespace WellaVia.AlgoS70FS01GS
 
                 // Reads the volatile registers again after the writes so the log shows the before
                 // and after values for each die.
-                _algoS25HxData.ReadAnyRegister4(0x800000 + dieAddressOffset, "Volatile Status Register 1: ", true);
-                _algoS25HxData.ReadAnyRegister4(0x800002 + dieAddressOffset, "Volatile Config Register 1: ", true);
-                _algoS25HxData.ReadAnyRegister4(0x800003 + dieAddressOffset, "Volatile Config Register 2: ", true);
-                _algoS25HxData.ReadAnyRegister4(0x800004 + dieAddressOffset, "Volatile Config Register 3: ", true);
-                _algoS25HxData.ReadAnyRegister4(0x800005 + dieAddressOffset, "Volatile Config Register 4: ", true);
+                _algoS25HxData.ReadAnyRegister4(RegisterAddress.Status1V + dieAddressOffset, "Volatile Status Register 1: ", true);
+                _algoS25HxData.ReadAnyRegister4(RegisterAddress.Config1V + dieAddressOffset, "Volatile Config Register 1: ", true);
+                _algoS25HxData.ReadAnyRegister4(RegisterAddress.Config2V + dieAddressOffset, "Volatile Config Register 2: ", true);
+                _algoS25HxData.ReadAnyRegister4(RegisterAddress.Config3V + dieAddressOffset, "Volatile Config Register 3: ", true);
+                _algoS25HxData.ReadAnyRegister4(RegisterAddress.Config4V + dieAddressOffset, "Volatile Config Register 4: ", true);
             }
 
             // Quad is set before detection, so ID probing always starts from the same mode
@@ -147,11 +147,11 @@ namespace WellaVia.AlgoS70FS01GS
 
             // These non-volatile reads use offsets 0..5 with no die offset, so they always read
             // die 0.
-            _algoS25HxData.ReadAnyRegister4(0, "NonVolatile Status Register 1: ", true);
-            _algoS25HxData.ReadAnyRegister4(2, "NonVolatile Config Register 1: ", true);
-            _algoS25HxData.ReadAnyRegister4(3, "NonVolatile Config Register 2: ", true);
-            _algoS25HxData.ReadAnyRegister4(4, "NonVolatile Config Register 3: ", true);
-            _algoS25HxData.ReadAnyRegister4(5, "NonVolatile Config Register 4: ", true);
+            _algoS25HxData.ReadAnyRegister4(RegisterAddress.Status1Nv, "NonVolatile Status Register 1: ", true);
+            _algoS25HxData.ReadAnyRegister4(RegisterAddress.Config1Nv, "NonVolatile Config Register 1: ", true);
+            _algoS25HxData.ReadAnyRegister4(RegisterAddress.Config2Nv, "NonVolatile Config Register 2: ", true);
+            _algoS25HxData.ReadAnyRegister4(RegisterAddress.Config3Nv, "NonVolatile Config Register 3: ", true);
+            _algoS25HxData.ReadAnyRegister4(RegisterAddress.Config4Nv, "NonVolatile Config Register 4: ", true);
 
 
             // The working clock from the settings is restored only when every step succeeds; any

@@ -106,19 +106,19 @@ namespace WellaVia.AlgoS70FS01GS
 					// the Die2 fields.
 					if (die == 0)
 					{
-						_parameters.S70Ref.StatusReg = _algoS25HxData.ReadAnyRegister4(dieAddressOffset + 0, "NonVolatile Status Register 1: ");
-						_parameters.S70Ref.NonVolatileConfReg1 = _algoS25HxData.ReadAnyRegister4(dieAddressOffset + 2, "NonVolatile Config Register 1: ");
-						_parameters.S70Ref.NonVolatileConfReg2 = _algoS25HxData.ReadAnyRegister4(dieAddressOffset + 3, "NonVolatile Config Register 2: ");
-						_parameters.S70Ref.NonVolatileConfReg3 = _algoS25HxData.ReadAnyRegister4(dieAddressOffset + 4, "NonVolatile Config Register 3: ");
-						_parameters.S70Ref.NonVolatileConfReg4 = _algoS25HxData.ReadAnyRegister4(dieAddressOffset + 5, "NonVolatile Config Register 4: ");
+						_parameters.S70Ref.StatusReg = _algoS25HxData.ReadAnyRegister4(dieAddressOffset + RegisterAddress.Status1Nv, "NonVolatile Status Register 1: ");
+						_parameters.S70Ref.NonVolatileConfReg1 = _algoS25HxData.ReadAnyRegister4(dieAddressOffset + RegisterAddress.Config1Nv, "NonVolatile Config Register 1: ");
+						_parameters.S70Ref.NonVolatileConfReg2 = _algoS25HxData.ReadAnyRegister4(dieAddressOffset + RegisterAddress.Config2Nv, "NonVolatile Config Register 2: ");
+						_parameters.S70Ref.NonVolatileConfReg3 = _algoS25HxData.ReadAnyRegister4(dieAddressOffset + RegisterAddress.Config3Nv, "NonVolatile Config Register 3: ");
+						_parameters.S70Ref.NonVolatileConfReg4 = _algoS25HxData.ReadAnyRegister4(dieAddressOffset + RegisterAddress.Config4Nv, "NonVolatile Config Register 4: ");
 					}
 					else
 					{
-						_parameters.S70Ref.Die2StatusReg = _algoS25HxData.ReadAnyRegister4(dieAddressOffset + 0, "NonVolatile Status Register 1: ");
-						_parameters.S70Ref.Die2NonVolatileConfReg1 = _algoS25HxData.ReadAnyRegister4(dieAddressOffset + 2, "NonVolatile Config Register 1: ");
-						_parameters.S70Ref.Die2NonVolatileConfReg2 = _algoS25HxData.ReadAnyRegister4(dieAddressOffset + 3, "NonVolatile Config Register 2: ");
-						_parameters.S70Ref.Die2NonVolatileConfReg3 = _algoS25HxData.ReadAnyRegister4(dieAddressOffset + 4, "NonVolatile Config Register 3: ");
-						_parameters.S70Ref.Die2NonVolatileConfReg4 = _algoS25HxData.ReadAnyRegister4(dieAddressOffset + 5, "NonVolatile Config Register 4: ");
+						_parameters.S70Ref.Die2StatusReg = _algoS25HxData.ReadAnyRegister4(dieAddressOffset + RegisterAddress.Status1Nv, "NonVolatile Status Register 1: ");
+						_parameters.S70Ref.Die2NonVolatileConfReg1 = _algoS25HxData.ReadAnyRegister4(dieAddressOffset + RegisterAddress.Config1Nv, "NonVolatile Config Register 1: ");
+						_parameters.S70Ref.Die2NonVolatileConfReg2 = _algoS25HxData.ReadAnyRegister4(dieAddressOffset + RegisterAddress.Config2Nv, "NonVolatile Config Register 2: ");
+						_parameters.S70Ref.Die2NonVolatileConfReg3 = _algoS25HxData.ReadAnyRegister4(dieAddressOffset + RegisterAddress.Config3Nv, "NonVolatile Config Register 3: ");
+						_parameters.S70Ref.Die2NonVolatileConfReg4 = _algoS25HxData.ReadAnyRegister4(dieAddressOffset + RegisterAddress.Config4Nv, "NonVolatile Config Register 4: ");
 					}
 				}
 					break;
@@ -134,27 +134,27 @@ namespace WellaVia.AlgoS70FS01GS
                     CheckVolatileRegister(dieAddressOffset);
                     // Write order matters: CR4, CR3 and CR1 first, then SR1 and CR2, since CR2 can
                     // change the interface mode used by the later writes.
-                    _algoS25HxData.WriteAnyRegister_0x65(dieAddressOffset + 5,_parameters.NonVolatileConfRegister[die][4], "NonVolatile Config Register 4: ", true, 8);
-                    _algoS25HxData.WriteAnyRegister_0x65(dieAddressOffset + 4,_parameters.NonVolatileConfRegister[die][3], "NonVolatile Config Register 3: ", true, 8);
-                    _algoS25HxData.WriteAnyRegister_0x65(dieAddressOffset + 2,_parameters.NonVolatileConfRegister[die][1], "NonVolatile Config Register 1: ", true, 8);
+                    _algoS25HxData.WriteAnyRegister_0x65(dieAddressOffset + RegisterAddress.Config4Nv,_parameters.NonVolatileConfRegister[die][4], "NonVolatile Config Register 4: ", true, 8);
+                    _algoS25HxData.WriteAnyRegister_0x65(dieAddressOffset + RegisterAddress.Config3Nv,_parameters.NonVolatileConfRegister[die][3], "NonVolatile Config Register 3: ", true, 8);
+                    _algoS25HxData.WriteAnyRegister_0x65(dieAddressOffset + RegisterAddress.Config1Nv,_parameters.NonVolatileConfRegister[die][1], "NonVolatile Config Register 1: ", true, 8);
                     // When the target CR1 has bit 1 clear, the volatile CR1 bit is still set, so
                     // this sequence keeps running with that bit on.
                     if( (_parameters.NonVolatileConfRegister[die][1] & 2) == 0) {
-                        _algoS25HxData.WriteAnyRegister_0x65(dieAddressOffset + 0x800002, 0x02,    "Volatile Config Register 1: ", true, 8);
+                        _algoS25HxData.WriteAnyRegister_0x65(dieAddressOffset + RegisterAddress.Config1V, 0x02,    "Volatile Config Register 1: ", true, 8);
                     }
 
                     CheckVolatileRegister(dieAddressOffset);
-                    _algoS25HxData.WriteAnyRegister_0x65(dieAddressOffset + 0, statusRegisterConf, "NonVolatile Status Register 1: ", true, 8);
+                    _algoS25HxData.WriteAnyRegister_0x65(dieAddressOffset + RegisterAddress.Status1Nv, statusRegisterConf, "NonVolatile Status Register 1: ", true, 8);
 
                     CheckVolatileRegister(dieAddressOffset);
                     // When bit 6 of the target CR2 is set, the device switches to QPI after the
                     // write, so later commands must be sent in QPI. Both branches write the same
                     // value.
                     if( (_parameters.NonVolatileConfRegister[die][2] & 0x40) == 0x40 ) {
-                        _algoS25HxData.WriteAnyRegister_0x65(dieAddressOffset + 3,_parameters.NonVolatileConfRegister[die][2], "NonVolatile Config Register 2: ", false, 0);
+                        _algoS25HxData.WriteAnyRegister_0x65(dieAddressOffset + RegisterAddress.Config2Nv,_parameters.NonVolatileConfRegister[die][2], "NonVolatile Config Register 2: ", false, 0);
                         _parameters.InterfaceMode = S25XInterfaceMode.Qpi;
                     } else { 
-                        _algoS25HxData.WriteAnyRegister_0x65(dieAddressOffset + 3,_parameters.NonVolatileConfRegister[die][2], "NonVolatile Config Register 2: ", false, 0);
+                        _algoS25HxData.WriteAnyRegister_0x65(dieAddressOffset + RegisterAddress.Config2Nv,_parameters.NonVolatileConfRegister[die][2], "NonVolatile Config Register 2: ", false, 0);
                     }
 
                     // Waits for the non-volatile write to finish, since status polling is not
@@ -172,23 +172,23 @@ namespace WellaVia.AlgoS70FS01GS
                     
                     // Sets the volatile registers back to CR1 0x02 and CR2 0x88, the same values
                     // IdCheck uses, so the final writes and verify run in a known mode.
-                    _algoS25HxData.WriteAnyRegister_0x65(dieAddressOffset + 0x800002, 0x2,   "Volatile Config Register 1: ", true, 8);
-                    _algoS25HxData.WriteAnyRegister_0x65(dieAddressOffset + 0x800003, 0x88,  "Volatile Config Register 2: ", true, 8);
+                    _algoS25HxData.WriteAnyRegister_0x65(dieAddressOffset + RegisterAddress.Config1V, 0x2,   "Volatile Config Register 1: ", true, 8);
+                    _algoS25HxData.WriteAnyRegister_0x65(dieAddressOffset + RegisterAddress.Config2V, 0x88,  "Volatile Config Register 2: ", true, 8);
                 
                     _parameters.InterfaceMode = S25XInterfaceMode.Quad;
                     Thread.Sleep(10);               // !!!! To prevent stalling when the device is left in QPI mode.
                     _algoS25HxData.SetStatusCheck(false);
                     // The first read only moves the bus into the new mode and its result is thrown
                     // away; the second confirms that Quad access works.
-                    _algoS25HxData.ReadAnyRegister4(dieAddressOffset + 0x800003, "Volatile Config Register 2: ", true, 8); // read trigger
+                    _algoS25HxData.ReadAnyRegister4(dieAddressOffset + RegisterAddress.Config2V, "Volatile Config Register 2: ", true, 8); // read trigger
                     _parameters.InterfaceMode = S25XInterfaceMode.Quad;
-                    _algoS25HxData.ReadAnyRegister4(dieAddressOffset + 0x800003, "Volatile Config Register 2: ", true, 8); // QSPI check
+                    _algoS25HxData.ReadAnyRegister4(dieAddressOffset + RegisterAddress.Config2V, "Volatile Config Register 2: ", true, 8); // QSPI check
                     _algoS25HxData.SetStatusCheck(true);
 
                     // CR1 is written again, and SR1 goes last with its full value, because setting
                     // bit 7 can block further register writes.
-                    _algoS25HxData.WriteAnyRegister_0x65(dieAddressOffset + 2,_parameters.NonVolatileConfRegister[die][1], "NonVolatile Config Register 1: ", true, 8);
-                    _algoS25HxData.WriteAnyRegister_0x65(dieAddressOffset + 0,_parameters.NonVolatileConfRegister[die][0], "NonVolatile Status Register 1: ", true, 8);
+                    _algoS25HxData.WriteAnyRegister_0x65(dieAddressOffset + RegisterAddress.Config1Nv,_parameters.NonVolatileConfRegister[die][1], "NonVolatile Config Register 1: ", true, 8);
+                    _algoS25HxData.WriteAnyRegister_0x65(dieAddressOffset + RegisterAddress.Status1Nv,_parameters.NonVolatileConfRegister[die][0], "NonVolatile Status Register 1: ", true, 8);
 
                     _algoS25HxData.ResetWren();                                                                             // just in case
 				    _algoS25HxData.SetStatusCheck(false);
@@ -212,20 +212,20 @@ namespace WellaVia.AlgoS70FS01GS
         private void CheckVolatileRegister(uint dieAddressOffset)
         {
             _algoS25HxData.SetStatusCheck(false);
-            _algoS25HxData.ReadAnyRegister4(dieAddressOffset + 0x800000, "Volatile STATUS Register 1: ");                // volatile read
-            _algoS25HxData.ReadAnyRegister4(dieAddressOffset + 0x800002, "Volatile Config Register 1: ");                // volatile read
-            _algoS25HxData.ReadAnyRegister4(dieAddressOffset + 0x800003, "Volatile Config Register 2: ");                // volatile read
-            _algoS25HxData.ReadAnyRegister4(dieAddressOffset + 0x800004, "Volatile Config Register 3: ");                // volatile read
-            _algoS25HxData.ReadAnyRegister4(dieAddressOffset + 0x800005, "Volatile Config Register 4: ");                // volatile read
+            _algoS25HxData.ReadAnyRegister4(dieAddressOffset + RegisterAddress.Status1V, "Volatile STATUS Register 1: ");                // volatile read
+            _algoS25HxData.ReadAnyRegister4(dieAddressOffset + RegisterAddress.Config1V, "Volatile Config Register 1: ");                // volatile read
+            _algoS25HxData.ReadAnyRegister4(dieAddressOffset + RegisterAddress.Config2V, "Volatile Config Register 2: ");                // volatile read
+            _algoS25HxData.ReadAnyRegister4(dieAddressOffset + RegisterAddress.Config3V, "Volatile Config Register 3: ");                // volatile read
+            _algoS25HxData.ReadAnyRegister4(dieAddressOffset + RegisterAddress.Config4V, "Volatile Config Register 4: ");                // volatile read
         }
 
         private void VerifyRegisters(uint die, uint dieAddressOffset)
         {
-            VerifyNonvolatileConfigurationRegister(dieAddressOffset + 0, _parameters.NonVolatileConfRegister[die][0], "NonVolatile Status Register 1: ");              // verify status register value
-            VerifyNonvolatileConfigurationRegister(dieAddressOffset + 2, _parameters.NonVolatileConfRegister[die][1], "NonVolatile Config Register 1: ");
-            VerifyNonvolatileConfigurationRegister(dieAddressOffset + 3, _parameters.NonVolatileConfRegister[die][2], "NonVolatile Config Register 2: ");
-            VerifyNonvolatileConfigurationRegister(dieAddressOffset + 4, _parameters.NonVolatileConfRegister[die][3], "NonVolatile Config Register 3: ");
-            VerifyNonvolatileConfigurationRegister(dieAddressOffset + 5, _parameters.NonVolatileConfRegister[die][4], "NonVolatile Config Register 4: ");
+            VerifyNonvolatileConfigurationRegister(dieAddressOffset + RegisterAddress.Status1Nv, _parameters.NonVolatileConfRegister[die][0], "NonVolatile Status Register 1: ");              // verify status register value
+            VerifyNonvolatileConfigurationRegister(dieAddressOffset + RegisterAddress.Config1Nv, _parameters.NonVolatileConfRegister[die][1], "NonVolatile Config Register 1: ");
+            VerifyNonvolatileConfigurationRegister(dieAddressOffset + RegisterAddress.Config2Nv, _parameters.NonVolatileConfRegister[die][2], "NonVolatile Config Register 2: ");
+            VerifyNonvolatileConfigurationRegister(dieAddressOffset + RegisterAddress.Config3Nv, _parameters.NonVolatileConfRegister[die][3], "NonVolatile Config Register 3: ");
+            VerifyNonvolatileConfigurationRegister(dieAddressOffset + RegisterAddress.Config4Nv, _parameters.NonVolatileConfRegister[die][4], "NonVolatile Config Register 4: ");
         }
 
          /// <summary>
