@@ -53,7 +53,7 @@ namespace WellaVia.AlgoS28H
         //Run --- Derived from IRun Interface Class
         public void Run()
         {
-            byte nonvolHardwareConfigRegisterCheck;
+            byte nonvolConfigRegister1Check;
 
             switch (_parameters.JobOperation)
             {
@@ -61,7 +61,7 @@ namespace WellaVia.AlgoS28H
 
                     // Register 1 is read before any write so it can be rewritten only when it
                     // differs from the wanted value.
-                    nonvolHardwareConfigRegisterCheck = _algoS25HxData.ReadAnyRegister4(RegisterAddress.Config1Nv, "Read - Nonvolatile Configuration Register 1:", false, 0);
+                    nonvolConfigRegister1Check = _algoS25HxData.ReadAnyRegister4(RegisterAddress.Config1Nv, "Read - Nonvolatile Configuration Register 1:", false, 0);
 
                     //Configuration Register Map
                     _algoS25HxData.WriteAnyRegister4(RegisterAddress.Config4Nv, _parameters.Ref.NonVolatileConfReg4, "NonVolatile Config Register 4: ", true);
@@ -72,7 +72,7 @@ namespace WellaVia.AlgoS28H
 
                     // Register 1 is written only on a mismatch, with bit 4 (0x10) always cleared.
                     // For example, a wanted 0x5C is written as 0x4C.
-                    if (nonvolHardwareConfigRegisterCheck != _parameters.Ref.NonVolatileConfReg1)
+                    if (nonvolConfigRegister1Check != _parameters.Ref.NonVolatileConfReg1)
                     {
                         _algoS25HxData.WriteAnyRegister4(RegisterAddress.Config1Nv, (byte)(_parameters.Ref.NonVolatileConfReg1 & 0xEF), "NonVolatile Config Register 1: ", true);
                     }
@@ -154,7 +154,7 @@ namespace WellaVia.AlgoS28H
                         Logger.Info("Read Password Protection Mode is set. Registers protected from reading");
                         break;
                     }
-                    nonvolHardwareConfigRegisterCheck = _algoS25HxData.ReadAnyRegister4(RegisterAddress.Config1Nv, $"Dut{_parameters.DutId} Read - Nonvolatile Configuration Register 1:", true, 0);
+                    nonvolConfigRegister1Check = _algoS25HxData.ReadAnyRegister4(RegisterAddress.Config1Nv, $"Dut{_parameters.DutId} Read - Nonvolatile Configuration Register 1:", true, 0);
                     byte nonvolConfigRegister2Check = _algoS25HxData.ReadAnyRegister4(RegisterAddress.Config2Nv, $"Dut{_parameters.DutId} Read - Nonvolatile Configuration Register 2:", true, 0);
                     byte nonvolConfigRegister3Check = _algoS25HxData.ReadAnyRegister4(RegisterAddress.Config3Nv, $"Dut{_parameters.DutId} Read - Nonvolatile Configuration Register 3:", true, 0);
                     byte nonvolConfigRegister4Check = _algoS25HxData.ReadAnyRegister4(RegisterAddress.Config4Nv, $"Dut{_parameters.DutId} Read - Nonvolatile Configuration Register 4:", true, 0);
@@ -168,7 +168,7 @@ namespace WellaVia.AlgoS28H
 
                     // Readback values are copied into the reference so that
                     // IdentifySectorStructure and later steps see the device's actual settings.
-                    _parameters.Ref.NonVolatileConfReg1 = nonvolHardwareConfigRegisterCheck;
+                    _parameters.Ref.NonVolatileConfReg1 = nonvolConfigRegister1Check;
                     _parameters.Ref.NonVolatileConfReg2 = nonvolConfigRegister2Check;
                     _parameters.Ref.NonVolatileConfReg3 = nonvolConfigRegister3Check;
                     _parameters.Ref.NonVolatileConfReg4 = nonvolConfigRegister4Check;
